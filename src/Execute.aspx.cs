@@ -1,0 +1,337 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using System.Web.UI;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Contracts;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility;
+using Newtonsoft.Json;
+using Sitecore;
+using Sitecore.Data;
+using Sitecore.Data.Items;
+using Sitecore.Diagnostics;
+using Sitecore.Globalization;
+using Sitecore.SecurityModel;
+using Sitecore.Shell.Applications.ContentEditor.Gutters;
+using Sitecore.Shell.Web;
+using Sitecore.Web;
+
+namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
+{
+    public partial class Execute : System.Web.UI.Page
+    {
+        private UserSettings _userSettings;
+        private List<GutterRenderer> _gutterRenderers;
+
+        protected void Page_Load(object sender, EventArgs e)
+        {
+            LoadUserSettings();
+            Assert.ArgumentNotNull(sender, "sender");
+            Assert.ArgumentNotNull(e, "e");
+            if (ShellPage.IsLoggedIn())
+            {
+                switch (Sitecore.Web.WebUtil.GetQueryString("cmd").ToLowerInvariant())
+                {
+                    case "gettreeviewchildren":
+                        Response.Write(GetTreeviewChildren());
+                        break;
+                    case "getitemversion":
+                        Response.Write(GetItemVersion());
+                        break;
+                    case "lockandedititem":
+                        Response.Write(LockAndEditItem());
+                        break;
+                    case "checkinitem":
+                        Response.Write(CheckinItem());
+                        break;
+                    case "savechanges":
+                        Response.Write(SaveChanges());
+                        break;
+                    case "setcolumnwidth":
+                        SetColumnWidth();
+                        break;
+                    case "addversion":
+                        Response.Write(AddVersion());
+                        break;
+                    case "rendergutter":
+                        Response.Write(RenderGutter());
+                        break;
+                    case "querybucket":
+                        Response.Write(QueryBucket());
+                        break;
+                    case "queryitems":
+                        Response.Write(QueryItems());
+                        break;
+                    case "getrowsbyid":
+                        Response.Write(GetRowsByID());
+                        break;
+                    case "findlinkitems":
+                        Response.Write(FindLinkedItems());
+                        break;
+                    case "softrefresh":
+                        Response.Write(SoftRefresh());
+                        break;
+                    case "keepalive":
+                        Response.Write("KeepAlive ok");
+                        break;
+                    default:
+                        Response.Write(string.Empty);
+                        break;
+                }
+            }
+        }
+
+        //fetch current user settings
+        private void LoadUserSettings()
+        {
+            _userSettings = UserSettingsManager.LoadUserSettings();
+        }
+
+        /// <summary>
+        /// Legacy saving for the global splitter use that can also be used to save field column defs
+        /// </summary>
+        private void SetColumnWidth()
+        {
+            var source = WebUtil.GetQueryString("id");
+            var columnWidth = WebUtil.GetQueryString("cw");
+            int width;
+            if (int.TryParse(columnWidth, out width))
+            {
+                if (source == "splitter")
+                {
+                    UserSettings userSettings = UserSettingsManager.LoadUserSettings();
+                    userSettings.SplitterWidth = width;
+                    UserSettingsManager.SaveUserSettings(userSettings);
+                }
+                else
+                {
+                    Guid fieldID;
+                    if (Guid.TryParse(source, out fieldID))
+                    {
+                        var fieldSet = FieldSetManager.GetCurrentFieldSet();
+                        if (fieldSet != null)
+                        {
+                            var field = fieldSet.Fields.Where(f => f.FieldID == fieldID).FirstOrDefault();
+                            if (field != null)
+                            {
+                                field.ColumnWidth = width;
+                                FieldSetManager.SaveFieldSet(fieldSet.FieldSetName, fieldSet);
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// CheckIns the specified item.
+        /// </summary>
+        /// <returns></returns>
+        private string CheckinItem()
+        {
+            var rowHtml = string.Empty;
+
+            BuildItemFromRequest(changedItem =>
+              {
+                  using (new SecurityDisabler())
+                  {
+                      changedItem.Editing.EndEdit();
+                  }
+
+                  var table = new FieldTable();
+                  rowHtml = table.RenderRow(writer => { table.RenderTableRow(changedItem, writer); });
+              });
+
+            var returnValue = new UpdateRowStateResponse
+            {
+                RowHtml = rowHtml
+            };
+
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Locks the item and begins editing.
+        private string LockAndEditItem()
+        {
+            var rowHtml = string.Empty;
+            BuildItemFromRequest(item =>
+            {
+                if (item.Access.CanWrite() && item.Locking.CanLock())
+                {
+                    using (new SecurityDisabler())
+                    {
+                        item.Editing.BeginEdit();
+                    }
+                }
+                var table = new FieldTable();
+                rowHtml = table.RenderRow(writer => table.RenderTableRow(item, writer));
+
+            });
+            var returnValue = new UpdateRowStateResponse
+            {
+                RowHtml = rowHtml
+            };
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Renders the row of the requested item version
+        private string GetItemVersion()
+        {
+            var rowHtml = string.Empty;
+            BuildItemFromRequest(item =>
+            {
+
+                var table = new FieldTable();
+                rowHtml = table.RenderRow(writer => table.RenderTableRow(item, writer));
+
+            });
+            var returnValue = new UpdateRowStateResponse
+            {
+                RowHtml = rowHtml
+            };
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        /// <summary>
+        /// Builds the item from request.
+        /// </summary>
+        /// <param name="op">The op.</param>
+        private void BuildItemFromRequest(Action<Item> op)
+        {
+            var id = WebUtil.GetQueryString("id");
+            var language = WebUtil.GetQueryString("la");
+            var version = WebUtil.GetQueryString("ve");
+
+
+            if (!string.IsNullOrEmpty(id))
+            {
+                var currentLanguage = Language.Parse(language);
+                var currentVersion = Sitecore.Data.Version.Parse(version);
+
+                var item = Sitecore.Client.ContentDatabase.GetItem(ShortID.DecodeID(id), currentLanguage, currentVersion);
+
+                if (item != null)
+                {
+                    op(item);
+                }
+            }
+        }
+
+
+        private List<GutterRenderer> GutterRenderers
+        {
+            get
+            {
+                if (this._gutterRenderers == null)
+                {
+                    this._gutterRenderers = GutterManager.GetRenderers();
+                }
+                return this._gutterRenderers;
+            }
+        }
+
+        //Renders the gutter for the requested item
+        private string RenderGutter()
+        {
+            var id = WebUtil.GetQueryString("id");
+            var language = WebUtil.GetQueryString("la");
+
+            if (!string.IsNullOrEmpty(id))
+            {
+                var currentLanguage = Language.Parse(language);
+                var item = Sitecore.Client.ContentDatabase.GetItem(ShortID.DecodeID(id), currentLanguage);
+                if (item != null)
+                {
+                    var gutterRenderers = GutterRenderers;
+                    if (gutterRenderers != null)
+                    {
+                        return GutterManager.Render(gutterRenderers, item);
+                    }
+                }
+            }
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Performs a search on a bucket providing optional query string (from an item query object)
+        /// </summary>
+        /// <returns>A list of item and row html</returns>
+        private string QueryBucket()
+        {
+            var bucketId = WebUtil.GetQueryString("bucketID");
+            var language = WebUtil.GetQueryString("la");
+            var query = WebUtil.GetQueryString("q");
+
+            var currentLanguage = Language.Parse(language);
+
+            var id = new ID(bucketId);
+
+            IBucketSearchService searchProvider = new BucketSearchService();
+            var itemList = searchProvider.GetItemsFromBucket(id, query, language, Request);
+
+            return RenderItemIDList(itemList, currentLanguage);
+        }
+
+        /// <summary>
+        /// Gets the rows of data from an array of item ids in Json
+        /// </summary>
+        /// <returns></returns>
+        private string GetRowsByID()
+        {
+            var json = WebUtil.GetFormValue("JSON");
+            var language = WebUtil.GetQueryString("la");
+
+            var currentLanguage = Language.Parse(language);
+            var IDs = JsonConvert.DeserializeObject<ID[]>(json);
+
+            return RenderItemIDList(IDs, currentLanguage);
+        }
+
+        private string QueryItems()
+        {
+            var json = WebUtil.GetFormValue("JSON");
+            var language = WebUtil.GetQueryString("la");
+
+            var currentLanguage = Language.Parse(language);
+            var request = JsonConvert.DeserializeObject<Models.ItemSearchRequestModel>(json);
+
+            IItemSearchService searchProvider = new Service.ItemSearchService();
+
+            var fieldSet = FieldSetManager.GetCurrentFieldSet();
+
+            var result = searchProvider.SearchForItems(request, fieldSet, currentLanguage, Sitecore.Client.ContentDatabase);
+            return JsonConvert.SerializeObject(result);
+        }
+
+        private string FindLinkedItems()
+        {
+            var itemId = WebUtil.GetQueryString("id");
+            var rootId = WebUtil.GetQueryString("root");
+            var referencedOnly = WebUtil.GetQueryString("referenced") == "true";
+            var language = WebUtil.GetQueryString("la");
+
+            var currentLanguage = Language.Parse(language);
+
+            var itemIdObj = new ID(itemId);
+            var rootIdObj = new ID(rootId);
+
+            IItemSearchService searchProvider = new Service.ItemSearchService();
+
+            var fieldSet = FieldSetManager.GetCurrentFieldSet();
+
+            var result = searchProvider.GetLinkedItems(rootIdObj, itemIdObj, referencedOnly, fieldSet, currentLanguage, Sitecore.Client.ContentDatabase);
+            return JsonConvert.SerializeObject(result);
+        }
+
+        private string SoftRefresh()
+        {
+            var json = WebUtil.GetFormValue("JSON");
+            var requests = JsonConvert.DeserializeObject<IEnumerable<SoftRefreshRequest>>(json);
+            var itemIDs = requests.Select(k => k.ItemID);
+            return RenderItemIDList(itemIDs, Language.Parse(requests.FirstOrDefault().Language), requests);
+        }
+    }
+}
