@@ -638,6 +638,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             FieldTablePlaceholder.Controls.Add(new LiteralControl(GetTableHtml()));
         }
 
+        private string GetTableHtml()
+        {
+            _fieldTable = new FieldTable();
+            _fieldTable.Initialize("Fields_", CurrentFieldSet == null ? new List<PivotFieldSet.PivotField>() : CurrentFieldSet.Fields, CurrentViewState());
+
+            return RenderUtils.HtmlTextWriterWrapper(RenderFieldTable);
+        }
+
         #endregion FieldTable Loading and Handling
 
         #region Refresh Calls

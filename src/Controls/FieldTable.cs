@@ -26,7 +26,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 {
 	using Editors;
 
-	using Models.PivotFieldSet;
+	using static Models.PivotFieldSet;
 
 	/// <summary>
 	/// Class creating the Field Table used to interact wth items

@@ -13,8 +13,6 @@ using Sitecore.Resources;
 
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 {
-    public delegate void RequestRefreshLicenseEventHandler(object sender, RequestRefreshLicenseEventArgs e);
-
     /// <summary>
     /// Lists installed licences in a table and handles the refresh and remove posts its buttons
     /// send.

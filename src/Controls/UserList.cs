@@ -5,7 +5,6 @@ using Sitecore;
 using Sitecore.Data;
 using Sitecore.Web.UI.Sheer;
 using System.Web;
-using Telerik.Web.UI;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs;

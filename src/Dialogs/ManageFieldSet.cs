@@ -32,7 +32,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
             string contextId = Context.Request.Params["cid"];
             if (!string.IsNullOrEmpty(contextId))
             {
-                ID id = ID.Parse(contextId);
+                ID id = Sitecore.Data.ID.Parse(contextId);
                 _currentItem = Sitecore.Context.ContentDatabase.GetItem(id);
 
                 // Limits the field picker to the template of the context item given by "cid".

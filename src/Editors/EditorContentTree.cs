@@ -114,16 +114,16 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         private bool IsItemRenderable(Item currentItem)
         {
 
-            if (this.IsItemInList(currentItem, this.IncludeItemsForDisplay))
+            if (IsItemInList(currentItem, this.IncludeItemsForDisplay))
                 return true;
-            if (this.IsItemTemplateInList(currentItem, this.IncludeTemplatesForDisplay))
+            if (IsItemTemplateInList(currentItem, this.IncludeTemplatesForDisplay))
                 return true;
-            if (this.IsItemTemplateInList(currentItem, this.IncludeTemplatesForSelection))
+            if (IsItemTemplateInList(currentItem, this.IncludeTemplatesForSelection))
                 return true;
 
-            if (this.IsItemInList(currentItem, this.ExcludeItemsForDisplay))
+            if (IsItemInList(currentItem, this.ExcludeItemsForDisplay))
                 return false;
-            if (this.IsItemTemplateInList(currentItem, this.ExcludeTemplatesForDisplay))
+            if (IsItemTemplateInList(currentItem, this.ExcludeTemplatesForDisplay))
                 return false;
 
 

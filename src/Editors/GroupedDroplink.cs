@@ -1,3 +1,4 @@
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Sitecore.Data;
 using Sitecore.Data.Items;
 using Sitecore.Globalization;

@@ -1,4 +1,4 @@
-using Cyrebex.Avtor.UI.sitecore.shell.Applications.Dialogs.InsertFollowingField;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Sitecore;
 using Sitecore.Globalization;
 using Sitecore.Shell.Applications.Dialogs.Rename;

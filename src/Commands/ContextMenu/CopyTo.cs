@@ -5,7 +5,6 @@ using Sitecore.Data.Managers;
 using Sitecore.Diagnostics;
 using Sitecore.Pipelines;
 using Sitecore.Resources;
-using Sitecore.Security.AccessControl;
 using Sitecore.Shell.Framework.Commands;
 using Sitecore.Shell.Framework.Pipelines;
 using Sitecore.StringExtensions;

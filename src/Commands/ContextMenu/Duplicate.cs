@@ -6,7 +6,6 @@ using Sitecore.Data.Managers;
 using Sitecore.Diagnostics;
 using Sitecore.Pipelines;
 using Sitecore.Resources;
-using Sitecore.Security.AccessControl;
 using Sitecore.Shell.Framework.Commands;
 using Sitecore.Text;
 using Sitecore.Web.UI.Sheer;

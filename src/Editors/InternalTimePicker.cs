@@ -1,0 +1,93 @@
+using System;
+using System.Globalization;
+using System.Web.UI;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
+using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility;
+using Sitecore;
+using Sitecore.Data;
+using Sitecore.Globalization;
+using Sitecore.Web.UI.Sheer;
+
+namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
+{
+    /// <summary>
+    /// Time box of the date and time editor: a combo box holding an ISO time (HHmmss), picked from
+    /// a list of half hours.
+    /// </summary>
+    public class InternalTimePicker : ComboBoxBase
+    {
+        private const string LIST_SUFFIX = "_times";
+
+        public InternalTimePicker(StateBag viewState) : base(viewState)
+        {
+            // The time is only picked (list, today, clear), never typed.
+            SelectOnly = true;
+            ClientCommandPrefix = "hhtime";
+        }
+
+        public override string UndoEventName
+        {
+            get { return "hhtime:undo"; }
+        }
+
+        // Not an editor of its own: DateTimePicker creates it.
+        public override ID[] GetTypesForControl()
+        {
+            return new ID[0];
+        }
+
+        public override string[] GetHandledEvents()
+        {
+            return new[] { "hhtime:click", "hhtime:undo" };
+        }
+
+        public override void ProcessEvent(FrontEndEvent message)
+        {
+            // The list's clicks carry the list's id; the box's id is its stem.
+            bool fromList = ID.EndsWith(LIST_SUFFIX);
+            if (fromList)
+            {
+                ID = ID.Substring(0, ID.Length - LIST_SUFFIX.Length);
+            }
+
+            // The stored value is the whole date and time; the box holds its time only, as
+            // DatePicker renders it.
+            SheerResponse.DisableOutput();
+            Value = DateUtil.ToIsoTime(DateUtil.ToServerTime(DateUtil.IsoDateToDateTime(Value)));
+            SheerResponse.EnableOutput();
+
+            var list = new TimePickerDropdown { ID = ID + LIST_SUFFIX, ParentID = ID, ClientCommandPrefix = ClientCommandPrefix };
+            if (message.EventHandler == "hhtime:undo")
+            {
+                UndoChanges();
+            }
+            else if (!fromList)
+            {
+                SheerResponse.ShowPopup(ID + "_text", "below-right", RenderUtils.HtmlTextWriterWrapper(list.DoRender));
+            }
+            else if (message.Source != null && message.Source.StartsWith("#"))
+            {
+                // Only a click on an entry ("#HHmmss") picks a time.
+                list.ProcessEvent(message, this);
+            }
+        }
+
+        // The box shows the time in the user's culture; the hidden input keeps HHmmss.
+        protected override string GetDisplayValue()
+        {
+            DateTime time;
+            if (!DateTime.TryParseExact(Value, "HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out time))
+            {
+                return Value;
+            }
+
+            var culture = Context.Culture;
+            if (culture.IsNeutralCulture)
+            {
+                culture = Language.CreateSpecificCulture(culture.Name);
+            }
+
+            return DateUtil.FormatDateTime(time, "t", culture);
+        }
+    }
+}

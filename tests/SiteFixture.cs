@@ -1,0 +1,106 @@
+// Test infrastructure: starts the assembled site once per test run (in its own ASP.NET AppDomain)
+// and drives it as a browser does: GETs, Sheer UI event posts and pipeline resumes, with cookies.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Avtor.Host;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Avtor.Tests
+{
+    [CollectionDefinition("site")]
+    public class SiteCollection : ICollectionFixture<SiteFixture>
+    {
+    }
+
+    public class SiteFixture
+    {
+        public const string Admin = @"sitecore\admin";
+        public const string Editor = @"sitecore\editor";
+
+        static readonly string SiteDir = Path.Combine(Path.GetTempPath(), "avtor-tests");
+        // The add-on calls the bucket search over HTTP at the request's host on port 80, so the tests'
+        // requests name a loopback address of their own and the site also listens there.
+        public const string HostName = "127.0.0.2";
+        static readonly Lazy<AppHost> Shared = new Lazy<AppHost>(() =>
+        {
+            var host = Site.Start(null, SiteDir);
+            try
+            {
+                Program.Listen(host, 80, HostName);
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine("Cannot listen on http://" + HostName + ":80/ (bucket search will fail): " + e.Message);
+            }
+            return host;
+        });
+
+        // Cookies the site has set (session id ...), sent back with every request until NewSession().
+        public readonly Dictionary<string, string> Cookies = new Dictionary<string, string>();
+
+        AppHost _host;
+
+        public AppHost Host => _host ?? Shared.Value;
+
+        // A site of its own, with the data as shipped, for tests that need the first-run state.
+        public static SiteFixture Fresh(string name) =>
+            new SiteFixture { _host = Site.Start(null, Path.Combine(Path.GetTempPath(), "avtor-tests-" + name)) };
+
+        public void NewSession() => Cookies.Clear();
+
+        public HostResponse Get(string url, string user = null) => Send("GET", url, null, user);
+
+        public HostResponse Post(string url, IEnumerable<KeyValuePair<string, string>> fields, string user = null) =>
+            Send("POST", url, fields, user);
+
+        // A Sheer UI event: __ISEVENT=1, __PARAMETERS=message, plus the page's own form fields.
+        public HostResponse PostEvent(string url, string message, IDictionary<string, string> fields = null, string user = null) =>
+            Post(url, Event(message, fields), user);
+
+        // Resumes a waiting client pipeline with a result (a dialog's value, a confirm's "yes" ...).
+        public HostResponse Resume(string url, string pipelineId, string result, IDictionary<string, string> fields = null, string user = null)
+        {
+            var form = Event("", fields);
+            form["__PIPELINE"] = pipelineId;
+            form["__RESULT"] = result;
+            return Post(url, form, user);
+        }
+
+        // The Sheer commands of an event response: [{"command":"Alert","value":"..."}, ...].
+        public static JArray Commands(HostResponse response) => JArray.Parse(response.Body);
+
+        static Dictionary<string, string> Event(string message, IDictionary<string, string> fields)
+        {
+            var form = new Dictionary<string, string> { ["__ISEVENT"] = "1", ["__PARAMETERS"] = message };
+            foreach (var field in fields ?? new Dictionary<string, string>())
+            {
+                form[field.Key] = field.Value;
+            }
+            return form;
+        }
+
+        HostResponse Send(string verb, string url, IEnumerable<KeyValuePair<string, string>> fields, string user)
+        {
+            var cookies = new Dictionary<string, string>(Cookies);
+            if (user != null)
+            {
+                cookies["sc_user"] = user;
+            }
+            var headers = new Dictionary<string, string> { ["Host"] = HostName };
+            if (cookies.Count > 0)
+            {
+                headers["Cookie"] = string.Join("; ", cookies.Select(c => c.Key + "=" + c.Value));
+            }
+            var response = fields == null ? Host.Process(verb, url, headers) : Host.Post(url, fields, headers);
+            foreach (var cookie in (response.Header("Set-Cookie") ?? "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var pair = cookie.Split(';')[0].Split(new[] { '=' }, 2);
+                Cookies[pair[0].Trim()] = pair.Length > 1 ? pair[1] : "";
+            }
+            return response;
+        }
+    }
+}
