@@ -20,7 +20,8 @@ namespace Avtor.Tests
         public const string Admin = @"sitecore\admin";
         public const string Editor = @"sitecore\editor";
 
-        static readonly string SiteDir = Path.Combine(Path.GetTempPath(), "avtor-tests");
+        // Beside the build output, so that builds in other folders keep sites of their own.
+        static readonly string SiteDir = Path.Combine(Site.BinDir, "avtor-tests");
         // The add-on calls the bucket search over HTTP at the request's host on port 80, so the tests'
         // requests name a loopback address of their own and the site also listens there.
         public const string HostName = "127.0.0.2";
@@ -47,7 +48,7 @@ namespace Avtor.Tests
 
         // A site of its own, with the data as shipped, for tests that need the first-run state.
         public static SiteFixture Fresh(string name) =>
-            new SiteFixture { _host = Site.Start(null, Path.Combine(Path.GetTempPath(), "avtor-tests-" + name)) };
+            new SiteFixture { _host = Site.Start(null, Path.Combine(Site.BinDir, "avtor-tests-" + name)) };
 
         public void NewSession() => Cookies.Clear();
 
