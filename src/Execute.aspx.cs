@@ -138,10 +138,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
               {
                   using (new SecurityDisabler())
                   {
-                      changedItem.Editing.EndEdit();
+                      changedItem.Locking.Unlock();
                   }
 
-                  var table = new FieldTable();
+                  var table = NewFieldTable();
                   rowHtml = table.RenderRow(writer => { table.RenderTableRow(changedItem, writer); });
               });
 
@@ -163,10 +163,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                 {
                     using (new SecurityDisabler())
                     {
-                        item.Editing.BeginEdit();
+                        item = Sitecore.Context.Workflow.StartEditing(item);
                     }
                 }
-                var table = new FieldTable();
+                var table = NewFieldTable();
                 rowHtml = table.RenderRow(writer => table.RenderTableRow(item, writer));
 
             });
@@ -184,7 +184,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             BuildItemFromRequest(item =>
             {
 
-                var table = new FieldTable();
+                var table = NewFieldTable();
                 rowHtml = table.RenderRow(writer => table.RenderTableRow(item, writer));
 
             });
@@ -193,6 +193,103 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                 RowHtml = rowHtml
             };
             return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Renders the child tree nodes of the requested item and their rows
+        private string GetTreeviewChildren()
+        {
+            var returnValue = new GetTreeviewChildrenResponse();
+            var item = Sitecore.Client.ContentDatabase.GetItem(ShortID.DecodeID(WebUtil.GetQueryString("id")), Language.Parse(WebUtil.GetQueryString("la")));
+            if (item != null)
+            {
+                var tree = new ContentTree();
+                tree.Initialize(item, 1, "Tree");
+                returnValue.TreeviewChildren = tree.RenderChildNodes(item);
+                returnValue.FieldColumns = NewFieldTable().RenderChildRows(item);
+            }
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Adds a version in the requested language and renders its row
+        private string AddVersion()
+        {
+            var rowHtml = string.Empty;
+            var item = Sitecore.Client.ContentDatabase.GetItem(ShortID.DecodeID(WebUtil.GetQueryString("id")), Language.Parse(WebUtil.GetQueryString("la")));
+            if (item != null)
+            {
+                var newVersion = item.Versions.AddVersion();
+                var table = NewFieldTable();
+                rowHtml = table.RenderRow(writer => table.RenderTableRow(newVersion, writer));
+            }
+            var returnValue = new UpdateRowStateResponse
+            {
+                RowHtml = rowHtml
+            };
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Saves the posted fields of each item version unless its revision changed meanwhile
+        private string SaveChanges()
+        {
+            var language = Language.Parse(WebUtil.GetQueryString("la"));
+            var changedItems = JsonConvert.DeserializeObject<ChangedItemInfo[]>(WebUtil.GetFormValue("JSON"));
+            var returnValue = new List<SaveChangesResponse>();
+            foreach (var changedItem in changedItems)
+            {
+                var response = new SaveChangesResponse { SavedItemID = changedItem.ItemID };
+                try
+                {
+                    var item = Sitecore.Client.ContentDatabase.GetItem(new ID(changedItem.ItemID), language, Sitecore.Data.Version.Parse(changedItem.Version));
+                    if (item.Statistics.Revision != changedItem.Revision)
+                    {
+                        response.RevisionDifference = true;
+                    }
+                    else
+                    {
+                        item.Editing.BeginEdit();
+                        foreach (var field in changedItem.Fields.Where(f => item.Fields[new ID(f.FieldID)].CanWrite))
+                        {
+                            item[new ID(field.FieldID)] = field.Value;
+                        }
+                        item.Editing.EndEdit();
+
+                        if (!string.IsNullOrEmpty(changedItem.WorkflowCommandID))
+                        {
+                            var result = item.Database.WorkflowProvider.GetWorkflow(item).Execute(changedItem.WorkflowCommandID, item, string.Empty, false);
+                            if (!result.Succeeded)
+                            {
+                                throw new InvalidOperationException(result.Message);
+                            }
+                        }
+
+                        if (_userSettings.CheckInOnSave && item.Locking.HasLock())
+                        {
+                            item.Locking.Unlock();
+                            response.UnlockItem = true;
+                        }
+
+                        var table = NewFieldTable();
+                        response.SavedRowHtml = table.RenderRow(writer => table.RenderTableRow(item, writer));
+                        response.NewRevision = item.Statistics.Revision;
+                        response.Success = true;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    response.ErrorMessage = ex.Message;
+                }
+                returnValue.Add(response);
+            }
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //A field table for the current field set
+        private FieldTable NewFieldTable()
+        {
+            var fieldSet = FieldSetManager.GetCurrentFieldSet();
+            var table = new FieldTable();
+            table.Initialize("Fields_", fieldSet == null ? new List<PivotFieldSet.PivotField>() : fieldSet.Fields, ViewState);
+            return table;
         }
 
         /// <summary>
@@ -324,6 +421,31 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
             var result = searchProvider.GetLinkedItems(rootIdObj, itemIdObj, referencedOnly, fieldSet, currentLanguage, Sitecore.Client.ContentDatabase);
             return JsonConvert.SerializeObject(result);
+        }
+
+        //Renders the tree nodes and the rows of the listed items
+        private string RenderItemIDList(IEnumerable<ID> itemIDs, Language language)
+        {
+            var tree = new ContentTree();
+            tree.Initialize(null, 0, "Tree");
+            var returnValue = new GetTreeviewChildrenResponse
+            {
+                TreeviewChildren = tree.RenderItemList(Sitecore.Client.ContentDatabase, itemIDs, language),
+                FieldColumns = NewFieldTable().RenderItemListRows(Sitecore.Client.ContentDatabase, itemIDs, language)
+            };
+            return JsonConvert.SerializeObject(returnValue);
+        }
+
+        //Renders the table header and the rows below the first requested item, opening the requested branches
+        private string RenderItemIDList(IEnumerable<ID> itemIDs, Language language, IEnumerable<SoftRefreshRequest> requests)
+        {
+            var table = NewFieldTable();
+            var returnValue = new SoftRefreshResponse
+            {
+                TableHeader = table.RenderTableHeader(),
+                TableRows = table.RenderRowsByIDList(Sitecore.Client.ContentDatabase, itemIDs.FirstOrDefault(), language, requests.ToDictionary(r => r.ItemID))
+            };
+            return JsonConvert.SerializeObject(returnValue);
         }
 
         private string SoftRefresh()

@@ -55,7 +55,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
             var p = Sitecore.Client.Page.Page as Default;
             PivotFieldSet fieldSet = FieldSetManager.GetCurrentFieldSet();
             var table = new Controls.FieldTable();
-            table.Initialize("Fields_", fieldSet.Fields, p.CurrentViewState());
+            table.Initialize("Fields_", fieldSet == null ? new System.Collections.Generic.List<PivotFieldSet.PivotField>() : fieldSet.Fields, p.CurrentViewState());
 
             // Output is suspended while the row renders into a string, so rendering writes nothing
             // straight to the response.

@@ -189,6 +189,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 			});           
 		}
 
+		/// <summary>
+		/// Renders what the writer action writes (one row) into a string.
+		/// </summary>
+		public string RenderRow(Action<HtmlTextWriter> op)
+		{
+			return RenderUtils.HtmlTextWriterWrapper(op);
+		}
+
 		internal string RenderTableHeader()
 		{
 			return RenderUtils.HtmlTextWriterWrapper(writer =>

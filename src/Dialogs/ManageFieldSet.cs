@@ -130,6 +130,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
 
             SaveFieldSetInSettings(editedFieldSet);
 
+            SheerResponse.SetDialogValue(editedFieldSet.FieldSetName);
             base.OK_Click();
         }
 

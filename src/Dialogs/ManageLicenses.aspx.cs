@@ -20,7 +20,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
         protected Tabstrip TabStrip { get; set; }
         protected Button AddLicense { get; set; }
         protected Button AddUser { get; set; }
-        internal UpdateLicense LicenseUpdater { get; set; }
+        protected UpdateLicense LicenseUpdater { get; set; }
         protected Label LicenseStatus { get; set; }
         protected Label UserStatus { get; set; }
         protected InstalledLicenses InstalledLicenses { get; set; }

@@ -10,5 +10,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models
         public ID ItemID { get; set; }
 
         public ID[] BucketItemIDs { get; set; }
+
+        public string Language { get; set; }
     }
 }

@@ -49,8 +49,16 @@ namespace Sitecore.Web.UI.HtmlControls
         public string RadioGroup { get; set; }
         public MenuItemType Type { get; set; }
 
+        // Set by ContextMenu.Build: the item then shows the state of the command that its click
+        // names when it is rendered (after the caller may have rewritten the click).
+        internal Shell.Framework.Commands.CommandContext CommandContext { get; set; }
+
         protected override void Render(HtmlTextWriter writer)
         {
+            var command = CommandContext == null ? null : Shell.Framework.Commands.CommandManager.GetCommand(Click);
+            var state = command == null ? Shell.Framework.Commands.CommandState.Enabled : command.QueryState(CommandContext);
+            if (state == Shell.Framework.Commands.CommandState.Hidden) return;
+            Disabled |= state == Shell.Framework.Commands.CommandState.Disabled;
             string css = "scMenuItem";
             if (Controls.Count > 0) css += " scMenuSubmenu";
             if (Type != MenuItemType.Normal && Checked) css += " scMenuItemChecked";

@@ -433,13 +433,19 @@ namespace Sitecore.Data.Items
             _item = item;
         }
 
-        public bool CanRead() => true;
-        public bool CanWrite() => true;
+        public bool CanRead() => Can("item:read");
+        public bool CanWrite() => Can("item:write");
         public bool CanWriteLanguage() => true;
-        public bool CanCreate() => true;
-        public bool CanDelete() => true;
-        public bool CanRename() => true;
+        public bool CanCreate() => Can("item:create");
+        public bool CanDelete() => Can("item:delete");
+        public bool CanRename() => Can("item:rename");
         public bool CanAdmin() => Context.User.IsAdministrator;
+
+        // The item's own __Security field denies rights to a user ("au|sitecore\editor|pe|-item:delete|");
+        // administrators have every right.
+        private bool Can(string right) => Context.User.IsAdministrator || !(_item["__Security"] ?? string.Empty)
+            .Split(new[] { "au|" }, StringSplitOptions.RemoveEmptyEntries)
+            .Any(e => e.StartsWith(Context.User.Name + "|", StringComparison.OrdinalIgnoreCase) && e.Contains("|-" + right + "|"));
     }
 
     public class ItemState

@@ -146,7 +146,8 @@ namespace Sitecore.Shell.Framework
 
     // Builds the menu from the core items of the content editor's default context menu: a "Menu
     // item" gives Header, Icon and Message ($Target is the item's ID), its children a submenu; a
-    // "Menu divider" a divider. Commands that are registered and hidden for the item are left out.
+    // "Menu divider" a divider. Commands that are registered and hidden for the item are left out;
+    // each menu item is rendered in the state of its command (see MenuItem.CommandContext).
     public class ContextMenu
     {
         public string ID { get; set; }
@@ -183,7 +184,8 @@ namespace Sitecore.Shell.Framework
                         continue;
                     }
                 }
-                var menuItem = new MenuItem { ID = "M" + child.ID.ToShortID(), Header = child["Header"], Icon = child["Icon"], Click = click };
+                var menuItem = new MenuItem { ID = "M" + child.ID.ToShortID(), Header = child["Header"], Icon = child["Icon"], Click = click, CommandContext = new CommandContext(context.Items) };
+                menuItem.CommandContext.Parameters.Add(new Message(click).Arguments);
                 parent.Controls.Add(menuItem);
                 AddItems(menuItem, child, context);
             }
