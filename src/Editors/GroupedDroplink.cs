@@ -87,9 +87,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                     optionText = GetItemDisplayName(groupItem);
                     optionValue = GetItemValue(groupItem);
 
-                    // An option is also selected when the value equals the group item's long path.
-                    // This can mark several options in one group.
-                    bool selectedItem = (optionValue == this.Value) || (rootItem.Paths.LongID == Value);
+                    // An option is also selected when the value equals the option item's long path.
+                    bool selectedItem = (optionValue == this.Value) || (groupItem.Paths.LongID == Value);
 
                     if (selectedItem)
                     {

@@ -71,9 +71,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 }
                 else
                 {
-                    // The "#" format writes zero as an empty string, so a value of 0 clears the
-                    // box.
-                    SheerResponse.SetAttribute(ID, "value", parsedValue.ToString("#", cultureInfo));
+                    SheerResponse.SetAttribute(ID, "value", parsedValue.ToString("0", cultureInfo));
                     SheerResponse.SetModified(true);
                 }
 

@@ -49,7 +49,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
       private void RenderCsv(Item rootItem, PivotFieldSet fieldSet, ExportOptions options)
       {
           Response.ContentType = "text/csv";
-          Response.AppendHeader("content-disposition", "attchment;filename=ItemExport.csv");
+          Response.AppendHeader("content-disposition", "attachment;filename=ItemExport.csv");
 
           RenderCsvHeader(rootItem, fieldSet, options);
           RenderRow(rootItem, fieldSet, options, true, (item, customFieldInfos, fieldInfos) =>

@@ -155,7 +155,7 @@ namespace Sitecore
 
         public static string EscapeQuote(string text) => (text ?? string.Empty).Replace("\"", "\\\"");
 
-        public static string EscapeJavascriptString(string text) => HttpUtility.JavaScriptStringEncode(text ?? string.Empty);
+        public static string EscapeJavascriptString(string text) => HttpUtility.JavaScriptStringEncode(text ?? string.Empty, true);
 
         public static string Mid(string text, int start) => start >= text.Length ? string.Empty : text.Substring(start);
 

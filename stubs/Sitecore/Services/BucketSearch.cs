@@ -2,7 +2,8 @@
 // (/sitecore/shell/Applications/Buckets/Services/Search.ashx): searches the content search index
 // for the versions under the bucket item ("id") that hold the text terms (q[n][type]=text,
 // q[n][value], q[n][operation] should/must/not), in the language and database named by the
-// query or the referring page (db, la), and answers one page of results wrapped in "(...)".
+// query or the referring page (db, la), and answers one page of results wrapped in "(...)";
+// pages count from 0 (pageNumber), as the caller's loop does.
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -56,13 +57,13 @@ namespace Sitecore.Buckets
                     .OrderBy(r => r.Path, StringComparer.Ordinal).ToList();
                 int pageSize, page;
                 pageSize = int.TryParse(request.QueryString["pageSize"], out pageSize) && pageSize > 0 ? pageSize : 10;
-                page = Math.Max(1, int.TryParse(request.QueryString["pageNumber"], out page) ? page : 1);
+                page = Math.Max(0, int.TryParse(request.QueryString["pageNumber"], out page) ? page : 0);
                 var results = new
                 {
                     CurrentPage = page,
                     SearchCount = found.Count,
                     PageNumbers = (found.Count + pageSize - 1) / pageSize,
-                    Items = found.Skip((page - 1) * pageSize).Take(pageSize).Select(r => new
+                    Items = found.Skip(page * pageSize).Take(pageSize).Select(r => new
                     {
                         Id = r.ItemId.ToString(),
                         DisplayName = r.GetItem()?.DisplayName ?? r.Name,
