@@ -8,111 +8,370 @@ using Xunit;
 
 namespace Avtor.Tests
 {
-    // The field editors of the grid: each renders in a refresh of the main screen and answers its
-    // events, posted to Default.aspx with the control id FieldEditor_<item>_<field>.
+    // The grid's field editors: each renders in a refresh of the main screen and answers its events,
+    // posted to Default.aspx with the control id FieldEditor_<item>_<field> and the page's "la".
     [Collection("site")]
     public class EditorTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
+        const string HomeId = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
+        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + HomeId + "&db=master&la=en";
+        const string Execute = "/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=";
         const string EulaDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx";
-        const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + Home;
-        const string HomeId = "5FD90421A10A4E8E8C4E1936307617B8", ProductA = "F18D0413C4B74CD1BD115BDC4FF51DDF", ProductB = "F60801B6331142AEB06F9A0490E1A544", About = "93036E8E6E304CD390AF8EFEF75ECCDA";
-        static readonly Dictionary<string, string> Fields = new Dictionary<string, string>
-        {
-            ["Title"] = "02C0DE08551144A5B8AA023E0ADB9B5F", ["Text"] = "27A07BC3EEAF4FCBAA7911D83E2F7041",
-            ["Summary"] = "B5D6ACEEE48C460B84344153D50C0827", ["Icon"] = "8FD6513E6C7E4D618395838E3A66BBFD".Length > 0 ? "8FD6513E9EC64975ABCD000000000000" : "",
-        };
+        const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + HomeId;
+        const string Home = "5FD90421A10A4E8E8C4E1936307617B8", About = "93036E8E6E304CD390AF8EFEF75ECCDA";
+        const string ProductA = "F18D0413C4B74CD1BD115BDC4FF51DDF", ProductB = "F60801B6331142AEB06F9A0490E1A544";
+        const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Text = "{27A07BC3-EEAF-4FCB-AA79-11D83E2F7041}";
+        const string Summary = "{B5D6ACEE-E48C-460B-8434-4153D50C0827}", Icon = "{8FD6513E-CEA9-4A19-8ED5-835281C9887C}";
+        const string Link = "{CA7086EE-6C7E-4D61-8395-838E3A66BBFD}", Attachment = "{E6ED8C15-7727-4B91-8957-22366F6CA1AB}";
+        const string Count = "{AB3F43F4-344F-4879-94B0-515354009B82}", Price = "{CED3B483-C3EF-4BDC-BD54-5B688E6307AD}";
+        const string Published = "{F3FDEAFB-0738-4BC5-ABA5-349E194E288A}", Date = "{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}";
+        const string Start = "{C613AEEF-544D-4FCC-806A-6F04B3190BC7}", Category = "{C1F658FD-3E5D-4272-81D2-BADDBAAB7FAD}";
+        const string Color = "{E39CBC9D-AEE4-48E4-949E-C8173A7B84B1}", Features = "{F0043635-0B4F-46C1-A091-5B45917A3D2E}";
+        const string Tags = "{D07447ED-EC6A-4371-AA89-E63C7C8FEF92}", Related = "{09E59592-5142-4EC4-8895-DAFDB77795DF}";
+        const string ParentPage = "{B87A5189-BDA2-4001-A118-7F8B6C151BD8}", Group = "{24158720-29F5-4565-B009-80BE93849E62}";
+        const string Secret = "{EFF1DD3E-36CF-416D-8F7D-B3FE7D50B62C}", Produce = "{0D6BDA3A-6A5F-42CE-818F-550D8CD2995E}";
+        const string User = @"sitecore\ed-events";
 
         readonly SiteFixture _site;
 
         public EditorTests(SiteFixture site)
         {
             _site = site;
-            site.PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
+            Agree(site);
         }
 
         [Fact]
-        public void Dump()
+        public void Refresh_RendersEachFieldTypeInItsEditor_WithTheStoredValue_ReadOnlyWhereTheUserCannotWrite()
         {
-            const string user = @"sitecore\ed-dump";
-            AddFieldSet(user + 0, "ed-all0", "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}|{27A07BC3-EEAF-4FCB-AA79-11D83E2F7041}|{B5D6ACEE-E48C-460B-8434-4153D50C0827}|{8FD6513E-CEA9-4A19-8ED5-835281C9887C}|{CA7086EE-6C7E-4D61-8395-838E3A66BBFD}|{E6ED8C15-7727-4B91-8957-22366F6CA1AB}|{AB3F43F4-344F-4879-94B0-515354009B82}");
-            System.IO.File.WriteAllText("/tmp/issue7/scratch/table0.html", Html(SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user + 0)), "FieldTable"));
-            AddFieldSet(user + 1, "ed-all1", "{CED3B483-C3EF-4BDC-BD54-5B688E6307AD}|{F3FDEAFB-0738-4BC5-ABA5-349E194E288A}|{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}|{C613AEEF-544D-4FCC-806A-6F04B3190BC7}|{C1F658FD-3E5D-4272-81D2-BADDBAAB7FAD}|{E39CBC9D-AEE4-48E4-949E-C8173A7B84B1}|{F0043635-0B4F-46C1-A091-5B45917A3D2E}");
-            System.IO.File.WriteAllText("/tmp/issue7/scratch/table1.html", Html(SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user + 1)), "FieldTable"));
-            AddFieldSet(user + 2, "ed-all2", "{D07447ED-EC6A-4371-AA89-E63C7C8FEF92}|{09E59592-5142-4EC4-8895-DAFDB77795DF}|{B87A5189-BDA2-4001-A118-7F8B6C151BD8}|{24158720-29F5-4565-B009-80BE93849E62}|{EFF1DD3E-36CF-416D-8F7D-B3FE7D50B62C}|{0D6BDA3A-6A5F-42CE-818F-550D8CD2995E}");
-            System.IO.File.WriteAllText("/tmp/issue7/scratch/table2.html", Html(SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user + 2)), "FieldTable"));
-        }
+            var table = Table(_site, @"sitecore\ed-render1", Title, Text, Summary, Icon, Link, Attachment, Count);
+            Assert.Matches("<input class=\"scContentControl hhSupportCharCount\" id=\"" + Id(Home, Title) + "\"[^>]*value=\"Welcome home\"", table);
+            Assert.Matches("id=\"" + Id(ProductB, Title) + "\"[^>]*disabled=\"disabled\"", table); // locked by another user
+            Assert.Contains("id=\"" + Id(Home, Text) + "\" type=\"hidden\" value=\"&lt;p>Welcome to the &lt;b>sample&lt;/b> site, version two.&lt;/p>\"", table);
+            Assert.Contains("id=\"" + Id(Home, Text) + "_frame\" class=\"hhPivotRichTextPreview\"", table);
+            Assert.Matches("<textarea id=\"" + Id(Home, Summary) + "\"[^>]*>The start page.\r?\nSecond line.</textarea>", table);
+            Assert.Matches("id=\"" + Id(Home, Icon) + "\" data-undo-event=\"icon:undo\"[^>]*value=\"Applications/16x16/home.png\"", table);
+            Assert.Matches("id=\"" + Id(Home, Link) + "\"[^>]*value=\"/Home/About\" /><input id=\"" + Id(Home, Link) + "_xml\" type=\"hidden\" value=\""
+                + B64("<link text=\"About us\" linktype=\"internal\" id=\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\" />") + "\"", table);
+            Assert.Contains("Missing editor for field type File", Cell(table, Home, Attachment)); // no editor: the default one
+            Assert.Matches("id=\"" + Id(Home, Count) + "\"[^>]*hhinteger:changed[^>]*value=\"3\"", table);
 
+            table = Table(_site, @"sitecore\ed-render2", Price, Published, Date, Start, Category, Color, Features);
+            Assert.Matches("id=\"" + Id(Home, Price) + "\"[^>]*hhnumber:changed[^>]*value=\"19.95\"", table);
+            Assert.Matches("id=\"" + Id(Home, Published) + "\"[^>]*checked=\"checked\" type=\"Checkbox\"", table);
+            Assert.Matches("id=\"" + Id(ProductA, Date) + "_date_text\"[^>]*value=\"2/20/2024\" /><input id=\"" + Id(ProductA, Date) + "_date\" type=\"hidden\" value=\"20240220T000000\"", table);
+            Assert.Contains("id=\"" + Id(Home, Start) + "_time_text\"", table);
+            Assert.DoesNotContain("_time", Cell(table, Home, Date));
+            Assert.Matches("<option selected=\"selected\" value=\"\\{4E4C9643-A2B5-4DF5-A4E9-AF731F194940\\}\">\\s*Books", Cell(table, Home, Category));
+            Assert.Matches("<option selected=\"selected\" value=\"Green\">", Cell(table, Home, Color));
+            Assert.Equal(new[] { "New", "Popular", "Sale" }, Regex.Matches(Cell(table, Home, Features), "<label[^>]*>(\\w+)</label>").Cast<Match>().Select(m => m.Groups[1].Value));
+            Assert.Contains("disabled=\"disabled\"", Cell(table, ProductB, Category));
 
-        static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
-        static string Id(string item, string field) => "FieldEditor_" + item + "_" + field;
-        static readonly Dictionary<string, string> La = new Dictionary<string, string> { ["la"] = "en" };
-        JArray Ev(string message, string source = null, string user = @"sitecore\ed-x")
-        {
-            var f = new Dictionary<string, string>(La);
-            if (source != null) f["__SOURCE"] = source;
-            var r = _site.PostEvent(MainScreen, message, f, user);
-            try { return SiteFixture.Commands(r); } catch { throw new Exception(message + " => " + r.Body.Substring(0, Math.Min(3000, r.Body.Length))); }
+            table = Table(_site, @"sitecore\ed-render3", Tags, Related, ParentPage, Group, Secret, Produce);
+            Assert.Matches("id=\"" + Id(Home, Tags) + "_selected\"[^<]*<option value=\"\\{A06DF1E2-841B-42B9-A4BA-5558D5FB2FF2\\}\">\\s*New", table);
+            Assert.Matches("id=\"" + Id(Home, Related) + "_selected\"[^<]*<option value=\"\\{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA\\}\">\\s*About", table);
+            Assert.Matches("id=\"" + Id(About, ParentPage) + "_text\"[^>]*value=\"content/Home\" /><input id=\"" + Id(About, ParentPage) + "\" type=\"hidden\" value=\"\\{5FD90421", table);
+            // Product B's group is stored as the option item's long ID path.
+            Assert.Matches("<option selected=\"selected\" value=\"\\{674F5825-AC27-495E-A74F-33DCFAF3942D\\}\">\\s*Pear", Cell(table, ProductB, Group));
+            Assert.DoesNotContain("not in the selection list", Cell(table, ProductB, Group));
+            Assert.Matches("type=\"password\" value=\"s3cret\"", Cell(table, About, Secret));
+            Assert.Matches("<option selected=\"selected\" value=\"Carrot\">", Cell(table, ProductB, Produce));
         }
 
         [Fact]
-        public void Explore()
+        public void Undo_PutsTheStoredValueBackInEveryEditor_AndClearsTheChangeMark()
         {
-            const string H = "5FD90421A10A4E8E8C4E1936307617B8", A = "93036E8E6E304CD390AF8EFEF75ECCDA";
-            var msgs = new List<string[]>
+            var cases = new[]
             {
-                new[]{"hhEditBox:undo(id=" + Id(H,"02C0DE08551144A5B8AA023E0ADB9B5F") + ")"},
-                new[]{"hhinteger:changed(id=" + Id(H,"AB3F43F4344F487994B0515354009B82") + ",value=" + B64("0") + ")"},
-                new[]{"hhinteger:changed(id=" + Id(H,"AB3F43F4344F487994B0515354009B82") + ",value=" + B64("x1") + ")"},
-                new[]{"hhnumber:changed(id=" + Id(H,"CED3B483C3EF4BDCBD545B688E6307AD") + ",value=" + B64("1.5") + ")"},
-                new[]{"hhnumber:changed(id=" + Id(H,"CED3B483C3EF4BDCBD545B688E6307AD") + ",value=" + B64("abc") + ")"},
-                new[]{"checklist:checkall(id=" + Id(H,"F00436350B4F46C1A0915B45917A3D2E") + ")"},
-                new[]{"hhchecklist:undo(id=" + Id(H,"F00436350B4F46C1A0915B45917A3D2E") + ")"},
-                new[]{"contentdate:today(id=" + Id(H,"C613AEEF544D4FCC806A6F04B3190BC7") + ")"},
-                new[]{"contentdate:clear(id=" + Id(H,"0814DF98A74E4D09BBA3E84717DDC6DE") + ")"},
-                new[]{"hhdate:click(id=" + Id(A,"0814DF98A74E4D09BBA3E84717DDC6DE") + "_date,value=)"},
-                new[]{"hhdate:click(id=" + Id(A,"0814DF98A74E4D09BBA3E84717DDC6DE") + "_date_calendar,value=20240115T000000)", Id(A,"0814DF98A74E4D09BBA3E84717DDC6DE") + "_date_calendar_NextMonth"},
-                new[]{"hhdate:click(id=" + Id(A,"0814DF98A74E4D09BBA3E84717DDC6DE") + "_date_calendar,value=20240115T000000)", Id(A,"0814DF98A74E4D09BBA3E84717DDC6DE") + "_date_calendar_Cell7"},
-                new[]{"hhdate:undo(id=" + Id(H,"C613AEEF544D4FCC806A6F04B3190BC7") + "_date)"},
-                new[]{"hhtime:click(id=" + Id(H,"C613AEEF544D4FCC806A6F04B3190BC7") + "_time,value=093000)"},
-                new[]{"hhtime:click(id=" + Id(H,"C613AEEF544D4FCC806A6F04B3190BC7") + "_time_times,value=093000)", "#133000"},
-                new[]{"hhtime:undo(id=" + Id(H,"C613AEEF544D4FCC806A6F04B3190BC7") + "_time)"},
-                new[]{"hhtree:click(id=" + Id(A,"B87A5189BDA24001A1187F8B6C151BD8") + ",value={5FD90421-A10A-4E8E-8C4E-1936307617B8})"},
-                new[]{"hhTreeList:expand(id=" + Id(H,"09E5959251424EC48895DAFDB77795DF") + ",selectedItemId=" + H + ")"},
-                new[]{"hhTreeList:add(id=" + Id(H,"09E5959251424EC48895DAFDB77795DF") + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})"},
-                new[]{"hhTreeList:add(id=" + Id(H,"09E5959251424EC48895DAFDB77795DF") + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA})"},
-                new[]{"contentmultilist:selectall(id=" + Id(H,"D07447EDEC6A4371AA89E63C7C8FEF92") + ")"},
-                new[]{"contentmultilist:unselectall(id=" + Id(H,"D07447EDEC6A4371AA89E63C7C8FEF92") + ")"},
-                new[]{"memo:spellcheck(id=" + Id(H,"B5D6ACEEE48C460B84344153D50C0827") + ")"},
-                new[]{"contentlink:internallink(id=" + Id(H,"CA7086EE6C7E4D618395838E3A66BBFD") + ")"},
-                new[]{"contentlink:follow(id=" + Id(H,"CA7086EE6C7E4D618395838E3A66BBFD") + ")"},
-                new[]{"contentlink:clear(id=" + Id(H,"CA7086EE6C7E4D618395838E3A66BBFD") + ")"},
-                new[]{"icon:browse(id=" + Id(H,"8FD6513ECEA94A198ED5835281C9887C") + ")"},
-                new[]{"contentserverfile:clear(id=" + Id(H,"8FD6513ECEA94A198ED5835281C9887C") + ")"},
-                new[]{"richtext:edit(id=" + Id(H,"27A07BC3EEAF4FCBAA7911D83E2F7041") + ")"},
-                new[]{"richtext:fix(id=" + Id(H,"27A07BC3EEAF4FCBAA7911D83E2F7041") + ")"},
-                new[]{"richtext:edithtml(id=" + Id(H,"27A07BC3EEAF4FCBAA7911D83E2F7041") + ")"},
-                new[]{"hhrichtext:undo(id=" + Id(H,"27A07BC3EEAF4FCBAA7911D83E2F7041") + ")"},
+                new[] { "hhEditBox:undo", Id(Home, Title), "Welcome home" },
+                new[] { "hhmemo:undo", Id(Home, Summary), "Second line." },
+                new[] { "hhcheckbox:undo", Id(Home, Published), "', '1')" },
+                new[] { "hhlookupex:undo", Id(Home, Category), "{4E4C9643-A2B5-4DF5-A4E9-AF731F194940}" },
+                new[] { "hhgroupedDropLink:undo", Id(ProductB, Produce), "Carrot" },
+                new[] { "multilistex:undo", Id(Home, Tags), "New" },
+                new[] { "hhTreeList:undo", Id(Home, Related), "About" },
+                new[] { "hhtree:undo", Id(About, ParentPage), "content/Home" },
+                new[] { "icon:undo", Id(Home, Icon), "Applications/16x16/home.png" },
+                new[] { "contentlink:undo", Id(Home, Link), "/Home/About" },
+                new[] { "hhrichtext:undo", Id(Home, Text), "site, version two." },
+                new[] { "hhdate:undo", Id(ProductA, Date) + "_date", "20240220T000000" },
+                new[] { "hhtime:undo", Id(Home, Start) + "_time,ver=1", "093000" },
             };
-            var sb = new StringBuilder();
-            foreach (var m in msgs)
+            foreach (var c in cases)
             {
-                sb.AppendLine("### " + m[0] + (m.Length > 1 ? " src=" + m[1] : ""));
-                try { sb.AppendLine(Ev(m[0], m.Length > 1 ? m[1] : null).ToString(Newtonsoft.Json.Formatting.None)); }
-                catch (Exception e) { sb.AppendLine("EXC " + e.Message); }
+                var answer = Event(c[0] + "(id=" + c[1] + ")").ToString();
+                Assert.Contains(c[2], answer);
+                Assert.Contains("hhPivot.clearFieldChange('" + c[1].Split(',')[0] + "')", answer);
             }
-            System.IO.File.WriteAllText("/tmp/issue7/scratch/events.txt", sb.ToString());
+            Assert.Equal("hhPivot.resetCheckList('" + Id(Home, Features) + "', '')", (string)Assert.Single(Event("hhchecklist:undo(id=" + Id(Home, Features) + ")"))["value"]);
         }
 
-        void AddFieldSet(string user, string name, string fields)
+        [Fact]
+        public void IntegerAndNumber_FormatTheEnteredValue_AndAnInvalidOneAlertsAndPutsTheStoredValueBack()
         {
-            var viewState = Regex.Match(_site.Get(FieldSetDialog, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            var saved = SiteFixture.Commands(_site.PostEvent(FieldSetDialog, "OK_Click", new Dictionary<string, string>
+            var zero = Event("hhinteger:changed(id=" + Id(Home, Count) + ",value=" + B64("0") + ")");
+            Assert.Equal(new[] { "SetAttribute", "SetModified", "Eval" }, Commands(zero));
+            Assert.Equal("0", (string)zero[0]["value"]);
+            Assert.Equal("hhPivot.changed('#" + Id(Home, Count) + "', null)", (string)zero[2]["value"]);
+
+            var invalid = Event("hhinteger:changed(id=" + Id(Home, Count) + ",value=" + B64("1.5") + ")");
+            Assert.Equal(new[] { "SetAttribute", "Alert" }, Commands(invalid)); // not marked changed
+            Assert.Equal("3", (string)invalid[0]["value"]);
+            Assert.Equal("\"1.5\" is not a valid number", (string)invalid[1]["value"]);
+
+            Assert.Equal("1.5", (string)Event("hhnumber:changed(id=" + Id(Home, Price) + ",value=" + B64("1.5") + ")")[0]["value"]);
+            invalid = Event("hhnumber:changed(id=" + Id(Home, Price) + ",value=" + B64("abc") + ")");
+            Assert.Equal(new[] { "SetAttribute", "Alert" }, Commands(invalid));
+            Assert.Equal("19.95", (string)invalid[0]["value"]);
+        }
+
+        [Fact]
+        public void Checklist_CheckAllUncheckAllAndInvert_RunOnTheClient()
+        {
+            foreach (var c in new Dictionary<string, string> { ["checkall"] = "checklistSelectAll", ["uncheckall"] = "checklistDeselectAll", ["invert"] = "checklistInvertSelection" })
             {
-                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = name, ["hhSelectedFields"] = fields
-            }, user));
-            Assert.Equal("SetDialogValue", (string)saved[0]["command"]);
+                var answer = Assert.Single(Event("checklist:" + c.Key + "(id=" + Id(Home, Features) + ")"));
+                Assert.Equal("hhPivot." + c.Value + "('" + Id(Home, Features) + "')", (string)answer["value"]);
+            }
+        }
+
+        [Fact]
+        public void DateEditors_TodayAndClearFillBothBoxes_AndThePopupsPickADateAndATime()
+        {
+            var start = Id(Home, Start);
+            var today = Event("contentdate:today(id=" + start + ")");
+            Assert.Equal(DateTime.Now.ToString("yyyyMMdd") + "T000000", Attribute(today, start + "_date"));
+            Assert.Matches("^\\d{6}$", Attribute(today, start + "_time"));
+            Assert.Contains("hhPivot.changed('#" + start + "_time')", today.ToString());
+            var clear = Event("contentdate:clear(id=" + start + ")");
+            Assert.Equal(new[] { "", "", "", "" }, new[] { "_date", "_date_text", "_time", "_time_text" }.Select(s => Attribute(clear, start + s)));
+
+            var date = Id(ProductA, Date) + "_date";
+            var popup = Assert.Single(Event("hhdate:click(id=" + date + ",value=20240220T000000)"));
+            Assert.Equal("ShowPopup", (string)popup["command"]);
+            Assert.Contains("id=\"" + date + "_calendar\"", (string)popup["value"]);
+            Assert.Contains(">February 2024<", (string)popup["value"]);
+            Assert.Contains("class=\"scCalendarSelected\">20<", (string)popup["value"]);
+            var next = Event("hhdate:click(id=" + date + "_calendar,value=20240220T000000)", date + "_calendar_NextMonth");
+            Assert.Equal("SetOuterHtml", (string)next[0]["command"]);
+            Assert.Contains(">March 2024<", (string)next[0]["value"]);
+            var picked = Event("hhdate:click(id=" + date + "_calendar,value=20240220T000000)", date + "_calendar_Cell7");
+            Assert.Equal("20240307T000000", Attribute(picked, date)); // the month on display is kept between clicks
+            Assert.Equal("3/7/2024", Attribute(picked, date + "_text"));
+            Assert.Equal("ClosePopups", (string)picked.Last()["command"]);
+
+            var time = start + "_time";
+            var list = (string)Assert.Single(Event("hhtime:click(id=" + time + ",value=093000)"))["value"];
+            Assert.Equal(48, Regex.Matches(list, "<li>").Count);
+            Assert.Contains("<a id=\"#133000\" onclick=\"javascript:return false\" href=\"#\">1:30 PM</a>", list);
+            var chosen = Event("hhtime:click(id=" + time + "_times,value=093000)", "#133000");
+            Assert.Equal("133000", Attribute(chosen, time));
+            Assert.Equal("1:30 PM", Attribute(chosen, time + "_text"));
+            Assert.Empty(Event("hhtime:click(id=" + time + "_times,value=093000)", time + "_times")); // a click between entries
+        }
+
+        [Fact]
+        public void Droptree_OpensItsTree_ExpandsAndCollapsesANode_AndSelectsAnItemOrNone()
+        {
+            var tree = Id(About, ParentPage);
+            var popup = (string)Assert.Single(Event("hhtree:click(id=" + tree + ",value=" + HomeId + ")"))["value"];
+            Assert.Contains("id=\"" + tree + "_none_header\"", popup);
+            Assert.Matches("class=\"nodeSelected\" id=\"T" + Home + "_header\"", popup);
+            Assert.DoesNotContain("T43CAECCDABB743DEBC640D708C9FD712", popup); // Products, below Home, is not open yet
+
+            var expanded = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T" + Home + "_toggle").ToString();
+            Assert.Contains("treemenu_expanded.png", expanded);
+            Assert.Contains("T43CAECCDABB743DEBC640D708C9FD712_header", expanded);
+            var collapsed = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T" + Home + "_toggle").ToString();
+            Assert.Contains("treemenu_collapsed.png", collapsed);
+            Assert.DoesNotContain("T43CAECCDABB743DEBC640D708C9FD712_header", collapsed);
+
+            var selected = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T43CAECCDABB743DEBC640D708C9FD712_header");
+            Assert.Equal("{43caeccd-abb7-43de-bc64-0d708c9fd712}", Attribute(selected, tree));
+            Assert.Equal("content/Home/Products", Attribute(selected, tree + "_text"));
+            Assert.Equal("ClosePopups", (string)selected.Last()["command"]);
+            Assert.Equal("", Attribute(Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", tree + "_none_header"), tree));
+        }
+
+        [Fact]
+        public void TreeList_ExpandsANode_AndAddsAnItemOnlyOnce()
+        {
+            var list = Id(Home, Related);
+            var expanded = Event("hhTreeList:expand(id=" + list + ",selectedItemId=43CAECCDABB743DEBC640D708C9FD712)").ToString();
+            Assert.Contains("Product A", expanded);
+            Assert.Contains("Product B", expanded);
+
+            var added = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})"));
+            Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Products', '{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}')", (string)added["value"]);
+            var twice = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA})"));
+            Assert.Equal("You cannot select the same item twice.", (string)twice["value"]);
+        }
+
+        [Fact]
+        public void Multilist_SelectAllAndUnselectAll_MoveEveryOptionAndMarkTheFieldChanged()
+        {
+            var list = Id(Home, Tags);
+            Assert.Equal(new[] { "scContent.multilistMoveRight('" + list + "', true)", "hhPivot.changed('#" + list + "',null)" },
+                Event("contentmultilist:selectall(id=" + list + ")").Select(c => (string)c["value"]));
+            Assert.Equal("scContent.multilistMoveLeft('" + list + "', true)", (string)Event("contentmultilist:unselectall(id=" + list + ")")[0]["value"]);
+        }
+
+        [Fact]
+        public void MultiLineText_Spellcheck_AlertsWhenTheLanguageHasNoDictionary()
+        {
+            var answer = Assert.Single(Event("memo:spellcheck(id=" + Id(Home, Summary) + ")"));
+            Assert.Equal("There is no spell checker dictionary for this language.", (string)answer["value"]);
+        }
+
+        [Fact]
+        public void Link_DialogsOpen_AndTheLinkTheyReturnBecomesTheValue()
+        {
+            var link = Id(Home, Link);
+            var dialogs = new Dictionary<string, string>
+            {
+                ["internallink"] = "Internal link.aspx", ["media"] = "Media link.aspx", ["externallink"] = "External link.aspx",
+                ["anchorlink"] = "Anchor link.aspx", ["mailto"] = "Mail link.aspx", ["javascript"] = "Javascript link.aspx",
+            };
+            JArray opened = null;
+            foreach (var dialog in dialogs)
+            {
+                opened = Event("contentlink:" + dialog.Key + "(id=" + link + ")");
+                Assert.Equal(new[] { "ShowModalDialog", "SetPipeline" }, Commands(opened));
+                Assert.StartsWith("/sitecore/shell/Applications/Dialogs/" + dialog.Value + "?hdl=", (string)opened[0]["url"]);
+                Assert.Contains("&la=en", (string)opened[0]["url"]);
+            }
+
+            const string external = "<link text=\"Shop\" linktype=\"external\" url=\"http://shop.example/\" />";
+            var result = _site.Resume(MainScreen, Pipeline(opened), external, La, User);
+            var answer = SiteFixture.Commands(result);
+            Assert.Equal("http://shop.example/", Attribute(answer, link));
+            Assert.Equal(B64(external), Attribute(answer, link + "_xml"));
+            Assert.Contains("hhPivot.changed('#" + link + "')", answer.ToString());
+
+            opened = Event("contentlink:externallink(id=" + link + ")");
+            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "undefined", La, User))); // cancelled
+
+            Assert.Equal("/sitecore/shell/Applications/Content Manager/default.aspx?fo={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}", (string)Assert.Single(Event("contentlink:follow(id=" + link + ")"))["value"]);
+            Assert.Equal("window.open('http://example.com/', '_blank')", (string)Assert.Single(Event("contentlink:follow(id=" + Id(ProductA, Link) + ")"))["value"]);
+            var cleared = Event("contentlink:clear(id=" + link + ")");
+            Assert.Equal("", Attribute(cleared, link));
+            Assert.Equal("", Attribute(cleared, link + "_xml"));
+        }
+
+        [Fact]
+        public void Icon_BrowseOpensTheIconDialog_ItsResultBecomesTheValue_AndClearEmptiesIt()
+        {
+            var icon = Id(Home, Icon);
+            var opened = Event("icon:browse(id=" + icon + ")");
+            Assert.StartsWith("/sitecore/shell/default.aspx?xmlcontrol=SetIcon&id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d", (string)opened[0]["url"]);
+            var chosen = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "Applications/16x16/star.png", La, User));
+            Assert.Equal("Applications/16x16/star.png", Attribute(chosen, icon));
+            Assert.Equal("hhPivot.changed('#" + icon + "')", (string)chosen.Last()["value"]);
+
+            var cleared = Event("contentserverfile:clear(id=" + icon + ")");
+            Assert.Equal("", Attribute(cleared, icon));
+            Assert.Equal("hhPivot.changed('#" + icon + "')", (string)cleared.Last()["value"]);
+        }
+
+        [Fact]
+        public void RichText_EditorDialogsOpen_AndTheirResultUpdatesValueAndPreview_WithoutScripts()
+        {
+            var text = Id(Home, Text);
+            var dialogs = new Dictionary<string, string>
+            {
+                ["edit"] = "/sitecore/shell/Controls/Rich Text Editor/EditorPage.aspx?",
+                ["fix"] = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.FixHtml.aspx?hdl=",
+                ["edithtml"] = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.EditHtml.aspx?hdl=",
+            };
+            foreach (var dialog in dialogs)
+            {
+                var opened = Event("richtext:" + dialog.Key + "(id=" + text + ")");
+                Assert.Equal(new[] { "ShowModalDialog", "SetPipeline" }, Commands(opened));
+                Assert.StartsWith(dialog.Value, (string)opened[0]["url"]);
+
+                var edited = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "<p onclick=\"x()\">New " + dialog.Key + "</p><script>alert(1)</script>", La, User));
+                Assert.Equal("<p>New " + dialog.Key + "</p>", Attribute(edited, text));
+                Assert.Contains("hhPivot.changed(\"#" + text + "\")", edited.Select(c => (string)c["value"]));
+                Assert.Contains(".contentWindow.scSetText(\"\\u003cp\\u003eNew " + dialog.Key + "\\u003c/p\\u003e\")", (string)edited.Single(c => ((string)c["value"]).Contains("scSetText"))["value"]);
+            }
+            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(Event("richtext:fix(id=" + text + ")")), "undefined", La, User)));
+        }
+
+        [Fact]
+        public void AValueSetThroughAnEditor_SavedThroughExecute_ReadsBackChanged()
+        {
+            var site = SiteFixture.Fresh("editors");
+            const string user = @"sitecore\ed-save";
+            Agree(site);
+            var table = Table(site, user, Count, Related);
+            var revision = Regex.Match(table, "id=\"ItemFields_" + ProductA + "\"[^>]*data-item-revision=\"([^\"]*)\"").Groups[1].Value;
+
+            var entered = Attribute(SiteFixture.Commands(site.PostEvent(MainScreen, "hhinteger:changed(id=" + Id(ProductA, Count) + ",value=" + B64("0") + ")", La, user)), Id(ProductA, Count));
+            var saved = JArray.Parse(site.Post(Execute + "savechanges&la=en", new Dictionary<string, string>
+            {
+                ["JSON"] = new JArray(new JObject
+                {
+                    ["ItemID"] = ProductA, ["Version"] = 3, ["Revision"] = revision,
+                    ["Fields"] = new JArray(new JObject { ["FieldID"] = Count, ["Value"] = entered }),
+                }).ToString()
+            }, user).Body);
+            Assert.Equal(ProductA, (string)saved[0]["SavedItemID"]);
+
+            table = Html(SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
+            Assert.Matches("id=\"" + Id(ProductA, Count) + "\"[^>]*value=\"0\"", table);
+        }
+
+        [Fact]
+        public void Events_NeedAFieldEditorIdAndBase64Values_AndUnknownOnesAreIgnored()
+        {
+            Assert.Empty(Event("hhnothing:undo(id=" + Id(Home, Title) + ")"));
+            Assert.Contains("Invalid field id", _site.PostEvent(MainScreen, "hhEditBox:undo(id=FieldEditor_" + Home + ")", La, User).Body);
+            Assert.Contains("FormatException", _site.PostEvent(MainScreen, "hhinteger:changed(id=" + Id(Home, Count) + ",value=not base64!)", La, User).Body);
+            // A missing item leaves the value unset, so undo sends an empty value.
+            Assert.Null((string)Event("hhEditBox:undo(id=FieldEditor_00000000000000000000000000000001_" + S(Title) + ")")[0]["value"]);
+        }
+
+        static void Agree(SiteFixture site) =>
+            site.PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
+
+        static readonly Dictionary<string, string> La = new Dictionary<string, string> { ["la"] = "en" };
+
+        static string S(string id) => id.Trim('{', '}').Replace("-", "");
+
+        static string Id(string item, string field) => "FieldEditor_" + item + "_" + S(field);
+
+        static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
+        JArray Event(string message, string source = null)
+        {
+            var fields = new Dictionary<string, string>(La);
+            if (source != null)
+            {
+                fields["__SOURCE"] = source;
+            }
+            return SiteFixture.Commands(_site.PostEvent(MainScreen, message, fields, User));
+        }
+
+        static string[] Commands(JArray answer) => answer.Select(c => (string)c["command"]).ToArray();
+
+        // The last value the answer sets on a client element.
+        static string Attribute(JArray answer, string id) =>
+            (string)answer.Last(c => (string)c["command"] == "SetAttribute" && (string)c["id"] == id && (string)c["name"] == "value")["value"];
+
+        static string Pipeline(JArray answer) => (string)answer.First(c => (string)c["command"] == "SetPipeline")["value"];
+
+        static string Cell(string table, string item, string field) =>
+            Regex.Match(table, "<td id=\"Field_" + item + "_" + S(field) + "\".*?(?=<td id=\"Field_|</tr>)", RegexOptions.Singleline).Value;
+
+        // Saves a field set in the ManageFieldSet dialog (it becomes the user's selected set) and
+        // answers the grid of a refresh.
+        static string Table(SiteFixture site, string user, params string[] fields)
+        {
+            var viewState = Regex.Match(site.Get(FieldSetDialog, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            site.PostEvent(FieldSetDialog, "OK_Click", new Dictionary<string, string>
+            {
+                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = user, ["hhSelectedFields"] = string.Join("|", fields)
+            }, user);
+            return Html(SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
         }
 
         static string Html(JArray commands, string id) =>

@@ -3,8 +3,6 @@ using System.Web.UI;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility;
 using Sitecore;
-using Sitecore.Data;
-using Sitecore.Globalization;
 using Sitecore.Web.UI.Sheer;
 
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
@@ -12,41 +10,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
     /// <summary>
     /// Date box of the date editors: a combo box holding an ISO date, picked from a calendar popup.
     /// </summary>
-    internal class InternalDatePicker : ComboBoxBase
+    internal class InternalDatePicker : InternalPickerBase
     {
         private const string CALENDAR_SUFFIX = "_calendar";
 
-        public InternalDatePicker(StateBag viewState) : base(viewState)
+        public InternalDatePicker(StateBag viewState) : base(viewState, "hhdate")
         {
-            // The date is only picked (calendar, today, clear), never typed.
-            SelectOnly = true;
-            ClientCommandPrefix = "hhdate";
-        }
-
-        public override string UndoEventName
-        {
-            get { return "hhdate:undo"; }
-        }
-
-        // Not an editor of its own: DatePicker creates it.
-        public override ID[] GetTypesForControl()
-        {
-            return new ID[0];
-        }
-
-        public override string[] GetHandledEvents()
-        {
-            return new[] { "hhdate:click", "hhdate:undo" };
         }
 
         public override void ProcessEvent(FrontEndEvent message)
         {
-            // The calendar's clicks carry the calendar's id; the box's id is its stem.
-            bool fromCalendar = ID.EndsWith(CALENDAR_SUFFIX);
-            if (fromCalendar)
-            {
-                ID = ID.Substring(0, ID.Length - CALENDAR_SUFFIX.Length);
-            }
+            bool fromCalendar = TrimPopupSuffix(CALENDAR_SUFFIX);
 
             // The stored value is the whole date and time; the box holds its date only, as
             // DatePicker renders it.
@@ -112,13 +86,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 return string.Empty;
             }
 
-            var culture = Context.Culture;
-            if (culture.IsNeutralCulture)
-            {
-                culture = Language.CreateSpecificCulture(culture.Name);
-            }
-
-            return DateUtil.FormatDateTime(date, "d", culture);
+            return DateUtil.FormatDateTime(date, "d", DisplayCulture());
         }
     }
 }

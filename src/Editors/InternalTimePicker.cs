@@ -4,8 +4,6 @@ using System.Web.UI;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility;
 using Sitecore;
-using Sitecore.Data;
-using Sitecore.Globalization;
 using Sitecore.Web.UI.Sheer;
 
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
@@ -14,41 +12,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
     /// Time box of the date and time editor: a combo box holding an ISO time (HHmmss), picked from
     /// a list of half hours.
     /// </summary>
-    public class InternalTimePicker : ComboBoxBase
+    public class InternalTimePicker : InternalPickerBase
     {
         private const string LIST_SUFFIX = "_times";
 
-        public InternalTimePicker(StateBag viewState) : base(viewState)
+        public InternalTimePicker(StateBag viewState) : base(viewState, "hhtime")
         {
-            // The time is only picked (list, today, clear), never typed.
-            SelectOnly = true;
-            ClientCommandPrefix = "hhtime";
-        }
-
-        public override string UndoEventName
-        {
-            get { return "hhtime:undo"; }
-        }
-
-        // Not an editor of its own: DateTimePicker creates it.
-        public override ID[] GetTypesForControl()
-        {
-            return new ID[0];
-        }
-
-        public override string[] GetHandledEvents()
-        {
-            return new[] { "hhtime:click", "hhtime:undo" };
         }
 
         public override void ProcessEvent(FrontEndEvent message)
         {
-            // The list's clicks carry the list's id; the box's id is its stem.
-            bool fromList = ID.EndsWith(LIST_SUFFIX);
-            if (fromList)
-            {
-                ID = ID.Substring(0, ID.Length - LIST_SUFFIX.Length);
-            }
+            bool fromList = TrimPopupSuffix(LIST_SUFFIX);
 
             // The stored value is the whole date and time; the box holds its time only, as
             // DatePicker renders it.
@@ -81,13 +55,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 return Value;
             }
 
-            var culture = Context.Culture;
-            if (culture.IsNeutralCulture)
-            {
-                culture = Language.CreateSpecificCulture(culture.Name);
-            }
-
-            return DateUtil.FormatDateTime(time, "t", culture);
+            return DateUtil.FormatDateTime(time, "t", DisplayCulture());
         }
     }
 }

@@ -15,6 +15,7 @@ using Sitecore.Data.Managers;
 using Sitecore.Data.Templates;
 using Sitecore.SecurityModel;
 using Sitecore.Web.UI.HtmlControls.Data;
+using CustomField = Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models.CustomField;
 
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
 {

@@ -102,6 +102,26 @@ namespace Sitecore.Web.UI.Sheer
             }
         }
 
+        // The page's view state is kept on the server beside its server properties, so an event
+        // (which re-renders nothing) sees what earlier events of the page stored in it.
+        protected override void OnInitComplete(EventArgs e)
+        {
+            base.OnInitComplete(e);
+            if (IsEvent && ServerProperties["__viewstate"] is Hashtable saved)
+            {
+                foreach (DictionaryEntry entry in saved)
+                {
+                    ViewState[(string)entry.Key] = entry.Value;
+                }
+            }
+        }
+
+        protected override void OnSaveStateComplete(EventArgs e)
+        {
+            base.OnSaveStateComplete(e);
+            ServerProperties["__viewstate"] = new Hashtable(ViewState.Keys.Cast<string>().ToDictionary(k => k, k => ViewState[k]));
+        }
+
         protected override void OnLoadComplete(EventArgs e)
         {
             base.OnLoadComplete(e);
