@@ -13,11 +13,7 @@ namespace Avtor.Tests
     [Collection("site")]
     public class EditorTests
     {
-        const string HomeId = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + HomeId + "&db=master&la=en";
         const string Execute = "/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=";
-        const string EulaDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx";
-        const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + HomeId;
         const string Home = "5FD90421A10A4E8E8C4E1936307617B8", About = "93036E8E6E304CD390AF8EFEF75ECCDA";
         const string ProductA = "F18D0413C4B74CD1BD115BDC4FF51DDF", ProductB = "F60801B6331142AEB06F9A0490E1A544";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Text = "{27A07BC3-EEAF-4FCB-AA79-11D83E2F7041}";
@@ -37,7 +33,7 @@ namespace Avtor.Tests
         public EditorTests(SiteFixture site)
         {
             _site = site;
-            Agree(site);
+            site.AgreeEula();
         }
 
         [Fact]
@@ -173,23 +169,23 @@ namespace Avtor.Tests
         public void Droptree_OpensItsTree_ExpandsAndCollapsesANode_AndSelectsAnItemOrNone()
         {
             var tree = Id(About, ParentPage);
-            var popup = (string)Assert.Single(Event("hhtree:click(id=" + tree + ",value=" + HomeId + ")"))["value"];
+            var popup = (string)Assert.Single(Event("hhtree:click(id=" + tree + ",value=" + SiteFixture.Home + ")"))["value"];
             Assert.Contains("id=\"" + tree + "_none_header\"", popup);
             Assert.Matches("class=\"nodeSelected\" id=\"T" + Home + "_header\"", popup);
             Assert.DoesNotContain("T43CAECCDABB743DEBC640D708C9FD712", popup); // Products, below Home, is not open yet
 
-            var expanded = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T" + Home + "_toggle").ToString();
+            var expanded = Event("hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")", "T" + Home + "_toggle").ToString();
             Assert.Contains("treemenu_expanded.png", expanded);
             Assert.Contains("T43CAECCDABB743DEBC640D708C9FD712_header", expanded);
-            var collapsed = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T" + Home + "_toggle").ToString();
+            var collapsed = Event("hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")", "T" + Home + "_toggle").ToString();
             Assert.Contains("treemenu_collapsed.png", collapsed);
             Assert.DoesNotContain("T43CAECCDABB743DEBC640D708C9FD712_header", collapsed);
 
-            var selected = Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", "T43CAECCDABB743DEBC640D708C9FD712_header");
+            var selected = Event("hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")", "T43CAECCDABB743DEBC640D708C9FD712_header");
             Assert.Equal("{43caeccd-abb7-43de-bc64-0d708c9fd712}", Attribute(selected, tree));
             Assert.Equal("content/Home/Products", Attribute(selected, tree + "_text"));
             Assert.Equal("ClosePopups", (string)selected.Last()["command"]);
-            Assert.Equal("", Attribute(Event("hhtree:select(id=" + tree + ",value=" + HomeId + ")", tree + "_none_header"), tree));
+            Assert.Equal("", Attribute(Event("hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")", tree + "_none_header"), tree));
         }
 
         [Fact]
@@ -241,14 +237,14 @@ namespace Avtor.Tests
             }
 
             const string external = "<link text=\"Shop\" linktype=\"external\" url=\"http://shop.example/\" />";
-            var result = _site.Resume(MainScreen, Pipeline(opened), external, La, User);
+            var result = _site.Resume(SiteFixture.MainScreen, Pipeline(opened), external, La, User);
             var answer = SiteFixture.Commands(result);
             Assert.Equal("http://shop.example/", Attribute(answer, link));
             Assert.Equal(B64(external), Attribute(answer, link + "_xml"));
             Assert.Contains("hhPivot.changed('#" + link + "')", answer.ToString());
 
             opened = Event("contentlink:externallink(id=" + link + ")");
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "undefined", La, User))); // cancelled
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "undefined", La, User))); // cancelled
 
             Assert.Equal("/sitecore/shell/Applications/Content Manager/default.aspx?fo={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}", (string)Assert.Single(Event("contentlink:follow(id=" + link + ")"))["value"]);
             Assert.Equal("window.open('http://example.com/', '_blank')", (string)Assert.Single(Event("contentlink:follow(id=" + Id(ProductA, Link) + ")"))["value"]);
@@ -263,7 +259,7 @@ namespace Avtor.Tests
             var icon = Id(Home, Icon);
             var opened = Event("icon:browse(id=" + icon + ")");
             Assert.StartsWith("/sitecore/shell/default.aspx?xmlcontrol=SetIcon&id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d", (string)opened[0]["url"]);
-            var chosen = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "Applications/16x16/star.png", La, User));
+            var chosen = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "Applications/16x16/star.png", La, User));
             Assert.Equal("Applications/16x16/star.png", Attribute(chosen, icon));
             Assert.Equal("hhPivot.changed('#" + icon + "')", (string)chosen.Last()["value"]);
 
@@ -288,12 +284,12 @@ namespace Avtor.Tests
                 Assert.Equal(new[] { "ShowModalDialog", "SetPipeline" }, Commands(opened));
                 Assert.StartsWith(dialog.Value, (string)opened[0]["url"]);
 
-                var edited = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "<p onclick=\"x()\">New " + dialog.Key + "</p><script>alert(1)</script>", La, User));
+                var edited = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "<p onclick=\"x()\">New " + dialog.Key + "</p><script>alert(1)</script>", La, User));
                 Assert.Equal("<p>New " + dialog.Key + "</p>", Attribute(edited, text));
                 Assert.Contains("hhPivot.changed(\"#" + text + "\")", edited.Select(c => (string)c["value"]));
                 Assert.Contains(".contentWindow.scSetText(\"\\u003cp\\u003eNew " + dialog.Key + "\\u003c/p\\u003e\")", (string)edited.Single(c => ((string)c["value"]).Contains("scSetText"))["value"]);
             }
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(Event("richtext:fix(id=" + text + ")")), "undefined", La, User)));
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(Event("richtext:fix(id=" + text + ")")), "undefined", La, User)));
         }
 
         [Fact]
@@ -301,11 +297,11 @@ namespace Avtor.Tests
         {
             var site = SiteFixture.Fresh("editors");
             const string user = @"sitecore\ed-save";
-            Agree(site);
+            site.AgreeEula();
             var table = Table(site, user, Count, Related);
             var revision = Regex.Match(table, "id=\"ItemFields_" + ProductA + "\"[^>]*data-item-revision=\"([^\"]*)\"").Groups[1].Value;
 
-            var entered = Attribute(SiteFixture.Commands(site.PostEvent(MainScreen, "hhinteger:changed(id=" + Id(ProductA, Count) + ",value=" + B64("0") + ")", La, user)), Id(ProductA, Count));
+            var entered = Attribute(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhinteger:changed(id=" + Id(ProductA, Count) + ",value=" + B64("0") + ")", La, user)), Id(ProductA, Count));
             var saved = JArray.Parse(site.Post(Execute + "savechanges&la=en", new Dictionary<string, string>
             {
                 ["JSON"] = new JArray(new JObject
@@ -316,7 +312,7 @@ namespace Avtor.Tests
             }, user).Body);
             Assert.Equal(ProductA, (string)saved[0]["SavedItemID"]);
 
-            table = Html(SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
+            table = Html(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
             Assert.Matches("id=\"" + Id(ProductA, Count) + "\"[^>]*value=\"0\"", table);
         }
 
@@ -324,14 +320,11 @@ namespace Avtor.Tests
         public void Events_NeedAFieldEditorIdAndBase64Values_AndUnknownOnesAreIgnored()
         {
             Assert.Empty(Event("hhnothing:undo(id=" + Id(Home, Title) + ")"));
-            Assert.Contains("Invalid field id", _site.PostEvent(MainScreen, "hhEditBox:undo(id=FieldEditor_" + Home + ")", La, User).Body);
-            Assert.Contains("FormatException", _site.PostEvent(MainScreen, "hhinteger:changed(id=" + Id(Home, Count) + ",value=not base64!)", La, User).Body);
+            Assert.Contains("Invalid field id", _site.PostEvent(SiteFixture.MainScreen, "hhEditBox:undo(id=FieldEditor_" + Home + ")", La, User).Body);
+            Assert.Contains("FormatException", _site.PostEvent(SiteFixture.MainScreen, "hhinteger:changed(id=" + Id(Home, Count) + ",value=not base64!)", La, User).Body);
             // A missing item leaves the value unset, so undo sends an empty value.
             Assert.Null((string)Event("hhEditBox:undo(id=FieldEditor_00000000000000000000000000000001_" + S(Title) + ")")[0]["value"]);
         }
-
-        static void Agree(SiteFixture site) =>
-            site.PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
 
         static readonly Dictionary<string, string> La = new Dictionary<string, string> { ["la"] = "en" };
 
@@ -348,7 +341,7 @@ namespace Avtor.Tests
             {
                 fields["__SOURCE"] = source;
             }
-            return SiteFixture.Commands(_site.PostEvent(MainScreen, message, fields, User));
+            return SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, fields, User));
         }
 
         static string[] Commands(JArray answer) => answer.Select(c => (string)c["command"]).ToArray();
@@ -366,12 +359,8 @@ namespace Avtor.Tests
         // answers the grid of a refresh.
         static string Table(SiteFixture site, string user, params string[] fields)
         {
-            var viewState = Regex.Match(site.Get(FieldSetDialog, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            site.PostEvent(FieldSetDialog, "OK_Click", new Dictionary<string, string>
-            {
-                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = user, ["hhSelectedFields"] = string.Join("|", fields)
-            }, user);
-            return Html(SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
+            site.SaveFieldSet(user, user, fields);
+            return Html(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
         }
 
         static string Html(JArray commands, string id) =>

@@ -39,13 +39,6 @@ namespace Avtor.Tests
 
         static string[] RowIDs(string html) => Regex.Matches(html, "<tr id=\"ItemFields_(\\w+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
-        // The user's current field set, made through the field set dialog.
-        void UseFieldSet(string user, params string[] fieldIDs)
-        {
-            var dialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid={5FD90421-A10A-4E8E-8C4E-1936307617B8}";
-            _site.PostEvent(dialog, "OK_Click", new Dictionary<string, string> { ["__VIEWSTATE"] = "", ["FieldSetName"] = user, ["hhSelectedFields"] = string.Join("|", fieldIDs) }, @"sitecore\" + user);
-        }
-
         JArray Save(string user, string id, int version, string revision, string title, string workflowCommand = null) =>
             JArray.Parse(Post("savechanges&la=en", new JArray(new JObject
             {
@@ -73,7 +66,7 @@ namespace Avtor.Tests
         [Fact]
         public void GetItemVersion_RendersThatVersionsRowWithTheFieldSetsValues()
         {
-            UseFieldSet("reader", TitleField);
+            _site.SaveFieldSet(@"sitecore\reader", "reader", TitleField);
 
             var row = Row(ProductA, 2, "reader");
 
@@ -108,7 +101,7 @@ namespace Avtor.Tests
         [Fact]
         public void SaveChanges_WritesTheFields_ALaterReadShowsValueAndNewRevision()
         {
-            UseFieldSet("saver", TitleField);
+            _site.SaveFieldSet(@"sitecore\saver", "saver", TitleField);
             var before = Revision(Row(About, 1, "saver"));
 
             var saved = (JObject)Save("saver", About, 1, before, "About them").Single();
@@ -124,7 +117,7 @@ namespace Avtor.Tests
         [Fact]
         public void SaveChanges_LosesToAChangedRevision_AndWritesNothing()
         {
-            UseFieldSet("late", TitleField);
+            _site.SaveFieldSet(@"sitecore\late", "late", TitleField);
             var stale = Revision(Row(Article1, 1, "late"));
             Save("early", Article1, 1, stale, "First");
 
@@ -185,7 +178,7 @@ namespace Avtor.Tests
         [Fact]
         public void GetRowsByID_AnswersNodesAndRowsOfTheListedItemsInTheLanguage()
         {
-            var rows = JObject.Parse(Post("getrowsbyid&la=de", "[\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\",\"{5FD90421-A10A-4E8E-8C4E-1936307617B8}\"]", "lister"));
+            var rows = JObject.Parse(Post("getrowsbyid&la=de", "[\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\",\"" + SiteFixture.Home + "\"]", "lister"));
 
             Assert.Equal(new[] { About, Home }, RowIDs((string)rows["FieldColumns"]));
             Assert.Contains("<span>Startseite</span>", (string)rows["TreeviewChildren"]);
@@ -194,8 +187,8 @@ namespace Avtor.Tests
         [Fact]
         public void SoftRefresh_AnswersHeaderAndTheRowsOfTheRequestedBranches()
         {
-            UseFieldSet("refresher", TitleField);
-            var json = "[{\"ItemID\":\"{5FD90421-A10A-4E8E-8C4E-1936307617B8}\",\"Language\":\"en\"}," +
+            _site.SaveFieldSet(@"sitecore\refresher", "refresher", TitleField);
+            var json = "[{\"ItemID\":\"" + SiteFixture.Home + "\",\"Language\":\"en\"}," +
                 "{\"ItemID\":\"{A79B98F9-29E0-460B-8E63-6BFEA4818B6D}\",\"BucketItemIDs\":[\"{907EA857-08A9-4202-B282-A7E5EAE90304}\"]}]";
 
             var refreshed = JObject.Parse(Post("softrefresh", json, "refresher"));
@@ -207,8 +200,8 @@ namespace Avtor.Tests
         [Fact]
         public void SetColumnWidth_StoresTheFieldColumnsWidthInTheCurrentFieldSet()
         {
-            UseFieldSet("sizer", TitleField);
-            var refresh = "[{\"ItemID\":\"{5FD90421-A10A-4E8E-8C4E-1936307617B8}\",\"Language\":\"en\"}]";
+            _site.SaveFieldSet(@"sitecore\sizer", "sizer", TitleField);
+            var refresh = "[{\"ItemID\":\"" + SiteFixture.Home + "\",\"Language\":\"en\"}]";
 
             Assert.Equal("", Get("setcolumnwidth&id=" + TitleField + "&cw=123", "sizer"));
             Get("setcolumnwidth&id=" + TitleField + "&cw=wide", "sizer");

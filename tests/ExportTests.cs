@@ -14,12 +14,9 @@ namespace Avtor.Tests
     [Collection("site")]
     public class ExportTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}", News = "{A79B98F9-29E0-460B-8E63-6BFEA4818B6D}";
-        const string About = "{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
+        const string News = "{A79B98F9-29E0-460B-8E63-6BFEA4818B6D}", About = "{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}";
         const string Dialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ExportItems.aspx";
         const string Service = "/sitecore/shell/Applications/Pivot/Service/ExportItems.aspx?db=master&fs=set&id=";
-        const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + Home;
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Price = "{CED3B483-C3EF-4BDC-BD54-5B688E6307AD}";
         const string Date = "{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}";
 
@@ -30,7 +27,7 @@ namespace Avtor.Tests
         public ExportTests(SiteFixture site)
         {
             _site = site;
-            site.PostEvent("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx", "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
+            site.AgreeEula();
         }
 
         [Fact]
@@ -40,7 +37,7 @@ namespace Avtor.Tests
             Assert.Empty(Event("hhpivot:exportitems", @"sitecore\ex-noset"));
 
             const string user = @"sitecore\ex-command";
-            AddFieldSet(_site, user, Title);
+            _site.SaveFieldSet(user, "set", Title);
             Assert.Contains("postEvent(this,event,&#39;hhpivot:exportitems&#39;)", Ribbon(user));
             var opened = Event("hhpivot:exportitems", user);
             Assert.Equal(Dialog + "?id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d&db=master&la=en&fs=set", Url(opened));
@@ -51,25 +48,25 @@ namespace Avtor.Tests
         public void Pipeline_SavesEditsFirst_ThenMergesTheDialogsQueryIntoTheDownload_AndAClosedDialogEndsIt()
         {
             const string user = @"sitecore\ex-pipeline";
-            AddFieldSet(_site, user, Title);
-            var asked = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:exportitems", new Dictionary<string, string> { ["__MODIFIED"] = "1" }, user));
+            _site.SaveFieldSet(user, "set", Title);
+            var asked = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:exportitems", new Dictionary<string, string> { ["__MODIFIED"] = "1" }, user));
             Assert.Equal("hhPivot.saveIfModified(request)", (string)asked[0]["value"]);
-            var opened = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "yes", null, user));
+            var opened = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "yes", null, user));
             Assert.StartsWith(Dialog + "?id=", Url(opened));
 
-            var download = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "f=xml&la=en%2cde&ex=1", null, user));
+            var download = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "f=xml&la=en%2cde&ex=1", null, user));
             Assert.Equal("hhPivot.exportItems('./Pivot/Service/ExportItems.aspx?db=master&id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d&la=en%2cde&fs=set&__checkmodified=1&f=xml&ex=1','xml');",
                 (string)download.Single()["value"]);
 
             var closed = Event("hhpivot:exportitems", user);
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(closed), "undefined", null, user)));
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(closed), "undefined", null, user)));
         }
 
         [Fact]
         public void Pipeline_WithoutAFieldSet_AlertsAndOpensNoDialog()
         {
             Sitecore.Context.ClientPage = new ClientPage();
-            var args = new ClientPipelineArgs(new NameValueCollection { ["id"] = Home, ["db"] = "master", ["la"] = "en" });
+            var args = new ClientPipelineArgs(new NameValueCollection { ["id"] = SiteFixture.Home, ["db"] = "master", ["la"] = "en" });
             typeof(Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines.ExportItems).GetMethod("ShowDialog", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(new Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines.ExportItems(), new object[] { args });
             var command = Assert.Single(Sitecore.Context.ClientPage.ClientResponse.Commands);
@@ -80,7 +77,7 @@ namespace Avtor.Tests
         [Fact]
         public void Dialog_ShowsRootAndLanguages_RefusesNoLanguage_AndClosesWithTheChosenOptions()
         {
-            var url = Dialog + "?id=" + Home + "&db=master&la=de&fs=set";
+            var url = Dialog + "?id=" + SiteFixture.Home + "&db=master&la=de&fs=set";
             var page = _site.Get(url).Body;
             Assert.Contains("<span id=\"ExportItemRoot\">/sitecore/content/Home</span>", page);
             Assert.Contains("id=\"ExportLanguage_en\" type=\"checkbox\" name=\"ExportLanguage_en\" value=\"1\" /><label", page);
@@ -104,13 +101,13 @@ namespace Avtor.Tests
         public void Service_WritesTheCsvOfTheItemAndItsDescendants_InEachLanguage_WithTheAskedColumns()
         {
             var site = Fresh.Value;
-            AddFieldSet(site, @"sitecore\ex-csv", Title, Price);
-            var csv = site.Get(Service + Home + "&f=csv&la=en,de&lp=1&dn=1&tn=1&st=1&pb=1&ws=1&pu=1&ceu=1", @"sitecore\ex-csv");
+            site.SaveFieldSet(@"sitecore\ex-csv", "set", Title, Price);
+            var csv = site.Get(Service + SiteFixture.Home + "&f=csv&la=en,de&lp=1&dn=1&tn=1&st=1&pb=1&ws=1&pu=1&ceu=1", @"sitecore\ex-csv");
             Assert.Equal("attachment;filename=ItemExport.csv", csv.Header("content-disposition"));
             var lines = csv.Body.TrimStart('\uFEFF').Split(new[] { "\r\n" }, System.StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal("\"ID\",\"Path\",Language,Version,Last Published Version,Display Name,Template Name,Created,Created By,Updated,Updated By,"
                 + "Publishable,Workflow State,Preview Url,Content Editor Url,\"Title\",\"Price\"", lines[0]);
-            Assert.Equal("\"" + Home + "\",\"/sitecore/content/Home\",\"de\",\"1\",\"True\",\"Startseite\",\"Sample Item\",\"2024-01-12 10:00:00\",\"sitecore\\admin\","
+            Assert.Equal("\"" + SiteFixture.Home + "\",\"/sitecore/content/Home\",\"de\",\"1\",\"True\",\"Startseite\",\"Sample Item\",\"2024-01-12 10:00:00\",\"sitecore\\admin\","
                 + "\"2024-01-12 10:00:00\",\"sitecore\\admin\",\"True\",\"Approved\",\"\",\"\",\"Willkommen\",\"19.95\"", lines[2]);
             Assert.Contains("\"en\",\"1\",\"True\",\"About\",\"Sample Item\",\"2024-01-11 10:00:00\",\"sitecore\\admin\",\"2024-01-11 10:00:00\",\"sitecore\\admin\",\"True\",\"\","
                 + "\"http://127.0.0.2?sc_itemid=93036e8e-6e30-4cd3-90af-8efef75eccda&sc_mode=preview&sc_lang=en\","
@@ -124,7 +121,7 @@ namespace Avtor.Tests
         public void Service_WritesXmlWithRevisionAndUri_AndEx1LeavesOutItemsWithNoFieldValues()
         {
             var site = Fresh.Value;
-            AddFieldSet(site, @"sitecore\ex-xml", Date);
+            site.SaveFieldSet(@"sitecore\ex-xml", "set", Date);
             var all = site.Get(Service + News + "&f=xml&la=en,de", @"sitecore\ex-xml");
             Assert.Equal("attachment;filename=ItemExport.xml", all.Header("content-disposition"));
             Assert.Contains("<Item ID=\"{D276665F-000D-4DED-8665-94AD9034E687}\" Revision=\"789e0007-e4e5-5cef-b208-067710e3f1e5\" "
@@ -141,20 +138,9 @@ namespace Avtor.Tests
             Assert.DoesNotContain("<Language>", one);
         }
 
-        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(MainScreen, message, null, user));
+        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
 
         string Ribbon(string user) => (string)Event("hhpivot:refreshscreen", user).First(c => (string)c["id"] == "Ribbon")["value"];
-
-        // Saves the user's field set "set" through the ManageFieldSet dialog; it becomes the selected one.
-        static void AddFieldSet(SiteFixture site, string user, params string[] fields)
-        {
-            var viewState = Regex.Match(site.Get(FieldSetDialog, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            var saved = SiteFixture.Commands(site.PostEvent(FieldSetDialog, "OK_Click", new Dictionary<string, string>
-            {
-                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = "set", ["hhSelectedFields"] = string.Join("|", fields)
-            }, user));
-            Assert.Equal("SetDialogValue", (string)saved[0]["command"]);
-        }
 
         static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
 

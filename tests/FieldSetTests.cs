@@ -11,9 +11,7 @@ namespace Avtor.Tests
     [Collection("site")]
     public class FieldSetTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
-        const string Dialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx";
+        const string HomeDialog = SiteFixture.FieldSetDialog + "?cid=" + SiteFixture.Home;
         const string Gallery = "/sitecore/shell/default.aspx?xmlcontrol=Gallery.FieldSets";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Text = "{27A07BC3-EEAF-4FCB-AA79-11D83E2F7041}";
         const string Date = "{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}", Price = "{CED3B483-C3EF-4BDC-BD54-5B688E6307AD}";
@@ -29,10 +27,10 @@ namespace Avtor.Tests
         [Fact]
         public void Add_OpensDialogForTheItem_AndSoftRefreshesOnItsPostBack()
         {
-            var opened = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:addfieldset(id=" + Home + ")"));
-            Assert.Equal(Dialog + "?cid=" + Home, System.Uri.UnescapeDataString(Url(opened)), ignoreCase: true);
+            var opened = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:addfieldset(id=" + SiteFixture.Home + ")"));
+            Assert.Equal(HomeDialog, System.Uri.UnescapeDataString(Url(opened)), ignoreCase: true);
 
-            var closed = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(opened), "undefined"));
+            var closed = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "undefined"));
             Assert.Equal("hhPivot.softRefreshPage()", (string)closed.Last()["value"]);
             Assert.Contains(closed, c => (string)c["id"] == "Ribbon");
         }
@@ -40,13 +38,13 @@ namespace Avtor.Tests
         [Fact]
         public void Dialog_ListsTheTemplatesFieldsBySection_AndSavesThePickedOnesInOrder()
         {
-            var page = _site.Get(Dialog + "?cid=" + Home).Body;
+            var page = _site.Get(HomeDialog).Body;
             var sections = Regex.Matches(page, "hhFieldPickerSectionName\">\\s*([^<\\s]+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
             Assert.Equal(new[] { "Content", "Data" }, sections.Take(2)); // the template's own sections, then the inherited ones
             Assert.Contains("Appearance", sections);
             Assert.Contains("<input type=\"hidden\" id=\"hhSelectedFields\" name=\"hhSelectedFields\" value=\"\" />", page);
 
-            var saved = Save(Dialog + "?cid=" + Home, "fs-dialog", Text, Title);
+            var saved = Save(HomeDialog, "fs-dialog", Text, Title);
             Assert.Equal(new[] { "SetDialogValue", "CloseWindow" }, saved.Select(c => (string)c["command"]));
             Assert.Equal("fs-dialog", (string)saved[0]["value"]);
             Assert.Equal(new[] { "Content.Text", "Content.Title" }, Columns());
@@ -57,18 +55,18 @@ namespace Avtor.Tests
         {
             Add("fs-edit", Date);
 
-            var edit = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:managefieldset(id=" + Home + ")"));
-            Assert.StartsWith(Dialog + "?name=fs-edit&cid=", Url(edit));
+            var edit = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:managefieldset(id=" + SiteFixture.Home + ")"));
+            Assert.StartsWith(SiteFixture.FieldSetDialog + "?name=fs-edit&cid=", Url(edit));
             var page = _site.Get(Url(edit)).Body;
             Assert.Contains("value=\"fs-edit\" name=\"FieldSetName\"", page);
             Assert.Contains("name=\"hhSelectedFields\" value=\"" + Date + "\"", page);
             Save(Url(edit), "fs-edited", Price, Date);
-            _site.Resume(MainScreen, Pipeline(edit), "fs-edited");
+            _site.Resume(SiteFixture.MainScreen, Pipeline(edit), "fs-edited");
             Assert.Equal(new[] { "Data.Price", "Data.Date" }, Columns());
             Assert.DoesNotContain("title=\"fs-edit\"", _site.Get(Gallery).Body);
 
-            var copy = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:copyfieldset(id=" + Home + ")"));
-            Assert.StartsWith(Dialog + "?name=fs-edited&mode=copy&cid=", Url(copy));
+            var copy = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:copyfieldset(id=" + SiteFixture.Home + ")"));
+            Assert.StartsWith(SiteFixture.FieldSetDialog + "?name=fs-edited&mode=copy&cid=", Url(copy));
             Assert.Contains("value=\"fs-edited_copy\" name=\"FieldSetName\"", _site.Get(Url(copy)).Body);
             Save(Url(copy), "fs-edited_copy", Price);
             Assert.Equal(new[] { "Data.Price" }, Columns());
@@ -83,13 +81,13 @@ namespace Avtor.Tests
             Add("fs-kept", Title);
             Add("fs-remove", Date);
 
-            var asked = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:removefieldset"));
+            var asked = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:removefieldset"));
             Assert.Equal("Are you sure you want to remove the Field Set 'fs-remove'?", (string)asked[0]["value"]);
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "no")));
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "no")));
             Assert.Equal(new[] { "Data.Date" }, Columns());
 
-            asked = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:removefieldset"));
-            var removed = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "yes"));
+            asked = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:removefieldset"));
+            var removed = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "yes"));
             Assert.Contains(removed, c => (string)c["id"] == "FieldTable");
             Assert.Equal(new[] { "Content.Title" }, Columns());
             Assert.DoesNotContain("fs-remove", _site.Get(Gallery).Body);
@@ -114,7 +112,7 @@ namespace Avtor.Tests
         [Fact]
         public void Dialog_RefusesAnEmptyName_TooManyOrNoFields_AndATakenNameWhenCopying()
         {
-            var url = Dialog + "?cid=" + Home;
+            var url = HomeDialog;
             Assert.Equal("Please specify a field set name.", Alert(Save(url, "", Title)));
             var nine = Regex.Matches(_site.Get(url).Body, "data-id=\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value).Take(9).ToArray();
             Assert.Equal("You can have a maximum of 8 fields in a fieldset.", Alert(Save(url, "fs-nine", nine)));
@@ -130,10 +128,10 @@ namespace Avtor.Tests
         public void WithoutAnItemOrASet_TheCommandsAlert_AndThePanelHints()
         {
             var site = SiteFixture.Fresh("fieldsets");
-            Assert.Contains("To create a Field Set, Right-click on an item", site.PostEvent(MainScreen, "hhpivot:refreshscreen").Body);
+            Assert.Contains("To create a Field Set, Right-click on an item", site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen").Body);
             foreach (var command in new[] { "addfieldset", "managefieldset", "copyfieldset", "removefieldset" })
             {
-                var alert = SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:" + command)).First();
+                var alert = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:" + command)).First();
                 Assert.Equal("Alert", (string)alert["command"]);
             }
         }
@@ -142,12 +140,12 @@ namespace Avtor.Tests
         public void SavingAFieldDefinition_ClearsThePickersCache()
         {
             var site = SiteFixture.Fresh("fieldcache");
-            Assert.Contains("title=\"Summary\"", site.Get(Dialog + "?cid=" + Home).Body);
+            Assert.Contains("title=\"Summary\"", site.Get(HomeDialog).Body);
 
-            var asked = SiteFixture.Commands(site.PostEvent(MainScreen, "hhpivot:rename(id=" + Summary + ")"));
-            site.Resume(MainScreen, Pipeline(asked), "Abstract");
+            var asked = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:rename(id=" + Summary + ")"));
+            site.Resume(SiteFixture.MainScreen, Pipeline(asked), "Abstract");
 
-            var page = site.Get(Dialog + "?cid=" + Home).Body;
+            var page = site.Get(HomeDialog).Body;
             Assert.Contains("title=\"Abstract\"", page);
             Assert.DoesNotContain("title=\"Summary\"", page);
         }
@@ -155,9 +153,9 @@ namespace Avtor.Tests
         // Adds a set through the command and the dialog, as the user does; the set becomes selected.
         void Add(string name, params string[] fields)
         {
-            var opened = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:addfieldset(id=" + Home + ")"));
+            var opened = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:addfieldset(id=" + SiteFixture.Home + ")"));
             Assert.Equal("SetDialogValue", (string)Save(Url(opened), name, fields)[0]["command"]);
-            _site.Resume(MainScreen, Pipeline(opened), name);
+            _site.Resume(SiteFixture.MainScreen, Pipeline(opened), name);
         }
 
         // Posts the dialog's OK with the form as the browser sends it (view state from its first render).
@@ -177,7 +175,7 @@ namespace Avtor.Tests
         string Ribbon() => Html("Ribbon");
 
         string Html(string id) =>
-            (string)SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:refreshscreen")).First(c => (string)c["id"] == id)["value"];
+            (string)SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen")).First(c => (string)c["id"] == id)["value"];
 
         static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
 

@@ -13,10 +13,8 @@ namespace Avtor.Tests
     [Collection("site")]
     public class ImportTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}", Products = "{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}";
-        const string News = "{A79B98F9-29E0-460B-8E63-6BFEA4818B6D}";
+        const string Products = "{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}", News = "{A79B98F9-29E0-460B-8E63-6BFEA4818B6D}";
         const string About = "{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}", ProductB = "{F60801B6-3311-42AE-B06F-9A0490E1A544}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
         const string Dialogs = "/sitecore/shell/Applications/Pivot/Dialogs/ImportUpload/";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Price = "{CED3B483-C3EF-4BDC-BD54-5B688E6307AD}";
 
@@ -146,7 +144,7 @@ namespace Avtor.Tests
             Export(user, About, "&la=" + language, "{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}", "{C1F658FD-3E5D-4272-81D2-BADDBAAB7FAD}", "{EFF1DD3E-36CF-416D-8F7D-B3FE7D50B62C}");
 
         JArray Event(string message, string user, string pipeline = null, string result = null) =>
-            SiteFixture.Commands(pipeline == null ? _site.PostEvent(MainScreen, message, null, user) : _site.Resume(MainScreen, pipeline, result, null, user));
+            SiteFixture.Commands(pipeline == null ? _site.PostEvent(SiteFixture.MainScreen, message, null, user) : _site.Resume(SiteFixture.MainScreen, pipeline, result, null, user));
 
         JArray Wizard(string page, string message, string user, string field = null, string value = null) =>
             SiteFixture.Commands(_site.PostEvent(page, message, field == null ? null : new Dictionary<string, string> { [field] = value }, user));
@@ -189,12 +187,7 @@ namespace Avtor.Tests
         // the given fields (Title and Price when none are given).
         string Export(string user, string id, string languages = "&la=en", params string[] fields)
         {
-            var dialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + Home;
-            _site.PostEvent(dialog, "OK_Click", new Dictionary<string, string>
-            {
-                ["__VIEWSTATE"] = "", ["FieldSetName"] = "set",
-                ["hhSelectedFields"] = string.Join("|", fields.Length == 0 ? new[] { Title, Price } : fields)
-            }, user);
+            _site.SaveFieldSet(user, "set", fields.Length == 0 ? new[] { Title, Price } : fields);
             return _site.Get("/sitecore/shell/Applications/Pivot/Service/ExportItems.aspx?db=master&fs=set&f=xml&id=" + id + languages, user).Body.TrimStart('\uFEFF');
         }
 

@@ -9,7 +9,6 @@ namespace Avtor.Tests
     // through their client pipelines, on a site of their own (they change the shipped items).
     public class ItemOperationTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
         const string About = "{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}";
         const string ProductA = "{F18D0413-C4B7-4CD1-BD11-5BDC4FF51DDF}";
         const string ProductB = "{F60801B6-3311-42AE-B06F-9A0490E1A544}";
@@ -25,13 +24,13 @@ namespace Avtor.Tests
 
         static string Screen(string root) => "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + root + "&db=master&la=en";
 
-        JArray Event(string message, string user = null) => SiteFixture.Commands(_site.PostEvent(Screen(Home), message, null, user));
+        JArray Event(string message, string user = null) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
 
         // Answers the pipeline that the previous response left waiting.
         JArray Answer(JArray previous, string result, string user = null)
         {
             var id = (string)previous.Last(c => (string)c["command"] == "SetPipeline")["value"];
-            return SiteFixture.Commands(_site.Resume(Screen(Home), id, result, null, user));
+            return SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, id, result, null, user));
         }
 
         // The tree under root after a refresh of the screen.
@@ -135,8 +134,8 @@ namespace Avtor.Tests
         [Fact]
         public void TransferToDatabase_OpensTheTransferWizardForTheItem()
         {
-            var url = Value(Event("hhpivot:transfertodatabase(id=" + Home + ")"), "ShowModalDialog");
-            Assert.Contains("xmlcontrol=TransferToDatabase&id=" + Home + "&la=en&db=master", url);
+            var url = Value(Event("hhpivot:transfertodatabase(id=" + SiteFixture.Home + ")"), "ShowModalDialog");
+            Assert.Contains("xmlcontrol=TransferToDatabase&id=" + SiteFixture.Home + "&la=en&db=master", url);
         }
 
         [Fact]
@@ -166,7 +165,7 @@ namespace Avtor.Tests
             Assert.Equal("You do not have permission to delete \"About\".", Value(Event("hhpivot:delete(id=" + About + ")", SiteFixture.Editor), "Alert"));
             Assert.Equal("You do not have permission to rename \"About\".", Value(Event("hhpivot:rename(id=" + About + ")", SiteFixture.Editor), "Alert"));
             Assert.Equal("You do not have permission to move \"About\".", Value(Event("hhpivot:moveto(id=" + About + ")", SiteFixture.Editor), "Alert"));
-            Assert.Contains("<span>About", Tree(Home));
+            Assert.Contains("<span>About", Tree(SiteFixture.Home));
         }
 
         [Fact]
@@ -174,7 +173,7 @@ namespace Avtor.Tests
         {
             const string row = "ItemFields_F60801B6331142AEB06F9A0490E1A544";
             Event("ShowWorkflow_Click", SiteFixture.Editor);
-            var table = (string)SiteFixture.Commands(_site.PostEvent(Screen(Home), "hhpivot:refreshscreen", null, SiteFixture.Editor)).First(c => (string)c["id"] == "FieldTable")["value"];
+            var table = (string)SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, SiteFixture.Editor)).First(c => (string)c["id"] == "FieldTable")["value"];
             Assert.Contains("value=\"{297A75AE-C48F-42D3-AE19-84BB685B2F27}\" id=\"WF_F60801B6331142AEB06F9A0490E1A544", table);
 
             var submit = "hhpivot:executeworkflow(id=" + ProductB + ",ver=1,la=en,cmd={297A75AE-C48F-42D3-AE19-84BB685B2F27})";

@@ -16,12 +16,9 @@ namespace Avtor.Tests
     [Collection("site")]
     public class LicenceTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
         const string Desktop = "/sitecore/shell/default.aspx";
-        const string EulaDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx";
         const string Manager = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageLicenses.aspx";
-        const string OpenPivot = "hhpivot:openpivot(id=" + Home + ")";
+        const string OpenPivot = "hhpivot:openpivot(id=" + SiteFixture.Home + ")";
 
         readonly SiteFixture _site;
 
@@ -36,9 +33,6 @@ namespace Avtor.Tests
             (string)commands.First(c => (string)c["command"] == command && (id == null || (string)c["id"] == id))["value"];
 
         static string PipelineOf(JArray commands) => Value(commands, "SetPipeline");
-
-        static void AgreeEula(SiteFixture site) =>
-            site.PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
 
         // A site of its own whose licence folder holds the given licence items as stored data.
         static SiteFixture WithLicences(string name, string items)
@@ -65,15 +59,15 @@ namespace Avtor.Tests
         [Fact]
         public void LicenceManagerCommand_HiddenFromEditors_OpensTheManagerForAdministrators()
         {
-            AgreeEula(_site);
+            _site.AgreeEula();
 
-            Assert.DoesNotContain("hhpivot:licensemanager", _site.Get(MainScreen, SiteFixture.Editor).Body);
-            Assert.Contains("hhpivot:licensemanager", _site.Get(MainScreen, SiteFixture.Admin).Body);
+            Assert.DoesNotContain("hhpivot:licensemanager", _site.Get(SiteFixture.MainScreen, SiteFixture.Editor).Body);
+            Assert.Contains("hhpivot:licensemanager", _site.Get(SiteFixture.MainScreen, SiteFixture.Admin).Body);
 
-            var opened = SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:licensemanager"));
+            var opened = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:licensemanager"));
             Assert.Equal(new[] { "ShowModalDialog", "SetPipeline" }, Names(opened));
             Assert.Equal(Manager, Value(opened, "ShowModalDialog"));
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, PipelineOf(opened), "undefined")));
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, PipelineOf(opened), "undefined")));
         }
 
         [Fact]
@@ -82,14 +76,14 @@ namespace Avtor.Tests
             var site = SiteFixture.Fresh("licence-eula");
 
             var eula = SiteFixture.Commands(site.PostEvent(Desktop, "hhpivot:licensemanager"));
-            Assert.Equal(EulaDialog, Value(eula, "ShowModalDialog"));
+            Assert.Equal(SiteFixture.EulaDialog, Value(eula, "ShowModalDialog"));
             var refused = SiteFixture.Commands(site.Resume(Desktop, PipelineOf(eula), "undefined"));
             Assert.Equal("Please agree to the EULA before using Avtor.", Value(refused, "Alert"));
             Assert.Equal(new[] { "Alert" }, Names(refused));
 
             eula = SiteFixture.Commands(site.PostEvent(Desktop, "hhpivot:licensemanager"));
-            Assert.Equal(EulaDialog, Value(eula, "ShowModalDialog"));
-            AgreeEula(site);
+            Assert.Equal(SiteFixture.EulaDialog, Value(eula, "ShowModalDialog"));
+            site.AgreeEula();
             var manager = SiteFixture.Commands(site.Resume(Desktop, PipelineOf(eula), "agreed"));
             Assert.Equal(Manager, Value(manager, "ShowModalDialog"));
 
@@ -183,7 +177,7 @@ namespace Avtor.Tests
         [Fact]
         public void About_ShowsTheFileVersionAndNoLicences_OkCloses()
         {
-            Assert.Equal("hhPivot.showAboutWindow();", Value(SiteFixture.Commands(_site.PostEvent(MainScreen, "hhpivot:about")), "Eval"));
+            Assert.Equal("hhPivot.showAboutWindow();", Value(SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:about")), "Eval"));
 
             var about = _site.Get(Desktop + "?xmlcontrol=AboutAvtor").Body;
             var version = FileVersionInfo.GetVersionInfo(Path.Combine(Site.BinDir, "Cyrebex.Avtor.UI.dll")).FileVersion;

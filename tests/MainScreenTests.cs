@@ -11,10 +11,7 @@ namespace Avtor.Tests
     [Collection("site")]
     public class MainScreenTests
     {
-        const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}", HomeShort = "5FD90421A10A4E8E8C4E1936307617B8";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
-        const string EulaDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx";
-        const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx?cid=" + Home;
+        const string HomeShort = "5FD90421A10A4E8E8C4E1936307617B8";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Published = "{F3FDEAFB-0738-4BC5-ABA5-349E194E288A}";
         const string Tags = "{D07447ED-EC6A-4371-AA89-E63C7C8FEF92}";
         const string LockStatus = "{DD170F1E-B69D-4F1A-8F5E-C5D7B2C364F3}";
@@ -24,7 +21,7 @@ namespace Avtor.Tests
         public MainScreenTests(SiteFixture site)
         {
             _site = site;
-            Agree(site);
+            site.AgreeEula();
         }
 
         [Fact]
@@ -40,7 +37,7 @@ namespace Avtor.Tests
             Assert.Contains("<span>Product A</span>", tree); // Home > Products > Product A: two levels deep
             Assert.Contains("id=\"noFieldSet\"", Html(empty, "FieldTable"));
 
-            AddFieldSet(user, "ms-main", Title, Published, Tags);
+            _site.SaveFieldSet(user, "ms-main", Title, Published, Tags);
             var table = Html(Event("hhpivot:refreshscreen", user), "FieldTable");
             Assert.DoesNotContain("noFieldSet", table);
             Assert.Equal(new[] { "Content.Title", "Data.Published", "Data.Tags" }, Columns(table));
@@ -54,7 +51,7 @@ namespace Avtor.Tests
         public void Ribbon_ShowsEachCommandWithItsState_DisabledUntilTheEulaIsAgreed()
         {
             var fresh = SiteFixture.Fresh("ribbon");
-            var before = Buttons(Html(SiteFixture.Commands(fresh.PostEvent(MainScreen, "hhpivot:refreshscreen")), "Ribbon"));
+            var before = Buttons(Html(SiteFixture.Commands(fresh.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen")), "Ribbon"));
             Assert.Equal("disabled", before["Add a field set"]);
             Assert.Equal("disabled", before["About Avtor Pivot"]);
             Assert.Equal("ShowWorkflow_Click", before["Show workflow commands"]); // its state skips the EULA check
@@ -79,7 +76,7 @@ namespace Avtor.Tests
             Assert.Contains("hhSearchRibbonGallery", ribbon);
             Assert.Equal("hhpivot:licensemanager", Buttons(Html(Event("hhpivot:refreshscreen", SiteFixture.Admin), "Ribbon"))["Manage licences"]);
 
-            AddFieldSet(user, "ms-ribbon", Title);
+            _site.SaveFieldSet(user, "ms-ribbon", Title);
             Assert.Equal("hhpivot:managefieldset", Buttons(Html(Event("hhpivot:refreshscreen", user), "Ribbon"))["Edit the current field set"]);
         }
 
@@ -87,7 +84,7 @@ namespace Avtor.Tests
         public void ViewToggles_PersistForTheUser_AndTheRefreshShowsThem()
         {
             const string user = @"sitecore\ms-toggles";
-            AddFieldSet(user, "ms-toggles", Title, Published);
+            _site.SaveFieldSet(user, "ms-toggles", Title, Published);
 
             Assert.Equal("down", Buttons(Html(Event("CheckInOnSave_Click", user), "Ribbon"))["Check items in when saving"]);
             var count = Event("ShowCharacterCount_Click", user);
@@ -96,11 +93,11 @@ namespace Avtor.Tests
 
             // Unsaved edits: the toggle first asks the client to save, and "cancel" leaves it off.
             var modified = new Dictionary<string, string> { ["__MODIFIED"] = "1" };
-            var asked = SiteFixture.Commands(_site.PostEvent(MainScreen, "ShowWorkflow_Click", modified, user));
+            var asked = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "ShowWorkflow_Click", modified, user));
             Assert.Equal("hhPivot.saveIfModified(request)", (string)asked[0]["value"]);
-            Assert.Empty(SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "cancel", modified, user)));
-            asked = SiteFixture.Commands(_site.PostEvent(MainScreen, "ShowWorkflow_Click", modified, user));
-            var saved = SiteFixture.Commands(_site.Resume(MainScreen, Pipeline(asked), "no", modified, user));
+            Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "cancel", modified, user)));
+            asked = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "ShowWorkflow_Click", modified, user));
+            var saved = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "no", modified, user));
             Assert.Equal(new[] { "hhPivot.softRefreshPage()", "hhPivot.hideBusyIndicator();" }, saved.Skip(saved.Count - 2).Select(c => (string)c["value"]));
 
             var raw = Event("ShowRawValues_Click", user);
@@ -152,7 +149,7 @@ namespace Avtor.Tests
                 "Item Links", "Items linked to this", "Items this links to", "Duplicate", "-", "Delete", "Rename",
                 "Copying", "Copy To", "Move To", "Transfer to Database"
             }, entries);
-            var clicks = Regex.Matches(menu, "postEvent\\(this,event,&#39;([a-z:]+)\\(id=" + Regex.Escape(Home) + "\\)").Cast<Match>().Select(m => m.Groups[1].Value);
+            var clicks = Regex.Matches(menu, "postEvent\\(this,event,&#39;([a-z:]+)\\(id=" + Regex.Escape(SiteFixture.Home) + "\\)").Cast<Match>().Select(m => m.Groups[1].Value);
             Assert.Equal(new[]
             {
                 "hhpivot:new", "hhpivot:addfromtemplate", "hhpivot:addfieldset", "hhpivot:managefieldset", "hhpivot:referringitems",
@@ -188,26 +185,12 @@ namespace Avtor.Tests
         [Fact]
         public void FirstRender_StopsAtTheLicenceCheck_BeforeTheDefaultsScript()
         {
-            var page = _site.Get(MainScreen, @"sitecore\ms-first").Body;
+            var page = _site.Get(SiteFixture.MainScreen, @"sitecore\ms-first").Body;
             Assert.Contains("The number of licenses does not allow this user access", page);
             Assert.Contains("<script type=\"text/javascript\"></script>", page); // showCharacterCount is written only behind the check
         }
 
-        static void Agree(SiteFixture site) =>
-            site.PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
-
-        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(MainScreen, message, null, user));
-
-        // Saves a set in the ManageFieldSet dialog, as the user does; the saved set becomes the selected one.
-        void AddFieldSet(string user, string name, params string[] fields)
-        {
-            var viewState = Regex.Match(_site.Get(FieldSetDialog, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            var saved = SiteFixture.Commands(_site.PostEvent(FieldSetDialog, "OK_Click", new Dictionary<string, string>
-            {
-                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = name, ["hhSelectedFields"] = string.Join("|", fields)
-            }, user));
-            Assert.Equal("SetDialogValue", (string)saved[0]["command"]);
-        }
+        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
 
         static string Html(JArray commands, string id) =>
             (string)commands.Single(c => (string)c["command"] == "SetInnerHtml" && (string)c["id"] == id)["value"];

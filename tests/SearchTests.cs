@@ -12,7 +12,6 @@ namespace Avtor.Tests
     public class SearchTests
     {
         const string Execute = "/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=";
-        const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root={5FD90421-A10A-4E8E-8C4E-1936307617B8}&db=master&la=en";
         const string Root = "11111111111111111111111111111111", Content = "0DE95AE441AB4D019EB067441B7C2450";
         const string Home = "5FD90421A10A4E8E8C4E1936307617B8";
         const string About = "93036E8E6E304CD390AF8EFEF75ECCDA";
@@ -41,7 +40,7 @@ namespace Avtor.Tests
         static string Guid(string shortId) => System.Guid.ParseExact(shortId, "N").ToString();
 
         JArray Event(string message, string source = null) =>
-            SiteFixture.Commands(_site.PostEvent(MainScreen, message, source == null ? null : new Dictionary<string, string> { ["__SOURCE"] = source }));
+            SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, source == null ? null : new Dictionary<string, string> { ["__SOURCE"] = source }));
 
         [Fact]
         public void QueryItems_FindsEveryItemWhoseTextMatches_WithItsParents_IgnoringFiltersShorterThanThree()

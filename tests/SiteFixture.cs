@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Avtor.Host;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -19,6 +20,10 @@ namespace Avtor.Tests
     {
         public const string Admin = @"sitecore\admin";
         public const string Editor = @"sitecore\editor";
+        public const string Home = "{5FD90421-A10A-4E8E-8C4E-1936307617B8}";
+        public const string MainScreen = "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + Home + "&db=master&la=en";
+        public const string EulaDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.Eula.aspx";
+        public const string FieldSetDialog = "/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx";
 
         // Beside the build output, so that builds in other folders keep sites of their own.
         static readonly string SiteDir = Path.Combine(Site.BinDir, "avtor-tests");
@@ -68,6 +73,22 @@ namespace Avtor.Tests
             form["__PIPELINE"] = pipelineId;
             form["__RESULT"] = result;
             return Post(url, form, user);
+        }
+
+        // Most screens need the EULA agreed first.
+        public void AgreeEula() => PostEvent(EulaDialog, "OK_Click", new Dictionary<string, string> { ["EulaAgree"] = "1" });
+
+        // Saves the user's field set through the ManageFieldSet dialog on Home, as the browser posts it
+        // (view state from its first render); the saved set becomes the user's selected one.
+        public void SaveFieldSet(string user, string name, params string[] fieldIDs)
+        {
+            var url = FieldSetDialog + "?cid=" + Home;
+            var viewState = Regex.Match(Get(url, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
+            var saved = Commands(PostEvent(url, "OK_Click", new Dictionary<string, string>
+            {
+                ["__VIEWSTATE"] = viewState, ["FieldSetName"] = name, ["hhSelectedFields"] = string.Join("|", fieldIDs)
+            }, user));
+            Assert.Equal("SetDialogValue", (string)saved[0]["command"]);
         }
 
         // The Sheer commands of an event response: [{"command":"Alert","value":"..."}, ...].
