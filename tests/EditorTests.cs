@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -346,12 +347,6 @@ namespace Avtor.Tests
 
         static string[] Commands(JArray answer) => answer.Select(c => (string)c["command"]).ToArray();
 
-        // The last value the answer sets on a client element.
-        static string Attribute(JArray answer, string id) =>
-            (string)answer.Last(c => (string)c["command"] == "SetAttribute" && (string)c["id"] == id && (string)c["name"] == "value")["value"];
-
-        static string Pipeline(JArray answer) => (string)answer.First(c => (string)c["command"] == "SetPipeline")["value"];
-
         static string Cell(string table, string item, string field) =>
             Regex.Match(table, "<td id=\"Field_" + item + "_" + S(field) + "\".*?(?=<td id=\"Field_|</tr>)", RegexOptions.Singleline).Value;
 
@@ -362,8 +357,5 @@ namespace Avtor.Tests
             site.SaveFieldSet(user, user, fields);
             return Html(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
         }
-
-        static string Html(JArray commands, string id) =>
-            (string)commands.Single(c => (string)c["command"] == "SetInnerHtml" && (string)c["id"] == id)["value"];
     }
 }

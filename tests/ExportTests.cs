@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Sitecore.Web.UI.Sheer;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -34,12 +35,12 @@ namespace Avtor.Tests
         public void Command_IsDisabledAndIdleWithoutASet_ElseOpensTheDialogForItemLanguageAndSet()
         {
             Assert.Contains("scRibbonToolbarButtonDisabled\" href=\"#\" title=\"Export the items\"", Ribbon(@"sitecore\ex-noset"));
-            Assert.Empty(Event("hhpivot:exportitems", @"sitecore\ex-noset"));
+            Assert.Empty(_site.Event("hhpivot:exportitems", @"sitecore\ex-noset"));
 
             const string user = @"sitecore\ex-command";
             _site.SaveFieldSet(user, "set", Title);
             Assert.Contains("postEvent(this,event,&#39;hhpivot:exportitems&#39;)", Ribbon(user));
-            var opened = Event("hhpivot:exportitems", user);
+            var opened = _site.Event("hhpivot:exportitems", user);
             Assert.Equal(Dialog + "?id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d&db=master&la=en&fs=set", Url(opened));
             Assert.Equal("SetPipeline", (string)opened.Last()["command"]);
         }
@@ -58,7 +59,7 @@ namespace Avtor.Tests
             Assert.Equal("hhPivot.exportItems('./Pivot/Service/ExportItems.aspx?db=master&id=%7b5FD90421-A10A-4E8E-8C4E-1936307617B8%7d&la=en%2cde&fs=set&__checkmodified=1&f=xml&ex=1','xml');",
                 (string)download.Single()["value"]);
 
-            var closed = Event("hhpivot:exportitems", user);
+            var closed = _site.Event("hhpivot:exportitems", user);
             Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(closed), "undefined", null, user)));
         }
 
@@ -138,12 +139,6 @@ namespace Avtor.Tests
             Assert.DoesNotContain("<Language>", one);
         }
 
-        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
-
-        string Ribbon(string user) => (string)Event("hhpivot:refreshscreen", user).First(c => (string)c["id"] == "Ribbon")["value"];
-
-        static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
-
-        static string Pipeline(JArray commands) => (string)commands.First(c => (string)c["command"] == "SetPipeline")["value"];
+        string Ribbon(string user) => (string)_site.Event("hhpivot:refreshscreen", user).First(c => (string)c["id"] == "Ribbon")["value"];
     }
 }

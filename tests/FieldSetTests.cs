@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -176,11 +177,6 @@ namespace Avtor.Tests
 
         string Html(string id) =>
             (string)SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen")).First(c => (string)c["id"] == id)["value"];
-
-        static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
-
-        // The pipeline left waiting is the first one the response names.
-        static string Pipeline(JArray commands) => (string)commands.First(c => (string)c["command"] == "SetPipeline")["value"];
 
         static string Alert(JArray commands) => (string)commands.Single(c => (string)c["command"] == "Alert")["value"];
     }

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -195,12 +196,5 @@ namespace Avtor.Tests
         static string Counts(JArray commands) =>
             string.Join(" ", new[] { "ItemInImport", "ItemUpdated", "UnchangedItems", "SkippedItems" }
                 .Select(id => (string)commands.Single(c => (string)c["command"] == "SetInnerHtml" && (string)c["id"] == id)["value"]));
-
-        static string Attribute(JArray commands, string id, string name) =>
-            (string)commands.Single(c => (string)c["command"] == "SetAttribute" && (string)c["id"] == id && (string)c["name"] == name)["value"];
-
-        static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
-
-        static string Pipeline(JArray commands) => (string)commands.First(c => (string)c["command"] == "SetPipeline")["value"];
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -24,8 +25,6 @@ namespace Avtor.Tests
 
         static string Screen(string root) => "/sitecore/shell/Applications/Pivot/Default.aspx?root=" + root + "&db=master&la=en";
 
-        JArray Event(string message, string user = null) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
-
         // Answers the pipeline that the previous response left waiting.
         JArray Answer(JArray previous, string result, string user = null)
         {
@@ -44,7 +43,7 @@ namespace Avtor.Tests
         [Fact]
         public void Delete_ConfirmsWithSubItemsNote_AsksToBreakLinks_ThenRecyclesAndRemovesTheRows()
         {
-            var confirm = Event("hhpivot:delete(id=" + Tags + ")");
+            var confirm = _site.Event("hhpivot:delete(id=" + Tags + ")");
             Assert.Equal("Are you sure you want to delete \"Tags\"?\n\nThis item has sub-items which will also be deleted if you delete this item.", Value(confirm, "Confirm"));
 
             var links = Answer(confirm, "yes");
@@ -58,12 +57,12 @@ namespace Avtor.Tests
         [Fact]
         public void Delete_StopsAtEmptyId_UsedTemplate_AndDeclinedLanguage()
         {
-            Assert.Contains("could not be found", Value(Event("hhpivot:delete(id=)"), "Alert"));
+            Assert.Contains("could not be found", Value(_site.Event("hhpivot:delete(id=)"), "Alert"));
 
-            var template = Answer(Event("hhpivot:delete(id=" + SampleItem + ")"), "yes");
+            var template = Answer(_site.Event("hhpivot:delete(id=" + SampleItem + ")"), "yes");
             Assert.Equal("The \"Sample Item\" template is used by at least one item.\n\nDelete all the items that are based on this template first.", Value(template, "Alert"));
 
-            var language = Answer(Event("hhpivot:delete(id={FDA008DA-6246-4873-A7DD-D1B111F2864B})"), "yes");
+            var language = Answer(_site.Event("hhpivot:delete(id={FDA008DA-6246-4873-A7DD-D1B111F2864B})"), "yes");
             Assert.StartsWith("You are about to delete the \"German [de]\" language.", Value(language, "Confirm"));
             Assert.Empty(Answer(language, "no"));
             Assert.Contains("<span>de", Tree("{0FE459C8-A4A8-46B9-BD9C-F205BF6BF3C9}"));
@@ -72,7 +71,7 @@ namespace Avtor.Tests
         [Fact]
         public void Rename_AsksAgainForBlankName_RenamesAndUpdatesTheCaption()
         {
-            var input = Event("hhpivot:rename(id=" + Colors + ")");
+            var input = _site.Event("hhpivot:rename(id=" + Colors + ")");
             Assert.Equal("Colors", (string)input.First(c => (string)c["command"] == "Input")["default"]);
 
             var again = Answer(input, "   ");
@@ -86,7 +85,7 @@ namespace Avtor.Tests
         [Fact]
         public void Duplicate_AsksForTheNameAndAddsTheCopyBesideTheItem()
         {
-            var input = Event("hhpivot:duplicate(id=" + ProductA + ")");
+            var input = _site.Event("hhpivot:duplicate(id=" + ProductA + ")");
             Assert.Equal("Copy of Product A", (string)input.First(c => (string)c["command"] == "Input")["default"]);
 
             var done = Answer(input, "Product A2");
@@ -97,7 +96,7 @@ namespace Avtor.Tests
         [Fact]
         public void CopyTo_CopiesUnderTheChosenParentAsCopyOf()
         {
-            var dialog = Event("hhpivot:copyto(id={4ABCA3EC-6F92-4998-907E-002342DD1BDB})");
+            var dialog = _site.Event("hhpivot:copyto(id={4ABCA3EC-6F92-4998-907E-002342DD1BDB})");
             Assert.StartsWith("/sitecore/shell/Applications/Dialogs/Copy to.aspx?fo=", Value(dialog, "ShowModalDialog"));
 
             var done = Answer(dialog, Colors);
@@ -110,9 +109,9 @@ namespace Avtor.Tests
         [Fact]
         public void MoveTo_MovesUnderTheChosenParent_AndAClosedDialogMovesNothing()
         {
-            Assert.Empty(Answer(Event("hhpivot:moveto(id=" + Carrot + ")"), "undefined"));
+            Assert.Empty(Answer(_site.Event("hhpivot:moveto(id=" + Carrot + ")"), "undefined"));
 
-            var dialog = Event("hhpivot:moveto(id=" + Carrot + ")");
+            var dialog = _site.Event("hhpivot:moveto(id=" + Carrot + ")");
             Assert.StartsWith("/sitecore/shell/Applications/Dialogs/Move to.aspx?fo=", Value(dialog, "ShowModalDialog"));
 
             var done = Answer(dialog, Fruit);
@@ -124,7 +123,7 @@ namespace Avtor.Tests
         [Fact]
         public void AddFromTemplate_CreatesTheItemUnderTheChosenParent()
         {
-            var dialog = Event("hhpivot:addfromtemplate(id=" + Music + ")");
+            var dialog = _site.Event("hhpivot:addfromtemplate(id=" + Music + ")");
             Assert.Contains("xmlcontrol=AddFromTemplate", Value(dialog, "ShowModalDialog"));
 
             Answer(dialog, SampleItem + ",Jazz");
@@ -134,14 +133,14 @@ namespace Avtor.Tests
         [Fact]
         public void TransferToDatabase_OpensTheTransferWizardForTheItem()
         {
-            var url = Value(Event("hhpivot:transfertodatabase(id=" + SiteFixture.Home + ")"), "ShowModalDialog");
+            var url = Value(_site.Event("hhpivot:transfertodatabase(id=" + SiteFixture.Home + ")"), "ShowModalDialog");
             Assert.Contains("xmlcontrol=TransferToDatabase&id=" + SiteFixture.Home + "&la=en&db=master", url);
         }
 
         [Fact]
         public void ContextMenu_DisablesRenameAndMoveForItemsLockedByOthersOrWithoutRights()
         {
-            string Menu(string id, string user) => Value(Event("Tree_ContextMenu(\"Tree_Node_" + id.Trim('{', '}').Replace("-", "") + "\")", user), "ShowContextMenu");
+            string Menu(string id, string user) => Value(_site.Event("Tree_ContextMenu(\"Tree_Node_" + id.Trim('{', '}').Replace("-", "") + "\")", user), "ShowContextMenu");
             const string rename = "id=\"M4244B3A84D2545319CC077B97EF3E59C\" class=\"scMenuItem";
             const string move = "id=\"M5C4F238C9795430F997E6E8AD358D988\" class=\"scMenuItem";
 
@@ -162,9 +161,9 @@ namespace Avtor.Tests
         [Fact]
         public void Operations_WithoutTheRight_AnswerTheirAlertAndChangeNothing()
         {
-            Assert.Equal("You do not have permission to delete \"About\".", Value(Event("hhpivot:delete(id=" + About + ")", SiteFixture.Editor), "Alert"));
-            Assert.Equal("You do not have permission to rename \"About\".", Value(Event("hhpivot:rename(id=" + About + ")", SiteFixture.Editor), "Alert"));
-            Assert.Equal("You do not have permission to move \"About\".", Value(Event("hhpivot:moveto(id=" + About + ")", SiteFixture.Editor), "Alert"));
+            Assert.Equal("You do not have permission to delete \"About\".", Value(_site.Event("hhpivot:delete(id=" + About + ")", SiteFixture.Editor), "Alert"));
+            Assert.Equal("You do not have permission to rename \"About\".", Value(_site.Event("hhpivot:rename(id=" + About + ")", SiteFixture.Editor), "Alert"));
+            Assert.Equal("You do not have permission to move \"About\".", Value(_site.Event("hhpivot:moveto(id=" + About + ")", SiteFixture.Editor), "Alert"));
             Assert.Contains("<span>About", Tree(SiteFixture.Home));
         }
 
@@ -172,30 +171,30 @@ namespace Avtor.Tests
         public void Workflow_RowListsTheStateCommands_AndACommandMovesTheItemOn()
         {
             const string row = "ItemFields_F60801B6331142AEB06F9A0490E1A544";
-            Event("ShowWorkflow_Click", SiteFixture.Editor);
+            _site.Event("ShowWorkflow_Click", SiteFixture.Editor);
             var table = (string)SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, SiteFixture.Editor)).First(c => (string)c["id"] == "FieldTable")["value"];
             Assert.Contains("value=\"{297A75AE-C48F-42D3-AE19-84BB685B2F27}\" id=\"WF_F60801B6331142AEB06F9A0490E1A544", table);
 
             var submit = "hhpivot:executeworkflow(id=" + ProductB + ",ver=1,la=en,cmd={297A75AE-C48F-42D3-AE19-84BB685B2F27})";
-            var done = Event(submit, SiteFixture.Editor);
+            var done = _site.Event(submit, SiteFixture.Editor);
             var outer = done.First(c => (string)c["command"] == "SetOuterHtml");
             Assert.Equal(row, (string)outer["id"]);
             Assert.Contains("{FF962CEE-B896-4BA0-8463-0BD27D3B7715}", (string)outer["value"]);
             Assert.DoesNotContain("{297A75AE-C48F-42D3-AE19-84BB685B2F27}", (string)outer["value"]);
 
-            Assert.Equal("The workflow command is not available in the item's current state.", Value(Event(submit, SiteFixture.Editor), "Alert"));
+            Assert.Equal("The workflow command is not available in the item's current state.", Value(_site.Event(submit, SiteFixture.Editor), "Alert"));
         }
 
         [Fact]
         public void SelectLanguage_SwitchesTheItemLanguage_AndIgnoresAnUnknownOne()
         {
-            var switched = Event("hhpivot:selectlanguage(language=de)");
+            var switched = _site.Event("hhpivot:selectlanguage(language=de)");
             var la = switched.First(c => (string)c["command"] == "SetAttribute");
             Assert.Equal(new[] { "la", "value", "de" }, new[] { (string)la["id"], (string)la["name"], (string)la["value"] });
             Assert.Contains("<option value=\"de\" selected=\"selected\">", Value(switched, "SetInnerHtml"));
             Assert.Contains("hhPivot.softRefreshPage()", switched.Select(c => (string)c["value"]));
 
-            Assert.Equal(new[] { "SetPipeline" }, Names(Event("hhpivot:selectlanguage(language=de-DE)")));
+            Assert.Equal(new[] { "SetPipeline" }, Names(_site.Event("hhpivot:selectlanguage(language=de-DE)")));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Avtor.Tests.SiteFixture;
 
 namespace Avtor.Tests
 {
@@ -28,7 +29,7 @@ namespace Avtor.Tests
         public void Refresh_RendersTreeTableAndRibbon_WithOneEditorPerFieldOfTheSelectedSet()
         {
             const string user = @"sitecore\ms-refresh";
-            var empty = Event("hhpivot:refreshscreen", user);
+            var empty = _site.Event("hhpivot:refreshscreen", user);
             Assert.Equal(new[] { "Eval", "Redraw", "SetInnerHtml", "Eval", "SetInnerHtml", "SetInnerHtml", "Eval" }, empty.Select(c => (string)c["command"]));
             Assert.Equal(new[] { "Ribbon", "ContentTree", "FieldTable" }, empty.Where(c => (string)c["command"] == "SetInnerHtml").Select(c => (string)c["id"]));
             Assert.Equal("hhPivot.onReload()", (string)empty.Last()["value"]);
@@ -38,7 +39,7 @@ namespace Avtor.Tests
             Assert.Contains("id=\"noFieldSet\"", Html(empty, "FieldTable"));
 
             _site.SaveFieldSet(user, "ms-main", Title, Published, Tags);
-            var table = Html(Event("hhpivot:refreshscreen", user), "FieldTable");
+            var table = Html(_site.Event("hhpivot:refreshscreen", user), "FieldTable");
             Assert.DoesNotContain("noFieldSet", table);
             Assert.Equal(new[] { "Content.Title", "Data.Published", "Data.Tags" }, Columns(table));
             var product = "FieldEditor_F18D0413C4B74CD1BD115BDC4FF51DDF_";
@@ -57,7 +58,7 @@ namespace Avtor.Tests
             Assert.Equal("ShowWorkflow_Click", before["Show workflow commands"]); // its state skips the EULA check
 
             const string user = @"sitecore\ms-ribbon";
-            var ribbon = Html(Event("hhpivot:refreshscreen", user), "Ribbon");
+            var ribbon = Html(_site.Event("hhpivot:refreshscreen", user), "Ribbon");
             var buttons = Buttons(ribbon);
             Assert.Equal(new[]
             {
@@ -74,10 +75,10 @@ namespace Avtor.Tests
             Assert.Contains("id=\"FieldSetsHolder\"", ribbon);
             Assert.Contains("class=\"hhPivotSelectLanguage\"", ribbon);
             Assert.Contains("hhSearchRibbonGallery", ribbon);
-            Assert.Equal("hhpivot:licensemanager", Buttons(Html(Event("hhpivot:refreshscreen", SiteFixture.Admin), "Ribbon"))["Manage licences"]);
+            Assert.Equal("hhpivot:licensemanager", Buttons(Html(_site.Event("hhpivot:refreshscreen", SiteFixture.Admin), "Ribbon"))["Manage licences"]);
 
             _site.SaveFieldSet(user, "ms-ribbon", Title);
-            Assert.Equal("hhpivot:managefieldset", Buttons(Html(Event("hhpivot:refreshscreen", user), "Ribbon"))["Edit the current field set"]);
+            Assert.Equal("hhpivot:managefieldset", Buttons(Html(_site.Event("hhpivot:refreshscreen", user), "Ribbon"))["Edit the current field set"]);
         }
 
         [Fact]
@@ -86,8 +87,8 @@ namespace Avtor.Tests
             const string user = @"sitecore\ms-toggles";
             _site.SaveFieldSet(user, "ms-toggles", Title, Published);
 
-            Assert.Equal("down", Buttons(Html(Event("CheckInOnSave_Click", user), "Ribbon"))["Check items in when saving"]);
-            var count = Event("ShowCharacterCount_Click", user);
+            Assert.Equal("down", Buttons(Html(_site.Event("CheckInOnSave_Click", user), "Ribbon"))["Check items in when saving"]);
+            var count = _site.Event("ShowCharacterCount_Click", user);
             Assert.Equal("hhPivot.showCharacterCount(true)", (string)count.Last()["value"]);
             Assert.Equal("down", Buttons(Html(count, "Ribbon"))["Show character counts"]);
 
@@ -100,9 +101,9 @@ namespace Avtor.Tests
             var saved = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(asked), "no", modified, user));
             Assert.Equal(new[] { "hhPivot.softRefreshPage()", "hhPivot.hideBusyIndicator();" }, saved.Skip(saved.Count - 2).Select(c => (string)c["value"]));
 
-            var raw = Event("ShowRawValues_Click", user);
+            var raw = _site.Event("ShowRawValues_Click", user);
             Assert.Equal("down", Buttons(Html(raw, "Ribbon"))["Show raw values"]);
-            var refreshed = Event("hhpivot:refreshscreen", user);
+            var refreshed = _site.Event("hhpivot:refreshscreen", user);
             var table = Html(refreshed, "FieldTable");
             Assert.Contains("<th id=\"FieldTable_Workflow\"", table);
             Assert.Contains("name=\"WF_F60801B6331142AEB06F9A0490E1A544\"", table); // Product B's workflow command
@@ -111,8 +112,8 @@ namespace Avtor.Tests
             Assert.Equal(new[] { "down", "down", "down", "down" }, new[] { "Check items in when saving", "Show workflow commands", "Show character counts", "Show raw values" }
                 .Select(b => Buttons(Html(refreshed, "Ribbon"))[b]));
 
-            Event("ShowWorkflow_Click", user);
-            Assert.DoesNotContain("FieldTable_Workflow", Html(Event("hhpivot:refreshscreen", user), "FieldTable"));
+            _site.Event("ShowWorkflow_Click", user);
+            Assert.DoesNotContain("FieldTable_Workflow", Html(_site.Event("hhpivot:refreshscreen", user), "FieldTable"));
         }
 
         [Fact]
@@ -129,7 +130,7 @@ namespace Avtor.Tests
             };
             foreach (var message in expected)
             {
-                var command = Assert.Single(Event(message.Key, @"sitecore\ms-help"));
+                var command = Assert.Single(_site.Event(message.Key, @"sitecore\ms-help"));
                 Assert.Equal("Eval", (string)command["command"]);
                 Assert.Equal(message.Value, (string)command["value"]);
             }
@@ -138,7 +139,7 @@ namespace Avtor.Tests
         [Fact]
         public void TreeContextMenu_KeepsTheServedCommandsAsPivotOnes_AndAddsFieldSetsAndLinks()
         {
-            var command = Assert.Single(Event("Tree_ContextMenu(\"Tree_Node_" + HomeShort + "\")", @"sitecore\ms-menu"));
+            var command = Assert.Single(_site.Event("Tree_ContextMenu(\"Tree_Node_" + HomeShort + "\")", @"sitecore\ms-menu"));
             Assert.Equal("ShowContextMenu", (string)command["command"]);
             var menu = (string)command["value"];
             var entries = Regex.Matches(menu, "scMenuItemCaption\">([^<]*)<|class=\"scMenuDivider\"").Cast<Match>()
@@ -158,28 +159,28 @@ namespace Avtor.Tests
             }, clicks);
             Assert.DoesNotContain("item:", menu);
 
-            Assert.Empty(Event("Tree_ContextMenu(\"Tree_Node_00000000000000000000000000000001\")", @"sitecore\ms-menu")); // no such item
+            Assert.Empty(_site.Event("Tree_ContextMenu(\"Tree_Node_00000000000000000000000000000001\")", @"sitecore\ms-menu")); // no such item
         }
 
         [Fact]
         public void Gutter_ListsTheRenderers_AndTogglesOneForTheUser()
         {
             const string user = @"sitecore\ms-gutter";
-            var menu = (string)Assert.Single(Event("Gutter_ContextMenu", user))["value"];
+            var menu = (string)Assert.Single(_site.Event("Gutter_ContextMenu", user))["value"];
             Assert.Contains("<span class=\"scMenuItemCaption\">Lock Status</span>", menu);
             Assert.Contains("<span class=\"scMenuItemCaption\">Workflow State</span>", menu);
             Assert.Contains("postEvent(this,event,&#39;Gutter_Refresh&#39;)", menu);
             Assert.DoesNotContain("scMenuItemChecked", menu);
 
-            var toggled = Assert.Single(Event("SetGutterRenderer(\"" + LockStatus + "\")", user));
+            var toggled = Assert.Single(_site.Event("SetGutterRenderer(\"" + LockStatus + "\")", user));
             Assert.Equal("hhPivot.redrawGutters()", (string)toggled["value"]);
-            var checkedItem = Regex.Match((string)Event("Gutter_ContextMenu", user)[0]["value"], "<li id=\"M[0-9A-F]+\" class=\"scMenuItem scMenuItemChecked\"[^>]*>.*?Caption\">([^<]*)");
+            var checkedItem = Regex.Match((string)_site.Event("Gutter_ContextMenu", user)[0]["value"], "<li id=\"M[0-9A-F]+\" class=\"scMenuItem scMenuItemChecked\"[^>]*>.*?Caption\">([^<]*)");
             Assert.Equal("Lock Status", checkedItem.Groups[1].Value);
-            Assert.DoesNotContain("scMenuItemChecked", (string)Event("Gutter_ContextMenu", @"sitecore\ms-gutter-other")[0]["value"]);
+            Assert.DoesNotContain("scMenuItemChecked", (string)_site.Event("Gutter_ContextMenu", @"sitecore\ms-gutter-other")[0]["value"]);
 
-            Event("SetGutterRenderer(\"" + LockStatus + "\")", user);
-            Assert.DoesNotContain("scMenuItemChecked", (string)Event("Gutter_ContextMenu", user)[0]["value"]);
-            Assert.Equal("hhPivot.redrawGutters()", (string)Assert.Single(Event("Gutter_Refresh", user))["value"]);
+            _site.Event("SetGutterRenderer(\"" + LockStatus + "\")", user);
+            Assert.DoesNotContain("scMenuItemChecked", (string)_site.Event("Gutter_ContextMenu", user)[0]["value"]);
+            Assert.Equal("hhPivot.redrawGutters()", (string)Assert.Single(_site.Event("Gutter_Refresh", user))["value"]);
         }
 
         [Fact]
@@ -190,11 +191,6 @@ namespace Avtor.Tests
             Assert.Contains("<script type=\"text/javascript\"></script>", page); // showCharacterCount is written only behind the check
         }
 
-        JArray Event(string message, string user) => SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, message, null, user));
-
-        static string Html(JArray commands, string id) =>
-            (string)commands.Single(c => (string)c["command"] == "SetInnerHtml" && (string)c["id"] == id)["value"];
-
         static string[] Columns(string table) =>
             Regex.Matches(table, "<th id=\"FieldName_[^>]*>([^<]*)</th>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
@@ -203,7 +199,5 @@ namespace Avtor.Tests
             Regex.Matches(ribbon, "<a id=\"B\\w+\" class=\"([^\"]*)\" href=\"#\" title=\"([^\"]*)\"(?: onclick=\"[^\"]*postEvent\\(this,event,&#39;([^&]*)&#39;\\)\")?")
                 .Cast<Match>().ToDictionary(m => m.Groups[2].Value, m => m.Groups[1].Value.Contains("Disabled") ? "disabled"
                     : m.Groups[1].Value.Contains("ButtonDown") ? "down" : m.Groups[3].Value);
-
-        static string Pipeline(JArray commands) => (string)commands.First(c => (string)c["command"] == "SetPipeline")["value"];
     }
 }

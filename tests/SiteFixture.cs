@@ -44,7 +44,7 @@ namespace Avtor.Tests
             return host;
         });
 
-        // Cookies the site has set (session id ...), sent back with every request until NewSession().
+        // Cookies the site has set (session id ...), sent back with every request.
         public readonly Dictionary<string, string> Cookies = new Dictionary<string, string>();
 
         AppHost _host;
@@ -55,8 +55,6 @@ namespace Avtor.Tests
         public static SiteFixture Fresh(string name) =>
             new SiteFixture { _host = Site.Start(null, Path.Combine(Site.BinDir, "avtor-tests-" + name)) };
 
-        public void NewSession() => Cookies.Clear();
-
         public HostResponse Get(string url, string user = null) => Send("GET", url, null, user);
 
         public HostResponse Post(string url, IEnumerable<KeyValuePair<string, string>> fields, string user = null) =>
@@ -64,12 +62,12 @@ namespace Avtor.Tests
 
         // A Sheer UI event: __ISEVENT=1, __PARAMETERS=message, plus the page's own form fields.
         public HostResponse PostEvent(string url, string message, IDictionary<string, string> fields = null, string user = null) =>
-            Post(url, Event(message, fields), user);
+            Post(url, EventForm(message, fields), user);
 
         // Resumes a waiting client pipeline with a result (a dialog's value, a confirm's "yes" ...).
         public HostResponse Resume(string url, string pipelineId, string result, IDictionary<string, string> fields = null, string user = null)
         {
-            var form = Event("", fields);
+            var form = EventForm("", fields);
             form["__PIPELINE"] = pipelineId;
             form["__RESULT"] = result;
             return Post(url, form, user);
@@ -94,7 +92,22 @@ namespace Avtor.Tests
         // The Sheer commands of an event response: [{"command":"Alert","value":"..."}, ...].
         public static JArray Commands(HostResponse response) => JArray.Parse(response.Body);
 
-        static Dictionary<string, string> Event(string message, IDictionary<string, string> fields)
+        // A Sheer UI event on the main screen, answered with its commands.
+        public JArray Event(string message, string user = null) => Commands(PostEvent(MainScreen, message, null, user));
+
+        // The pipeline left waiting is the first one the response names.
+        public static string Pipeline(JArray commands) => (string)commands.First(c => (string)c["command"] == "SetPipeline")["value"];
+
+        public static string Url(JArray commands) => (string)commands.First(c => (string)c["command"] == "ShowModalDialog")["url"];
+
+        public static string Html(JArray commands, string id) =>
+            (string)commands.Single(c => (string)c["command"] == "SetInnerHtml" && (string)c["id"] == id)["value"];
+
+        // The last value the answer sets on a client element's attribute.
+        public static string Attribute(JArray commands, string id, string name = "value") =>
+            (string)commands.Last(c => (string)c["command"] == "SetAttribute" && (string)c["id"] == id && (string)c["name"] == name)["value"];
+
+        static Dictionary<string, string> EventForm(string message, IDictionary<string, string> fields)
         {
             var form = new Dictionary<string, string> { ["__ISEVENT"] = "1", ["__PARAMETERS"] = message };
             foreach (var field in fields ?? new Dictionary<string, string>())
