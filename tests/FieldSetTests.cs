@@ -46,8 +46,7 @@ namespace Avtor.Tests
             Assert.Contains("<input type=\"hidden\" id=\"hhSelectedFields\" name=\"hhSelectedFields\" value=\"\" />", page);
 
             var saved = Save(HomeDialog, "fs-dialog", Text, Title);
-            Assert.Equal(new[] { "SetDialogValue", "CloseWindow" }, saved.Select(c => (string)c["command"]));
-            Assert.Equal("fs-dialog", (string)saved[0]["value"]);
+            Assert.Equal("CloseWindow", (string)saved.Single()["command"]);
             Assert.Equal(new[] { "Content.Text", "Content.Title" }, Columns());
         }
 
@@ -62,7 +61,7 @@ namespace Avtor.Tests
             Assert.Contains("value=\"fs-edit\" name=\"FieldSetName\"", page);
             Assert.Contains("name=\"hhSelectedFields\" value=\"" + Date + "\"", page);
             Save(Url(edit), "fs-edited", Price, Date);
-            _site.Resume(SiteFixture.MainScreen, Pipeline(edit), "fs-edited");
+            _site.Resume(SiteFixture.MainScreen, Pipeline(edit), "undefined");
             Assert.Equal(new[] { "Data.Price", "Data.Date" }, Columns());
             Assert.DoesNotContain("title=\"fs-edit\"", _site.Get(Gallery).Body);
 
@@ -122,7 +121,8 @@ namespace Avtor.Tests
 
             Add("fs-taken", Title);
             Assert.Equal("Please specify a unique field set name.", Alert(Save(url + "&name=fs-taken&mode=copy", "FS-TAKEN", Date)));
-            Assert.Equal("SetDialogValue", (string)Save(url + "&name=fs-taken", "FS-TAKEN", Date)[0]["command"]);
+            Save(url + "&name=fs-taken", "FS-TAKEN", Date);
+            Assert.Equal(new[] { "Data.Date" }, Columns());
         }
 
         [Fact]
@@ -155,8 +155,8 @@ namespace Avtor.Tests
         void Add(string name, params string[] fields)
         {
             var opened = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:addfieldset(id=" + SiteFixture.Home + ")"));
-            Assert.Equal("SetDialogValue", (string)Save(Url(opened), name, fields)[0]["command"]);
-            _site.Resume(SiteFixture.MainScreen, Pipeline(opened), name);
+            Save(Url(opened), name, fields);
+            _site.Resume(SiteFixture.MainScreen, Pipeline(opened), "undefined");
         }
 
         // Posts the dialog's OK with the form as the browser sends it (view state from its first render).

@@ -82,11 +82,11 @@ namespace Avtor.Tests
         {
             var url = FieldSetDialog + "?cid=" + Home;
             var viewState = Regex.Match(Get(url, user).Body, "id=\"__VIEWSTATE\" value=\"([^\"]*)\"").Groups[1].Value;
-            var saved = Commands(PostEvent(url, "OK_Click", new Dictionary<string, string>
+            PostEvent(url, "OK_Click", new Dictionary<string, string>
             {
                 ["__VIEWSTATE"] = viewState, ["FieldSetName"] = name, ["hhSelectedFields"] = string.Join("|", fieldIDs)
-            }, user));
-            Assert.Equal("SetDialogValue", (string)saved[0]["command"]);
+            }, user);
+            Assert.Contains("scRibbonToolbarSmallButtonDown\" title=\"" + name + "\"", Get("/sitecore/shell/default.aspx?xmlcontrol=Gallery.FieldSets", user).Body);
         }
 
         // The Sheer commands of an event response: [{"command":"Alert","value":"..."}, ...].

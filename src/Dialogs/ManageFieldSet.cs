@@ -130,7 +130,6 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
 
             SaveFieldSetInSettings(editedFieldSet);
 
-            SheerResponse.SetDialogValue(editedFieldSet.FieldSetName);
             base.OK_Click();
         }
 
