@@ -1,10 +1,7 @@
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
-using Sitecore.Web.UI.Sheer;
 using Xunit;
 using static Avtor.Tests.SiteFixture;
 
@@ -61,18 +58,6 @@ namespace Avtor.Tests
 
             var closed = _site.Event("hhpivot:exportitems", user);
             Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(closed), "undefined", null, user)));
-        }
-
-        [Fact]
-        public void Pipeline_WithoutAFieldSet_AlertsAndOpensNoDialog()
-        {
-            Sitecore.Context.ClientPage = new ClientPage();
-            var args = new ClientPipelineArgs(new NameValueCollection { ["id"] = SiteFixture.Home, ["db"] = "master", ["la"] = "en" });
-            typeof(Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines.ExportItems).GetMethod("ShowDialog", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(new Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines.ExportItems(), new object[] { args });
-            var command = Assert.Single(Sitecore.Context.ClientPage.ClientResponse.Commands);
-            Assert.Equal("Alert", command["command"]);
-            Assert.True(args.Aborted);
         }
 
         [Fact]

@@ -277,7 +277,7 @@ namespace Sitecore
         private static Sitecore.Web.UI.Sheer.ClientPage _detachedPage;
 
         // The page handling the request; outside a client page (or outside a request) a detached
-        // page collects the commands. Setting it is for callers without a request.
+        // page collects the commands.
         public static Sitecore.Web.UI.Sheer.ClientPage ClientPage
         {
             get
@@ -292,10 +292,6 @@ namespace Sitecore
                     return _detachedPage ?? (_detachedPage = new Sitecore.Web.UI.Sheer.ClientPage());
                 }
                 return (http.Items["sc_clientpage"] as Sitecore.Web.UI.Sheer.ClientPage) ?? (Sitecore.Web.UI.Sheer.ClientPage)(http.Items["sc_clientpage"] = new Sitecore.Web.UI.Sheer.ClientPage());
-            }
-            set
-            {
-                _detachedPage = value;
             }
         }
 
