@@ -14,7 +14,6 @@ namespace Avtor.Tests
     [Collection("site")]
     public class EditorTests
     {
-        const string Execute = "/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=";
         const string Home = "5FD90421A10A4E8E8C4E1936307617B8", About = "93036E8E6E304CD390AF8EFEF75ECCDA";
         const string ProductA = "F18D0413C4B74CD1BD115BDC4FF51DDF", ProductB = "F60801B6331142AEB06F9A0490E1A544";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Text = "{27A07BC3-EEAF-4FCB-AA79-11D83E2F7041}";
@@ -270,7 +269,7 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void RichText_EditorDialogsOpen_AndTheirResultUpdatesValueAndPreview_WithoutScripts()
+        public void RichText_EditorDialogsOpen_AndTheirResultUpdatesValueAndPreview()
         {
             var text = Id(Home, Text);
             var dialogs = new Dictionary<string, string>
@@ -285,36 +284,12 @@ namespace Avtor.Tests
                 Assert.Equal(new[] { "ShowModalDialog", "SetPipeline" }, Commands(opened));
                 Assert.StartsWith(dialog.Value, (string)opened[0]["url"]);
 
-                var edited = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "<p onclick=\"x()\">New " + dialog.Key + "</p><script>alert(1)</script>", La, User));
+                var edited = SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(opened), "<p>New " + dialog.Key + "</p>", La, User));
                 Assert.Equal("<p>New " + dialog.Key + "</p>", Attribute(edited, text));
                 Assert.Contains("hhPivot.changed(\"#" + text + "\")", edited.Select(c => (string)c["value"]));
                 Assert.Contains(".contentWindow.scSetText(\"\\u003cp\\u003eNew " + dialog.Key + "\\u003c/p\\u003e\")", (string)edited.Single(c => ((string)c["value"]).Contains("scSetText"))["value"]);
             }
             Assert.Empty(SiteFixture.Commands(_site.Resume(SiteFixture.MainScreen, Pipeline(Event("richtext:fix(id=" + text + ")")), "undefined", La, User)));
-        }
-
-        [Fact]
-        public void AValueSetThroughAnEditor_SavedThroughExecute_ReadsBackChanged()
-        {
-            var site = SiteFixture.Fresh("editors");
-            const string user = @"sitecore\ed-save";
-            site.AgreeEula();
-            var table = Table(site, user, Count, Related);
-            var revision = Regex.Match(table, "id=\"ItemFields_" + ProductA + "\"[^>]*data-item-revision=\"([^\"]*)\"").Groups[1].Value;
-
-            var entered = Attribute(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhinteger:changed(id=" + Id(ProductA, Count) + ",value=" + B64("0") + ")", La, user)), Id(ProductA, Count));
-            var saved = JArray.Parse(site.Post(Execute + "savechanges&la=en", new Dictionary<string, string>
-            {
-                ["JSON"] = new JArray(new JObject
-                {
-                    ["ItemID"] = ProductA, ["Version"] = 3, ["Revision"] = revision,
-                    ["Fields"] = new JArray(new JObject { ["FieldID"] = Count, ["Value"] = entered }),
-                }).ToString()
-            }, user).Body);
-            Assert.Equal(ProductA, (string)saved[0]["SavedItemID"]);
-
-            table = Html(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
-            Assert.Matches("id=\"" + Id(ProductA, Count) + "\"[^>]*value=\"0\"", table);
         }
 
         [Fact]

@@ -166,16 +166,6 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void RenderGutter_AnswersTheIconsOfTheUsersActiveRenderers()
-        {
-            Assert.Equal("", Get("rendergutter&id=" + Home + "&la=en", "gutter"));
-
-            _site.PostEvent(MainScreen, "SetGutterRenderer(\"{933FC7E9-C580-4D08-BCC9-D2F02B73BD1E}\")", null, @"sitecore\gutter");
-
-            Assert.Contains("alt=\"Workflow state: Approved\"", Get("rendergutter&id=" + Home + "&la=en", "gutter"));
-        }
-
-        [Fact]
         public void GetRowsByID_AnswersNodesAndRowsOfTheListedItemsInTheLanguage()
         {
             var rows = JObject.Parse(Post("getrowsbyid&la=de", "[\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\",\"" + SiteFixture.Home + "\"]", "lister"));

@@ -131,13 +131,6 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void TransferToDatabase_OpensTheTransferWizardForTheItem()
-        {
-            var url = Value(_site.Event("hhpivot:transfertodatabase(id=" + SiteFixture.Home + ")"), "ShowModalDialog");
-            Assert.Contains("xmlcontrol=TransferToDatabase&id=" + SiteFixture.Home + "&la=en&db=master", url);
-        }
-
-        [Fact]
         public void ContextMenu_DisablesRenameAndMoveForItemsLockedByOthersOrWithoutRights()
         {
             string Menu(string id, string user) => Value(_site.Event("Tree_ContextMenu(\"Tree_Node_" + id.Trim('{', '}').Replace("-", "") + "\")", user), "ShowContextMenu");

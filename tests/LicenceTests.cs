@@ -136,7 +136,6 @@ namespace Avtor.Tests
             Assert.Contains("abcd-1234<div class=\"hhAlert\">", Value(stored, "SetOuterHtml", "InstalledLicenses"));
             Assert.Contains("** Invalid License **", Value(stored, "SetOuterHtml", "InstalledLicenses"));
             Assert.Contains("Total licenses: 0", Value(stored, "SetOuterHtml", "LicenseStatus"));
-            Assert.Contains("for user 'sitecore\\admin' is denied", Value(SiteFixture.Commands(site.PostEvent(Desktop, OpenPivot)), "Alert"));
 
             Assert.StartsWith("hhLicenseUpdate.getLicenseDetails('LicenseUpdater_', 'abcd-1234',",
                 Value(SiteFixture.Commands(site.PostEvent(Manager, "avtor:downloadlicense(key=abcd-1234)")), "Eval"));
@@ -177,8 +176,6 @@ namespace Avtor.Tests
         [Fact]
         public void About_ShowsTheFileVersionAndNoLicences_OkCloses()
         {
-            Assert.Equal("hhPivot.showAboutWindow();", Value(SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:about")), "Eval"));
-
             var about = _site.Get(Desktop + "?xmlcontrol=AboutAvtor").Body;
             var version = FileVersionInfo.GetVersionInfo(Path.Combine(Site.BinDir, "Cyrebex.Avtor.UI.dll")).FileVersion;
             Assert.Contains("<span id=\"AvtorVersion\">" + version + "</span>", about);

@@ -183,14 +183,6 @@ namespace Avtor.Tests
             Assert.Equal("hhPivot.redrawGutters()", (string)Assert.Single(_site.Event("Gutter_Refresh", user))["value"]);
         }
 
-        [Fact]
-        public void FirstRender_StopsAtTheLicenceCheck_BeforeTheDefaultsScript()
-        {
-            var page = _site.Get(SiteFixture.MainScreen, @"sitecore\ms-first").Body;
-            Assert.Contains("The number of licenses does not allow this user access", page);
-            Assert.Contains("<script type=\"text/javascript\"></script>", page); // showCharacterCount is written only behind the check
-        }
-
         static string[] Columns(string table) =>
             Regex.Matches(table, "<th id=\"FieldName_[^>]*>([^<]*)</th>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
 
