@@ -20,14 +20,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
         public override void ProcessEvent(FrontEndEvent message)
         {
-            bool fromCalendar = TrimPopupSuffix(CALENDAR_SUFFIX);
-
-            // The stored value is the whole date and time; the box holds its date only, as
-            // DatePicker renders it.
-            SheerResponse.DisableOutput();
-            DateTime stored = DateUtil.ToServerTime(DateUtil.IsoDateToDateTime(Value));
-            Value = stored == DateTime.MinValue ? string.Empty : DateUtil.ToIsoDate(stored.Date);
-            SheerResponse.EnableOutput();
+            bool fromCalendar = BeginEvent(CALENDAR_SUFFIX, stored => stored == DateTime.MinValue ? string.Empty : DateUtil.ToIsoDate(stored.Date));
 
             if (message.EventHandler == "hhdate:undo")
             {

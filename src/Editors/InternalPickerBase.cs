@@ -1,8 +1,10 @@
+using System;
 using System.Globalization;
 using System.Web.UI;
 using Sitecore;
 using Sitecore.Data;
 using Sitecore.Globalization;
+using Sitecore.Web.UI.Sheer;
 
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 {
@@ -35,17 +37,21 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         }
 
         /// <summary>
-        /// The popup's clicks carry the popup's id; the box's id is its stem. Answers whether the
-        /// event came from the popup.
+        /// Opens ProcessEvent. The popup's clicks carry the popup's id; the box's id is its stem.
+        /// The stored value is the whole date and time; the box holds its part only, as
+        /// DatePicker renders it. Answers whether the event came from the popup.
         /// </summary>
-        protected bool TrimPopupSuffix(string suffix)
+        protected bool BeginEvent(string suffix, Func<DateTime, string> boxValue)
         {
-            if (!ID.EndsWith(suffix))
+            bool fromPopup = ID.EndsWith(suffix);
+            if (fromPopup)
             {
-                return false;
+                ID = ID.Substring(0, ID.Length - suffix.Length);
             }
-            ID = ID.Substring(0, ID.Length - suffix.Length);
-            return true;
+            SheerResponse.DisableOutput();
+            Value = boxValue(DateUtil.ToServerTime(DateUtil.IsoDateToDateTime(Value)));
+            SheerResponse.EnableOutput();
+            return fromPopup;
         }
 
         // The box shows its value in the user's culture, made specific when it is neutral.

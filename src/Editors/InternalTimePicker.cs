@@ -22,13 +22,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
         public override void ProcessEvent(FrontEndEvent message)
         {
-            bool fromList = TrimPopupSuffix(LIST_SUFFIX);
-
-            // The stored value is the whole date and time; the box holds its time only, as
-            // DatePicker renders it.
-            SheerResponse.DisableOutput();
-            Value = DateUtil.ToIsoTime(DateUtil.ToServerTime(DateUtil.IsoDateToDateTime(Value)));
-            SheerResponse.EnableOutput();
+            bool fromList = BeginEvent(LIST_SUFFIX, DateUtil.ToIsoTime);
 
             var list = new TimePickerDropdown { ID = ID + LIST_SUFFIX, ParentID = ID, ClientCommandPrefix = ClientCommandPrefix };
             if (message.EventHandler == "hhtime:undo")
