@@ -277,14 +277,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
         {
 
             var iBuilder = new ImageBuilder();
-            // The first builder is turned into a string before any property is set, and the
-            // SwitchMenu settings made on it later are never rendered.
-            var htmlString = iBuilder.ToString();
+            var htmlString = string.Empty;
 
             var mode = WebUtil.GetQueryString("mo");
             // Window buttons are shown only in a normal shell window, not in preview or popup
-            // mode, browser-window clients, or when "il" is "1"; otherwise only the empty first
-            // image is added.
+            // mode, browser-window clients, or when "il" is "1"; otherwise nothing is added.
             if (mode != "preview" && mode != "popup" && !Sitecore.Configuration.State.Client.UsesBrowserWindows && WebUtil.GetQueryString("il") != "1")
             {
                 iBuilder.ID = "SwitchMenu";
@@ -293,6 +290,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                 iBuilder.Class = "scWindowManagementButton";
                 iBuilder.OnClick = "javascript:return scForm.postEvent(this,event,'javascript:scForm.postEvent(this,evt,\\'SwitchMenu_Click\\')')";
                 iBuilder.RollOver = true;
+                htmlString += iBuilder.ToString();
 
                 iBuilder = new ImageBuilder();
                 iBuilder.Src = "Images/Window Management/page_minimize.png";

@@ -43,6 +43,8 @@ namespace Avtor.Tests
             Assert.Contains("<input type=\"hidden\" id=\"la\" name=\"la\" value=\"en\" />", agreed);
             Assert.Contains("<input type=\"hidden\" id=\"root\" name=\"root\" value=\"" + SiteFixture.Home + "\" />", agreed);
             Assert.Contains("page_close", agreed);
+            Assert.Contains("alt=\"Change Application.\"", agreed);
+            Assert.DoesNotContain("src=\"\"", agreed);
             Assert.DoesNotContain("page_close", site.Get(SiteFixture.MainScreen + "&il=1").Body);
             Assert.DoesNotContain("page_close", site.Get(SiteFixture.MainScreen + "&mo=preview").Body);
         }

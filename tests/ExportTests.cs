@@ -113,6 +113,7 @@ namespace Avtor.Tests
             Assert.Contains("\"en\",\"1\",\"True\",\"About\",\"Sample Item\",\"2024-01-11 10:00:00\",\"sitecore\\admin\",\"2024-01-11 10:00:00\",\"sitecore\\admin\",\"True\",\"\","
                 + "\"http://127.0.0.2?sc_itemid=93036e8e-6e30-4cd3-90af-8efef75eccda&sc_mode=preview&sc_lang=en\","
                 + "\"http://127.0.0.2/sitecore/shell/sitecore/content/Applications/Content%20Editor.aspx?fo=%7b93036e8e-6e30-4cd3-90af-8efef75eccda%7d\",\"About us\",\"0\"", lines[3]);
+            Assert.Contains("&sc_mode=preview&sc_lang=de\"", lines[4]); // the German row previews the German version
             Assert.EndsWith("\"en\",\"1\",\"False\",\"Product B\",\"Sample Item\",\"2024-03-05 10:00:00\",\"sitecore\\editor\",\"2024-03-05 10:00:00\",\"sitecore\\editor\","
                 + "\"False\",\"Draft\",\"\",\"\",\"Product B\",\"5\"", lines.Last());
             Assert.Equal(13, lines.Length); // the header and 12 language versions; the folders have none and are left out

@@ -108,6 +108,9 @@ namespace Avtor.Tests
             Assert.Equal(new[] { "Content.Title" }, Columns());
             Assert.Matches("title=\"fs-first\"[^<]*>.*title=\"fs-second\"", _site.Get(Gallery).Body.Replace("\n", ""));
             Assert.Contains("hhSelectedFieldSet\" title=\"fs-first\"", Ribbon());
+
+            Add("Spring and summer catalogue: prices, stock and R&D", Title); // 50 characters, shown whole
+            Assert.Contains(">Spring and summer catalogue: prices, stock and R&amp;D</span>", _site.Get(Gallery).Body);
         }
 
         [Fact]

@@ -29,7 +29,8 @@ namespace Avtor.Tests
             var folders = UserFolder("im-command");
             var opened = Event("hhpivot:importitems", user);
             Assert.Matches("^" + Regex.Escape(Dialogs) + "Upload\\.aspx\\?hdl=\\w+$", Url(opened));
-            Assert.Single(Directory.GetDirectories(folders));
+            var made = Assert.Single(Directory.GetDirectories(folders));
+            Assert.Equal(Directory.GetLastWriteTime(made).ToString("yyyyMMdd-HH"), Path.GetFileName(made).Substring(0, 11)); // a 24-hour clock
 
             var download = Event("", user, Pipeline(opened), "download:/Temp/x_export.xml");
             Assert.Equal("hhPivot.softRefreshPage()", (string)download[download.Count - 2]["value"]);
@@ -139,6 +140,9 @@ namespace Avtor.Tests
             var unknown = "<ItemExport>" + Regex.Match(Export(user, About), "<Item [^>]*>").Value + "<Category>No such category</Category></Item></ItemExport>";
             Assert.Equal("1 0 1 0", Counts(Import(user, "unknown.xml", unknown)));
             Assert.Contains("<Category>Books</Category>", Values(user, "en"));
+
+            var dated = Export(user, News, "&la=en", "{0814DF98-A74E-4D09-BBA3-E84717DDC6DE}");
+            Assert.Equal("3 0 3 0", Counts(Import(user, "dated.xml", dated))); // an unchanged export of dates changes nothing
         }
 
         string Values(string user, string language) =>

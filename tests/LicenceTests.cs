@@ -145,10 +145,12 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void StoredLicences_ShowInvalid_AndAutoRefreshTakesTheExpiredOneFirst()
+        public void StoredLicences_ShowInvalid_AndAutoRefreshTakesTheExpiredOneFirst_WhichTheServerRefuses()
         {
+            // The expired key reads as an item ID (the licence folder's).
+            const string expired = "{0F7CF259-ADA2-4693-836B-29B0F554D605}";
             var site = WithLicences("licence-stored",
-                Licence("a_current", "current-key", "20990101T000000Z") + Licence("b_expired", "expired-key", "20200101T000000Z"));
+                Licence("a_current", "current-key", "20990101T000000Z") + Licence("b_expired", expired, "20200101T000000Z"));
 
             var page = site.Get(Manager).Body;
             Assert.Equal(2, Regex.Matches(page, Regex.Escape("** Invalid License **")).Count);
@@ -156,7 +158,9 @@ namespace Avtor.Tests
             Assert.Contains("Total licenses: 0", page);
 
             var refresh = Value(SiteFixture.Commands(site.PostEvent(Manager, "avtor:autorefreshlicense")), "Eval");
-            Assert.Contains("'expired-key'", refresh);
+            Assert.Contains("'" + expired + "'", refresh);
+            var refused = site.PostEvent(Manager, "avtor:refreshlicense", new Dictionary<string, string> { ["LicenseUpdater_LicenseKey"] = expired, ["LicenseUpdater_ActivationKey"] = "" });
+            Assert.Contains("could not be validated by the server", Value(SiteFixture.Commands(refused), "Alert"));
         }
 
         [Fact]

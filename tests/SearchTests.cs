@@ -29,8 +29,8 @@ namespace Avtor.Tests
             _site = site;
         }
 
-        JArray Query(object request, string la = "en") =>
-            JArray.Parse(_site.Post(Execute + "queryitems&la=" + la, new Dictionary<string, string> { ["JSON"] = JObject.FromObject(request).ToString() }).Body);
+        JArray Query(object request, string la = "en", SiteFixture site = null) =>
+            JArray.Parse((site ?? _site).Post(Execute + "queryitems&la=" + la, new Dictionary<string, string> { ["JSON"] = JObject.FromObject(request).ToString() }).Body);
 
         JArray Linked(string id, string root, bool referenced) =>
             JArray.Parse(_site.Get(Execute + "findlinkitems&id=" + id + "&root=" + root + "&referenced=" + (referenced ? "true" : "false") + "&la=en").Body);
@@ -62,6 +62,10 @@ namespace Avtor.Tests
             Assert.Empty(Query(new { SearchByContents = "Willkommen", RootID = Guid(Home) }));
             Assert.Equal(new[] { Home }, Found(Query(new { SearchByContents = "Willkommen", RootID = Guid(Home) }, "de")));
             Assert.Empty(Query(new { SearchByContents = "new", RootID = System.Guid.NewGuid() }));
+
+            var site = SiteFixture.Fresh("search-root"); // Home's copy "Homestead" is not under Home
+            site.Resume(SiteFixture.MainScreen, SiteFixture.Pipeline(site.Event("hhpivot:duplicate(id=" + SiteFixture.Home + ")")), "Homestead");
+            Assert.Equal(new[] { ProductA }, Found(Query(new { SearchByContents = "A v3", RootID = Guid(Home) }, "en", site)));
         }
 
         [Fact]

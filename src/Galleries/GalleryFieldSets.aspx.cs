@@ -68,9 +68,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Galleries
 
 				   writer.AddAttribute(HtmlTextWriterAttribute.Class, "header");
 				   writer.RenderBeginTag(HtmlTextWriterTag.Span);
-				   // The name is HTML-encoded before it is clipped to 50 characters, so the clip
-				   // counts encoded characters.
-				   writer.Write(Sitecore.StringUtil.Clip(HttpUtility.HtmlEncode(fieldSet.FieldSetName), 50, true));
+				   writer.Write(HttpUtility.HtmlEncode(Sitecore.StringUtil.Clip(fieldSet.FieldSetName, 50, true)));
 				   writer.RenderEndTag();
 
 				   writer.RenderEndTag();

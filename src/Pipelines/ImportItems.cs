@@ -85,8 +85,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
                 // Startup dialog
 
                 // Setup Dirs on server
-                var relPath = "/Temp/Avtor-Pivot/Import/" + Sitecore.Context.User.LocalName + "/" + DateTime.Now.ToString("yyyyMMdd-hhmmss");
-                // The folder is per user and per second in the format yyyyMMdd-hhmmss. Two imports
+                var relPath = "/Temp/Avtor-Pivot/Import/" + Sitecore.Context.User.LocalName + "/" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+                // The folder is per user and per second in the format yyyyMMdd-HHmmss. Two imports
                 // by the same user within one second share it.
                 var absPath = Sitecore.Context.Page.Page.Server.MapPath("~" + relPath);
                 if (!Directory.Exists(absPath))

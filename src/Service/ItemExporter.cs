@@ -303,9 +303,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
                         // Note: that we don't use the LinkManager.GetItemUrl() here because we need to specify the query string to force it into "preview" mode.
                         if (HasPresentationPipeline.Run(item))
                         {
-                            // Preview mode and the English language are fixed in the query string
-                            // whatever the item's own language is.
-                            fieldInfo.Value = string.Concat(requestScheme, "://", requestHost, "?sc_itemid=", item.ID.ToGuid().ToString("D"), "&sc_mode=preview&sc_lang=en");
+                            // Preview mode is fixed in the query string; the language is the item's own.
+                            fieldInfo.Value = string.Concat(requestScheme, "://", requestHost, "?sc_itemid=", item.ID.ToGuid().ToString("D"), "&sc_mode=preview&sc_lang=", item.Language.Name);
                         }
                         else
                         {

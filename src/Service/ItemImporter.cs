@@ -389,7 +389,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
             // by server culture; the ISO form is what date fields store.
             if (DateTime.TryParse(fieldInfo.Value, out date))
             {
-                fieldInfo.Value = DateUtil.ToIsoDate(date);
+                fieldInfo.Value = DateUtil.ToIsoDate(date.ToUniversalTime());
                 fieldInfo.UpdatableField = true;
                 return;
             }

@@ -78,11 +78,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
                         // The root path check runs in memory after materialising every hit, so
                         // broad filters load all matching index documents first.
                         var items = queryable.ToList();
-                        // Path comparison is case-insensitive; a sibling such as "/home2" also
-                        // passes a "/home" root because only the prefix is tested.
+                        // Path comparison is case-insensitive; a hit is the root or below it.
                         string rootPath = rootItem.Paths.FullPath.ToLower();
 
-                        var testQueryable = items.Where(r => r.Path != null && r.Path.ToLower().StartsWith(rootPath));
+                        var testQueryable = items.Where(r => r.Path != null && (r.Path.ToLower() + "/").StartsWith(rootPath + "/"));
 
                         outcome.AddRange(
                             FilterLatestVersion(testQueryable, db, language).Select(r => {

@@ -104,7 +104,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility
             Item license = null;
             if(licenseDetails.LicenseID != null && licenseDetails.LicenseID != ID.Null)
             {
-                license = db.GetItem(licenseDetails.LicenseKey);
+                license = db.GetItem(licenseDetails.LicenseID);
             }
             if(license == null)
             {
