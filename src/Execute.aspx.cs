@@ -246,6 +246,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                     }
                     else
                     {
+                        // Nothing is written when the workflow command cannot run on the item.
+                        if (!string.IsNullOrEmpty(changedItem.WorkflowCommandID) && !(item.Database.WorkflowProvider.GetWorkflow(item)?.GetCommands(item).Any(c => c.CommandID == changedItem.WorkflowCommandID) ?? false))
+                        {
+                            throw new InvalidOperationException("The workflow command is not available in the item's current state.");
+                        }
                         item.Editing.BeginEdit();
                         foreach (var field in changedItem.Fields.Where(f => item.Fields[new ID(f.FieldID)].CanWrite))
                         {

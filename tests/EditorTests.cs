@@ -114,6 +114,7 @@ namespace Avtor.Tests
             Assert.Equal(new[] { "SetAttribute", "Alert" }, Commands(invalid)); // not marked changed
             Assert.Equal("3", (string)invalid[0]["value"]);
             Assert.Equal("\"1.5\" is not a valid number", (string)invalid[1]["value"]);
+            Assert.Equal("1234", (string)Event("hhinteger:changed(id=" + Id(Home, Count) + ",value=" + B64("1,234") + ")")[0]["value"]);
 
             Assert.Equal("1.5", (string)Event("hhnumber:changed(id=" + Id(Home, Price) + ",value=" + B64("1.5") + ")")[0]["value"]);
             invalid = Event("hhnumber:changed(id=" + Id(Home, Price) + ",value=" + B64("abc") + ")");
@@ -201,6 +202,18 @@ namespace Avtor.Tests
             Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Products', '{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}')", (string)added["value"]);
             var twice = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA})"));
             Assert.Equal("You cannot select the same item twice.", (string)twice["value"]);
+
+            // A template rule matches in any case: with the field's Source (shared, no version) set
+            // to "IncludeTemplatesForSelection=Sample Item", Home (a Sample Item) is let through.
+            var site = SiteFixture.Fresh("treelist");
+            site.AgreeEula();
+            site.Post(Execute + "savechanges&la=en", new Dictionary<string, string> { ["JSON"] = new JArray(new JObject
+            {
+                ["ItemID"] = Related, ["Version"] = 0, ["Revision"] = "",
+                ["Fields"] = new JArray(new JObject { ["FieldID"] = "{BDA8CDCF-E8A2-4F8F-9517-3BDCAE409DEE}", ["Value"] = "IncludeTemplatesForSelection=Sample Item" }),
+            }).ToString() });
+            var through = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhTreeList:add(id=" + list + ",selectedValues=,valuesToAdd=" + SiteFixture.Home + ")", La, User));
+            Assert.Contains("hhPivot.Treeview.insertSelected('" + list + "', 'Home'", (string)Assert.Single(through)["value"]);
         }
 
         [Fact]
@@ -210,6 +223,15 @@ namespace Avtor.Tests
             Assert.Equal(new[] { "scContent.multilistMoveRight('" + list + "', true)", "hhPivot.changed('#" + list + "',null)" },
                 Event("contentmultilist:selectall(id=" + list + ")").Select(c => (string)c["value"]));
             Assert.Equal("scContent.multilistMoveLeft('" + list + "', true)", (string)Event("contentmultilist:unselectall(id=" + list + ")")[0]["value"]);
+
+            // Two source items of the same name, Tags/Sale and its duplicate "sale", both show.
+            var site = SiteFixture.Fresh("multilist");
+            site.AgreeEula();
+            var asked = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:duplicate(id={6A759C61-A83D-44D2-BF89-9FA60FA108A4})"));
+            site.Resume(SiteFixture.MainScreen, Pipeline(asked), "sale");
+            var table = Table(site, User, Tags);
+            Assert.Matches(">\\s*Sale\\s*</option>", table);
+            Assert.Matches(">\\s*sale\\s*</option>", table);
         }
 
         [Fact]

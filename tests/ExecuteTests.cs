@@ -145,11 +145,13 @@ namespace Avtor.Tests
         [Fact]
         public void SaveChanges_AWorkflowCommandTheStateLacks_AnswersFailureWithTheMessage()
         {
-            var failed = (JObject)Save("admin", Home, 2, Revision(Row(Home, 2, "admin")), null, Submit).Single();
+            var revision = Revision(Row(Home, 2, "admin"));
+            var failed = (JObject)Save("admin", Home, 2, revision, "Not saved", Submit).Single();
 
             Assert.False((bool)failed["Success"]);
             Assert.Equal("The workflow command is not available in the item's current state.", (string)failed["ErrorMessage"]);
             Assert.Null((string)failed["SavedRowHtml"]);
+            Assert.True((bool)((JObject)Save("admin", Home, 2, revision, null).Single())["Success"]); // nothing was written, so a retry is not refused
         }
 
         [Fact]

@@ -61,6 +61,8 @@ namespace Avtor.Tests
             var page = _site.Get(Url(edit)).Body;
             Assert.Contains("value=\"fs-edit\" name=\"FieldSetName\"", page);
             Assert.Contains("name=\"hhSelectedFields\" value=\"" + Date + "\"", page);
+            var bare = SiteFixture.Commands(_site.PostEvent(SiteFixture.MainScreen, "hhpivot:managefieldset")); // no current item
+            Assert.Contains("Data.Date", _site.Get(Url(bare)).Body);
             Save(Url(edit), "fs-edited", Price, Date);
             _site.Resume(SiteFixture.MainScreen, Pipeline(edit), "fs-edited");
             Assert.Equal(new[] { "Data.Price", "Data.Date" }, Columns());

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Avtor.Tests.SiteFixture;
@@ -43,10 +45,22 @@ namespace Avtor.Tests
         [Fact]
         public void Delete_ConfirmsWithSubItemsNote_AsksToBreakLinks_ThenRecyclesAndRemovesTheRows()
         {
+            // About becomes a clone of New, below Tags: its __Source names New.
+            const string execute = "/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=";
+            var row = (string)JObject.Parse(_site.Get(execute + "getitemversion&id=" + About + "&la=en&ve=1").Body)["RowHtml"];
+            _site.Post(execute + "savechanges&la=en", new Dictionary<string, string> { ["JSON"] = new JArray(new JObject
+            {
+                ["ItemID"] = About, ["Version"] = 1, ["Revision"] = Regex.Match(row, "data-item-revision=\"([^\"]*)\"").Groups[1].Value,
+                ["Fields"] = new JArray(new JObject { ["FieldID"] = "{433FDADF-51E6-4468-9CA2-82D37CA8BEF2}", ["Value"] = "{A06DF1E2-841B-42B9-A4BA-5558D5FB2FF2}" }),
+            }).ToString() });
+
             var confirm = _site.Event("hhpivot:delete(id=" + Tags + ")");
             Assert.Equal("Are you sure you want to delete \"Tags\"?\n\nThis item has sub-items which will also be deleted if you delete this item.", Value(confirm, "Confirm"));
 
-            var links = Answer(confirm, "yes");
+            var clone = Answer(confirm, "yes");
+            Assert.StartsWith("The item you are deleting has a clone.", Value(clone, "Confirm"));
+
+            var links = Answer(clone, "yes");
             Assert.Contains("xmlcontrol=BreakingLinks", Value(links, "ShowModalDialog"));
 
             var done = Answer(links, "yes");
@@ -116,6 +130,7 @@ namespace Avtor.Tests
 
             var done = Answer(dialog, Fruit);
             Assert.Contains("hhPivot.collapseTreeNode('Tree_Glyph_C93855F7770C4577BC897901D378B37A', true)", done.Select(c => (string)c["value"]));
+            Assert.Contains("hhPivot.collapseTreeNode('Tree_Glyph_619273B9AA2149A582A1BC8B4B8488F2', true)", done.Select(c => (string)c["value"])); // the former parent
             Assert.Contains("<span>Carrot", Tree(Fruit));
             Assert.DoesNotContain("Carrot", Tree("{619273B9-AA21-49A5-82A1-BC8B4B8488F2}"));
         }

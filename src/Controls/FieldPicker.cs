@@ -163,7 +163,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 
         private PickerField FindField(Guid id)
         {
-            var item = TemplateItem?.Database.GetItem(new ID(id));
+            var item = (TemplateItem?.Database ?? Sitecore.Context.ContentDatabase).GetItem(new ID(id));
             var field = new PickerField { ID = id, Name = item?.Name };
             if (item != null)
             {

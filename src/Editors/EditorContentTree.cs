@@ -133,17 +133,16 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         }
 
         /// <summary>
-        /// Only the item's template name is compared, in lower case. The list entries are not
-        /// trimmed or lowered, so they must be written in lower case with no spaces.
+        /// Only the item's template name is compared, with the list entries trimmed, in lower case.
         /// </summary>
         internal static bool IsItemTemplateInList(Item currentItem, string templateNameList)
         {
             if (string.IsNullOrEmpty(templateNameList))
                 return false;
 
-            foreach (string templateNameOrId in templateNameList.Split(','))
+            foreach (string templateNameOrId in templateNameList.ToLower().Split(','))
             {
-                if (currentItem.TemplateName.ToLower() == templateNameOrId)
+                if (currentItem.TemplateName.ToLower() == templateNameOrId.Trim())
                     return true;
             }
             return false;
@@ -154,19 +153,19 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             if (string.IsNullOrEmpty(itemNameOrIdList))
                 return false;
 
-            foreach (string itemNameOrId in itemNameOrIdList.Split(','))
+            foreach (string itemNameOrId in itemNameOrIdList.ToLower().Split(','))
             {
-                // IDs are compared as IDs. Any other entry must match the item name or full path
-                // in lower case exactly.
-                if (ID.IsID(itemNameOrId))
+                // IDs are compared as IDs. Any other entry, trimmed, must match the item name or
+                // full path in lower case.
+                if (ID.IsID(itemNameOrId.Trim()))
                 {
-                    ID itemId = new ID(itemNameOrId);
+                    ID itemId = new ID(itemNameOrId.Trim());
                     if (currentItem.ID == itemId)
                         return true;
                 }
                 else
                 {
-                    if (currentItem.Name.ToLower() == itemNameOrId || currentItem.Paths.FullPath.ToLower() == itemNameOrId)
+                    if (currentItem.Name.ToLower() == itemNameOrId.Trim() || currentItem.Paths.FullPath.ToLower() == itemNameOrId.Trim())
                         return true;
 
                 }

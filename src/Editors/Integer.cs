@@ -58,7 +58,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 // Parsing uses the user's culture, so group separators such as "1,234" in en-US
                 // are accepted. The value is limited to the long range, and input outside it fails
                 // to parse.
-                bool parseSuccess = long.TryParse(clientValue, NumberStyles.Integer, cultureInfo, out parsedValue);
+                bool parseSuccess = long.TryParse(clientValue, NumberStyles.Integer | NumberStyles.AllowThousands, cultureInfo, out parsedValue);
 
                 if (!parseSuccess)
                 {

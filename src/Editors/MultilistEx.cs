@@ -346,9 +346,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 }
                 else
                 {
-                    // SortedList.Add throws on a duplicate key, so two source items with the same
-                    // sort key would fail here.
-                    unselected.Add(MainUtil.GetSortKey(item.Name), item);
+                    // SortedList.Add throws on a duplicate key, so the item's ID keeps the key of
+                    // two source items with the same name unique.
+                    unselected.Add(MainUtil.GetSortKey(item.Name) + item.ID, item);
                 }
             }
         }

@@ -115,9 +115,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
                 switch (result)
                 {
                     case "yes":
-                        // Records the consent under "unclone" in CustomData and lets the pipeline
-                        // go on.
+                        // Records the consent under "unclone" in CustomData and clears the answer
+                        // so CheckLinks does not take it as its own.
                         args.CustomData.Add("unclone", true);
+                        args.Result = string.Empty;
                         return;
                     // A dialog closed without an answer is treated like "no".
                     case "undefined":

@@ -165,9 +165,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
         SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + renamedItem.Parent.ID.ToShortID() + "', true)");
       }
 
-      // After the move, GetItem resolves to the item at its new place, so this collapses its new
-      // parent.
-      SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + GetItem(args).Parent.ID.ToShortID() + "', true)");
+      // The former parent, which the command passes as "parentId".
+      SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + GetParentItem(args).ID.ToShortID() + "', true)");
       
     }
 
