@@ -190,15 +190,16 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void TreeList_ExpandsANode_AndAddsAnItemOnlyOnce()
+        public void TreeList_ExpandsANode_AndAddsAnItemOfItsSourcesTemplatesOnlyOnce()
         {
             var list = Id(Home, Related);
             var expanded = Event("hhTreeList:expand(id=" + list + ",selectedItemId=43CAECCDABB743DEBC640D708C9FD712)").ToString();
             Assert.Contains("Product A", expanded);
             Assert.Contains("Product B", expanded);
 
-            var added = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})"));
-            Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Products', '{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}')", (string)added["value"]);
+            var added = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={F18D0413-C4B7-4CD1-BD11-5BDC4FF51DDF})"));
+            Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Product A', '{F18D0413-C4B7-4CD1-BD11-5BDC4FF51DDF}')", (string)added["value"]);
+            Assert.Empty(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})")); // a folder: its source selects sample items
             var twice = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA})"));
             Assert.Equal("You cannot select the same item twice.", (string)twice["value"]);
         }
@@ -315,6 +316,8 @@ namespace Avtor.Tests
 
             table = Html(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:refreshscreen", null, user)), "FieldTable");
             Assert.Matches("id=\"" + Id(ProductA, Count) + "\"[^>]*value=\"0\"", table);
+            var v2 = (string)JObject.Parse(site.Get(Execute + "getitemversion&id=" + ProductA + "&la=en&ve=2", user).Body)["RowHtml"];
+            Assert.Matches("id=\"" + Id(ProductA, Count) + "\"[^>]*value=\"0\"", v2); // Count is unversioned: one value per language
         }
 
         [Fact]

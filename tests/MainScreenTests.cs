@@ -14,7 +14,7 @@ namespace Avtor.Tests
     {
         const string HomeShort = "5FD90421A10A4E8E8C4E1936307617B8";
         const string Title = "{02C0DE08-5511-44A5-B8AA-023E0ADB9B5F}", Published = "{F3FDEAFB-0738-4BC5-ABA5-349E194E288A}";
-        const string Tags = "{D07447ED-EC6A-4371-AA89-E63C7C8FEF92}";
+        const string Tags = "{D07447ED-EC6A-4371-AA89-E63C7C8FEF92}", Renderings = "{3BDF95CB-4C77-4128-8B21-62070598F632}";
         const string LockStatus = "{DD170F1E-B69D-4F1A-8F5E-C5D7B2C364F3}";
 
         readonly SiteFixture _site;
@@ -38,10 +38,10 @@ namespace Avtor.Tests
             Assert.Contains("<span>Product A</span>", tree); // Home > Products > Product A: two levels deep
             Assert.Contains("id=\"noFieldSet\"", Html(empty, "FieldTable"));
 
-            _site.SaveFieldSet(user, "ms-main", Title, Published, Tags);
+            _site.SaveFieldSet(user, "ms-main", Title, Published, Tags, Renderings);
             var table = Html(_site.Event("hhpivot:refreshscreen", user), "FieldTable");
             Assert.DoesNotContain("noFieldSet", table);
-            Assert.Equal(new[] { "Content.Title", "Data.Published", "Data.Tags" }, Columns(table));
+            Assert.Equal(new[] { "Content.Title", "Data.Published", "Data.Tags", "Layout.__Renderings" }, Columns(table));
             var product = "FieldEditor_F18D0413C4B74CD1BD115BDC4FF51DDF_";
             Assert.Matches("<input class=\"scContentControl hhSupportCharCount\" id=\"" + product + "02C0DE08", table);
             Assert.Matches("<input class=\"scContentControlCheckbox\"[^>]*id=\"" + product + "F3FDEAFB", table);
@@ -76,6 +76,7 @@ namespace Avtor.Tests
             Assert.Contains("class=\"hhPivotSelectLanguage\"", ribbon);
             Assert.Contains("hhSearchRibbonGallery", ribbon);
             Assert.Equal("hhpivot:licensemanager", Buttons(Html(_site.Event("hhpivot:refreshscreen", SiteFixture.Admin), "Ribbon"))["Manage licences"]);
+            Assert.DoesNotContain("Show raw values", Buttons(Html(_site.Event("hhpivot:refreshscreen", SiteFixture.Editor), "Ribbon")).Keys); // denied in its core item's __Security
 
             _site.SaveFieldSet(user, "ms-ribbon", Title);
             Assert.Equal("hhpivot:managefieldset", Buttons(Html(_site.Event("hhpivot:refreshscreen", user), "Ribbon"))["Edit the current field set"]);

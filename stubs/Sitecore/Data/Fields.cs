@@ -57,6 +57,7 @@ namespace Sitecore.Data.Fields
         {
             Item.Data.Shared.Remove(ID);
             Item.VersionValues?.Remove(ID);
+            if (Unversioned) foreach (var values in Item.Data.GetVersions(Item.Language.Name).Values) values.Remove(ID);
         }
 
         public override string ToString() => Value;

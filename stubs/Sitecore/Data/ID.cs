@@ -163,8 +163,8 @@ namespace Sitecore.Data
             var query = rest.IndexOf('?');
             var db = rest.Substring(0, slash);
             var id = rest.Substring(slash + 1, (query < 0 ? rest.Length : query) - slash - 1);
-            var lang = Language.Parse(StringUtil.ExtractParameter("lang", query < 0 ? "" : rest.Substring(query + 1).Replace('&', ',')));
-            var ver = StringUtil.ExtractParameter("ver", query < 0 ? "" : rest.Substring(query + 1).Replace('&', ','));
+            var lang = Language.Parse(StringUtil.ExtractParameter("lang", query < 0 ? "" : rest.Substring(query + 1)));
+            var ver = StringUtil.ExtractParameter("ver", query < 0 ? "" : rest.Substring(query + 1));
             return new ItemUri(ID.Parse(id), lang, ver.Length > 0 ? Version.Parse(ver) : Version.Latest, db);
         }
 

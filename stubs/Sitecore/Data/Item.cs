@@ -95,6 +95,8 @@ namespace Sitecore.Data.Items
         {
             var templateField = TemplateManager.GetTemplate(TemplateID, Database)?.GetField(fieldID);
             var shared = templateField == null || templateField.IsShared || VersionValues == null;
+            // An unversioned field keeps one value per language: the language's other versions get it too.
+            if (!shared && templateField.IsUnversioned) foreach (var values in Data.GetVersions(Language.Name).Values) values[fieldID] = value;
             (shared ? Data.Shared : VersionValues)[fieldID] = value;
             if (_editing != null) _editing[fieldID] = value;
         }
@@ -423,7 +425,7 @@ namespace Sitecore.Data.Items
         public void CancelEdit() => _item.EndEdit(false, true);
     }
 
-    /// <summary>The stand-in has no security rules: every signed-in user may do everything.</summary>
+    /// <summary>The user's rights on the item, from its __Security field.</summary>
     public class ItemAccess
     {
         private readonly Item _item;
@@ -442,8 +444,8 @@ namespace Sitecore.Data.Items
         public bool CanAdmin() => Context.User.IsAdministrator;
 
         // The item's own __Security field denies rights to a user ("au|sitecore\editor|pe|-item:delete|");
-        // administrators have every right.
-        private bool Can(string right) => Context.User.IsAdministrator || !(_item["__Security"] ?? string.Empty)
+        // administrators have every right, and so has everyone while a SecurityDisabler is active.
+        private bool Can(string right) => Sitecore.SecurityModel.SecurityDisabler.Active || Context.User.IsAdministrator || !(_item["__Security"] ?? string.Empty)
             .Split(new[] { "au|" }, StringSplitOptions.RemoveEmptyEntries)
             .Any(e => e.StartsWith(Context.User.Name + "|", StringComparison.OrdinalIgnoreCase) && e.Contains("|-" + right + "|"));
     }

@@ -139,13 +139,11 @@ namespace Sitecore
         public static string GetString(params object[] values) =>
             values.Select(v => v?.ToString()).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? string.Empty;
 
-        /// <summary>The value of NAME in a "k=v,k2=v2" list (or a "(k=v)" message).</summary>
+        /// <summary>The value of NAME in a "k=v&amp;k2=v2" list (a field source, a query string).</summary>
         public static string ExtractParameter(string name, string text)
         {
             if (string.IsNullOrEmpty(text)) return string.Empty;
-            var open = text.IndexOf('(');
-            if (open >= 0) text = text.Substring(open + 1).TrimEnd(')');
-            foreach (var pair in text.Split(','))
+            foreach (var pair in text.Split('&'))
             {
                 var eq = pair.IndexOf('=');
                 if (eq > 0 && pair.Substring(0, eq).Trim().Equals(name, StringComparison.OrdinalIgnoreCase)) return pair.Substring(eq + 1).Trim();

@@ -1,5 +1,5 @@
 // Stand-in for Sitecore's security: users (from users.xml) with in-memory profiles, and
-// security switches. There are no access rules here; sign-in is not rebuilt.
+// security switches. Access rules come from the items' __Security fields; sign-in is not rebuilt.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,7 +106,8 @@ namespace Sitecore.Security
         public static bool CanRunApplication(string application) =>
             Context.User != null && Client.CoreDatabase.GetItem("/sitecore/content/Applications/" + application) != null;
 
-        public static bool HasAccessTo(ID itemID) => true;
+        /// <summary>The user's read right on that core item (the shell's own items), as ItemAccess answers it.</summary>
+        public static bool HasAccessTo(ID itemID) => Client.CoreDatabase.GetItem(itemID)?.Access.CanRead() ?? false;
     }
 }
 
@@ -118,11 +119,19 @@ namespace Sitecore.SecurityModel
         Enable
     }
 
-    /// <summary>There are no access rules to switch off here.</summary>
+    /// <summary>While alive, every access check passes.</summary>
     public class SecurityDisabler : IDisposable
     {
-        public void Dispose()
+        [ThreadStatic]
+        internal static bool Active;
+
+        private readonly bool _previous = Active;
+
+        public SecurityDisabler()
         {
+            Active = true;
         }
+
+        public void Dispose() => Active = _previous;
     }
 }
