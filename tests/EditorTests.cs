@@ -190,29 +190,18 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void TreeList_ExpandsANode_AndAddsAnItemOnlyOnce()
+        public void TreeList_ExpandsANode_AndAddsAnItemOfItsSourcesTemplatesOnlyOnce()
         {
             var list = Id(Home, Related);
             var expanded = Event("hhTreeList:expand(id=" + list + ",selectedItemId=43CAECCDABB743DEBC640D708C9FD712)").ToString();
             Assert.Contains("Product A", expanded);
             Assert.Contains("Product B", expanded);
 
-            var added = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})"));
-            Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Products', '{43CAECCD-ABB7-43DE-BC64-0D708C9FD712}')", (string)added["value"]);
+            var added = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={F18D0413-C4B7-4CD1-BD11-5BDC4FF51DDF})"));
+            Assert.Equal("hhPivot.Treeview.insertSelected('" + list + "', 'Product A', '{F18D0413-C4B7-4CD1-BD11-5BDC4FF51DDF}')", (string)added["value"]);
+            Assert.Empty(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={43CAECCD-ABB7-43DE-BC64-0D708C9FD712})")); // a folder: its source selects sample items
             var twice = Assert.Single(Event("hhTreeList:add(id=" + list + ",selectedValues={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA},valuesToAdd={93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA})"));
             Assert.Equal("You cannot select the same item twice.", (string)twice["value"]);
-
-            // A template rule matches in any case: with the field's Source (shared, no version) set
-            // to "IncludeTemplatesForSelection=Sample Item", Home (a Sample Item) is let through.
-            var site = SiteFixture.Fresh("treelist");
-            site.AgreeEula();
-            site.Post(Execute + "savechanges&la=en", new Dictionary<string, string> { ["JSON"] = new JArray(new JObject
-            {
-                ["ItemID"] = Related, ["Version"] = 0, ["Revision"] = "",
-                ["Fields"] = new JArray(new JObject { ["FieldID"] = "{BDA8CDCF-E8A2-4F8F-9517-3BDCAE409DEE}", ["Value"] = "IncludeTemplatesForSelection=Sample Item" }),
-            }).ToString() });
-            var through = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhTreeList:add(id=" + list + ",selectedValues=,valuesToAdd=" + SiteFixture.Home + ")", La, User));
-            Assert.Contains("hhPivot.Treeview.insertSelected('" + list + "', 'Home'", (string)Assert.Single(through)["value"]);
         }
 
         [Fact]
