@@ -21,8 +21,6 @@ namespace Sitecore.Web.UI.HtmlControls
 
         public string Style { get; set; }
 
-        public string ToolTip { get; set; }
-
         public bool Disabled { get; set; }
 
         public virtual string Value
@@ -64,7 +62,6 @@ namespace Sitecore.Web.UI.HtmlControls
             if (!string.IsNullOrEmpty(ID)) writer.AddAttribute(HtmlTextWriterAttribute.Id, ID);
             if (!string.IsNullOrEmpty(Class)) writer.AddAttribute(HtmlTextWriterAttribute.Class, Class);
             if (!string.IsNullOrEmpty(Style)) writer.AddAttribute(HtmlTextWriterAttribute.Style, Style);
-            if (!string.IsNullOrEmpty(ToolTip)) writer.AddAttribute(HtmlTextWriterAttribute.Title, ToolTip);
             if (Disabled) writer.AddAttribute(HtmlTextWriterAttribute.Disabled, "disabled");
         }
 

@@ -17,7 +17,7 @@ namespace Sitecore.Web.UI.HtmlControls
     {
         public MenuItem Add(string id, string header, string icon, string hotkey, string click, bool check, string radiogroup, MenuItemType type)
         {
-            var item = new MenuItem { ID = id, Header = header, Icon = icon, Hotkey = hotkey, Click = click, Checked = check, RadioGroup = radiogroup, Type = type };
+            var item = new MenuItem { ID = id, Header = header, Icon = icon, Hotkey = hotkey, Click = click, Checked = check, Type = type };
             Controls.Add(item);
             return item;
         }
@@ -46,7 +46,6 @@ namespace Sitecore.Web.UI.HtmlControls
         public string Click { get; set; }
         public string Hotkey { get; set; }
         public bool Checked { get; set; }
-        public string RadioGroup { get; set; }
         public MenuItemType Type { get; set; }
 
         // Set by ContextMenu.Build: the item then shows the state of the command that its click

@@ -102,7 +102,7 @@ namespace Sitecore.Web.UI.Pages
 
     /// <summary>
     /// The pages are the WizardFormPage controls on the form, in order; the first is active at
-    /// the start. Next and Back ask ActivePageChanging, switch the shown page and call
+    /// the start. Next asks ActivePageChanging, switches the shown page and calls
     /// ActivePageChanged. The active page is kept in ServerProperties.
     /// </summary>
     public class WizardForm : BaseForm
@@ -143,8 +143,6 @@ namespace Sitecore.Web.UI.Pages
         }
 
         protected void Next() => Move(1);
-
-        protected void Back() => Move(-1);
 
         protected void EndWizard() => SheerResponse.CloseWindow();
 

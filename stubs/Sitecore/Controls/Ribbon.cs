@@ -75,12 +75,9 @@ namespace Sitecore.Web.UI.WebControls.Ribbons
 {
     public class Ribbon : System.Web.UI.Control
     {
-        /// <summary>Set explicitly, or else taken from the nearest IHasCommandContext (the page).</summary>
-        public CommandContext CommandContext { get; set; }
-
+        /// <summary>Taken from the nearest IHasCommandContext (the page).</summary>
         private CommandContext GetContext()
         {
-            if (CommandContext != null) return CommandContext;
             for (System.Web.UI.Control c = this; c != null; c = c.Parent)
             {
                 if (c is IHasCommandContext owner) return owner.GetCommandContext();

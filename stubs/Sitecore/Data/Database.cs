@@ -58,8 +58,6 @@ namespace Sitecore.Data
             return Databases.TryGetValue(name ?? string.Empty, out db) ? db : null;
         }
 
-        public static IEnumerable<Database> GetDatabases() => Databases.Values;
-
         private static Dictionary<string, Database> Databases
         {
             get
@@ -123,12 +121,6 @@ namespace Sitecore.Data
             return GetItem(current.ID, language);
         }
 
-        public Item GetItem(string path, Language language, Version version)
-        {
-            var item = GetItem(path, language);
-            return item == null ? null : GetItem(item.ID, language, version);
-        }
-
         /// <summary>The item the URI names, in the URI's database.</summary>
         public static Item GetItem(ItemUri uri) => GetDatabase(uri.DatabaseName)?.GetItem(uri.ItemID, uri.Language, uri.Version);
 
@@ -141,8 +133,6 @@ namespace Sitecore.Data
             var item = GetItem(templateID, Language.Parse("en"));
             return item == null ? null : new TemplateItem(item);
         }
-
-        public Language[] Languages => LanguageManager.GetLanguages(this).ToArray();
 
         /// <summary>Every item of the database, in the given language.</summary>
         public IEnumerable<Item> GetAllItems(Language language) => Store.Keys.ToList().Select(id => GetItem(id, language)).Where(i => i != null);

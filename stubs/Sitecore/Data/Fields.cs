@@ -23,27 +23,16 @@ namespace Sitecore.Data.Fields
         public Globalization.Language Language => Item.Language;
         public TemplateField Definition => TemplateManager.GetTemplate(Item.TemplateID, Item.Database)?.GetField(ID);
         public string Name => Definition?.Name ?? string.Empty;
-        public string Key => Name.ToLowerInvariant();
         public string DisplayName => Definition?.DisplayName ?? Name;
-        public string Title => Definition?.Title ?? Name;
         public string Type => Definition?.Type ?? string.Empty;
         public string TypeKey => Type.ToLowerInvariant();
         public string Source => Definition?.Source ?? string.Empty;
-        public string Section => Definition?.Section?.Name ?? string.Empty;
-        public string SectionDisplayName => Definition?.Section?.DisplayName ?? string.Empty;
-        public int Sortorder => Definition?.Sortorder ?? 0;
-        public int SectionSortorder => Definition?.Section?.Sortorder ?? 0;
         public bool Shared => Definition?.IsShared ?? false;
         public bool Unversioned => Definition?.IsUnversioned ?? false;
-        public string ToolTip => Definition?.ToolTip ?? string.Empty;
-        public string HelpLink => string.Empty;
-        public bool CanRead => true;
         public bool CanWrite => Item.Access.CanWrite();
         public bool HasValue => Item.GetValue(ID, false) != null;
         public bool ContainsStandardValue => !HasValue && Item.GetValue(ID) != null;
         public bool InheritsValueFromOtherItem => ContainsStandardValue;
-        public bool IsBlobField => false;
-        public Item Parent => Item;
 
         public string Value
         {
@@ -84,12 +73,6 @@ namespace Sitecore.Data.Fields
         }
 
         public Field this[ID id] => new Field(id, _item);
-
-        public int Count => this.Count();
-
-        public void ReadAll()
-        {
-        }
 
         public IEnumerator<Field> GetEnumerator() =>
             (Template?.GetFields(true) ?? new TemplateField[0]).Select(f => new Field(f.ID, _item)).GetEnumerator();
@@ -148,7 +131,6 @@ namespace Sitecore.Data.Fields
         }
 
         public Item TargetItem => ID.IsID(Value) ? InnerField.Database.GetItem(ID.Parse(Value), InnerField.Language) : null;
-        public ID TargetID => ID.IsID(Value) ? ID.Parse(Value) : ID.Null;
 
         public static implicit operator LookupField(Field field) => field == null ? null : new LookupField(field);
     }
@@ -161,9 +143,6 @@ namespace Sitecore.Data.Fields
 
         public string[] Items => Value.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
         public ID[] TargetIDs => Items.Where(ID.IsID).Select(ID.Parse).ToArray();
-        public int Count => Items.Length;
-
-        public Item[] GetItems() => TargetIDs.Select(id => InnerField.Database.GetItem(id, InnerField.Language)).Where(i => i != null).ToArray();
 
         public static implicit operator MultilistField(Field field) => field == null ? null : new MultilistField(field);
     }
@@ -190,15 +169,8 @@ namespace Sitecore.Data.Fields
 
         public string LinkType => Attribute("linktype");
         public string Url => Attribute("url");
-        public string Text => Attribute("text");
-        public string Target => Attribute("target");
         public string Anchor => Attribute("anchor");
-        public string Title => Attribute("title");
-        public string Class => Attribute("class");
-        public string QueryString => Attribute("querystring");
         public ID TargetID => ID.IsID(Attribute("id")) ? ID.Parse(Attribute("id")) : ID.Null;
-        public bool IsInternal => LinkType == "internal";
-        public bool IsMediaLink => LinkType == "media";
         public Item TargetItem => TargetID.IsNull ? null : InnerField.Database.GetItem(TargetID, InnerField.Language);
 
         public static implicit operator LinkField(Field field) => field == null ? null : new LinkField(field);
@@ -218,7 +190,6 @@ namespace Sitecore.Data.Fields
         }
 
         public ID MediaID => ID.IsID(Attribute("mediaid")) ? ID.Parse(Attribute("mediaid")) : ID.Null;
-        public string Alt => Attribute("alt");
         public Item MediaItem => MediaID.IsNull ? null : InnerField.Database.GetItem(MediaID);
 
         public static implicit operator ImageField(Field field) => field == null ? null : new ImageField(field);

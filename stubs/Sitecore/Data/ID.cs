@@ -31,18 +31,9 @@ namespace Sitecore.Data
 
         public static ID Parse(string value) => new ID(Guid.Parse(value));
 
-        public static ID Parse(string value, ID defaultValue) => IsID(value) ? Parse(value) : defaultValue;
-
         public static bool IsID(string value) => Guid.TryParse(value, out _);
 
         public static bool IsNullOrEmpty(ID id) => id == (object)null || id.IsNull;
-
-        public static bool TryParse(string value, out ID result)
-        {
-            Guid guid;
-            result = Guid.TryParse(value, out guid) ? new ID(guid) : Null;
-            return !result.IsNull || value == Guid.Empty.ToString("B");
-        }
 
         public Guid ToGuid() => _guid;
 
@@ -99,7 +90,6 @@ namespace Sitecore.Data
     [Serializable]
     public class Version
     {
-        public static readonly Version First = new Version(1);
         public static readonly Version Latest = new Version(0);
 
         public Version(int number)

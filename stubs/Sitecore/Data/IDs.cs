@@ -1,4 +1,4 @@
-// Stand-in for Sitecore's well-known IDs (FieldIDs, TemplateIDs, ItemIDs, TemplateFieldIDs): the IDs
+// Stand-in for Sitecore's well-known IDs (FieldIDs, TemplateIDs, TemplateFieldIDs): the IDs
 // of the items in stubs/Sitecore/Data/Items/*.xml. Values fixed by src/ or the editors are kept;
 // the others are this stand-in's own.
 using Sitecore.Data;
@@ -25,18 +25,12 @@ namespace Sitecore
         public static readonly ID UIStaticItem = new ID("{07538737-1F87-4278-A235-C6EC1D3247EB}");
         // "__Source" (clone source) of the standard template; the template field's Source is TemplateFieldIDs.Source.
         public static readonly ID Source = new ID("{433FDADF-51E6-4468-9CA2-82D37CA8BEF2}");
-        public static readonly ID StandardValues = new ID("{E10601C5-79E5-4FDD-AAA2-5A8A489CA97E}");
         public static readonly ID BaseTemplate = new ID("{E519FB02-7279-4954-ABBA-1AE1FD674C2D}");
-        // Fields of the "Template field" template.
-        public static readonly ID Type = new ID("{FE087B31-5D8B-4B7E-99A1-13D9F9DEB46A}");
-        public static readonly ID Shared = new ID("{006BFED2-AA32-471B-A3C1-37E29F1FAD3D}");
-        public static readonly ID Unversioned = new ID("{E1D0A319-B976-4503-9F5A-A873B183EE56}");
     }
 
     public static class TemplateFieldIDs
     {
         public static readonly ID Source = new ID("{BDA8CDCF-E8A2-4F8F-9517-3BDCAE409DEE}");
-        public static readonly ID Title = new ID("{19A69332-A23E-4E70-8D16-B2640CB24CC8}");
     }
 
     public static class TemplateIDs
@@ -46,16 +40,6 @@ namespace Sitecore
         public static readonly ID TemplateField = new ID("{455A3E98-A627-4B40-8035-E683A0331AC7}");
         public static readonly ID StandardTemplate = new ID("{1930BBEB-7805-471A-A3BE-5858AC7CF696}");
         public static readonly ID BranchTemplate = new ID("{5A114423-A702-45B8-84BD-70DAB3E0F255}");
-        public static readonly ID Folder = new ID("{218AA173-B536-494F-977A-C93CAD8711D3}");
         public static readonly ID Language = new ID("{F68F13A6-3395-426A-B9A1-FA2DC60D94EB}");
-    }
-
-    public static class ItemIDs
-    {
-        public static readonly ID RootID = new ID("{11111111-1111-1111-1111-111111111111}");
-        public static readonly ID ContentRoot = new ID("{0DE95AE4-41AB-4D01-9EB0-67441B7C2450}");
-        public static readonly ID TemplateRoot = new ID("{251FA7FD-1272-4F9F-A350-55825D7BE55A}");
-        public static readonly ID SystemRoot = new ID("{BD27DBBD-4744-4146-81A0-56181056D53B}");
-        public static readonly ID MediaLibraryRoot = new ID("{72C2C162-1DA7-49D2-B22A-D4BB43159839}");
     }
 }

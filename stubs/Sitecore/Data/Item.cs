@@ -26,7 +26,6 @@ namespace Sitecore.Data.Items
 
         public ID ID => Data.ID;
         public string Name { get => Data.Name; set => Data.Name = value; }
-        public string Key => Name.ToLowerInvariant();
         public Database Database { get; }
         public Language Language { get; }
         public Version Version { get; }
@@ -43,7 +42,6 @@ namespace Sitecore.Data.Items
         public bool HasChildren => Database.ChildData(ID).Any();
         public bool IsItemClone => false;
         public bool IsClone => false;
-        public Language[] Languages => Data.Versions.Where(v => v.Value.Count > 0).Select(v => Language.Parse(v.Key)).ToArray();
         public ItemPath Paths => new ItemPath(this);
         public ItemVersions Versions => new ItemVersions(this);
         public ItemAxes Axes => new ItemAxes(this);
@@ -65,8 +63,6 @@ namespace Sitecore.Data.Items
                 return Version.Number > 0 && Data.GetVersions(Language.Name).TryGetValue(Version.Number, out values) ? values : null;
             }
         }
-
-        internal bool IsEditing => _editing != null;
 
         public string this[string fieldName]
         {
@@ -115,8 +111,6 @@ namespace Sitecore.Data.Items
             if (!silent) Sitecore.Events.Event.RaiseEvent("item:saved", this);
             return true;
         }
-
-        public Item Add(string name, TemplateID templateID) => ItemManager.CreateItem(name, this, templateID.ID);
 
         public Item Add(string name, TemplateItem template) => ItemManager.CreateItem(name, this, template.ID);
 
@@ -184,16 +178,6 @@ namespace Sitecore.Data.Items
         public Item Unclone() => null;
     }
 
-    public class TemplateID
-    {
-        public TemplateID(ID id)
-        {
-            ID = id;
-        }
-
-        public ID ID { get; }
-    }
-
     public class ChildList : IEnumerable<Item>
     {
         private readonly List<Item> _items;
@@ -202,10 +186,6 @@ namespace Sitecore.Data.Items
         {
             _items = items.Where(i => i != null).ToList();
         }
-
-        public int Count => _items.Count;
-
-        public Item this[int index] => _items[index];
 
         public Item this[string name] => _items.FirstOrDefault(i => i.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
@@ -269,10 +249,6 @@ namespace Sitecore.Data.Items
             ? _item.Data.Versions.SelectMany(l => l.Value.Keys.Select(n => _item.Database.GetItem(_item.ID, Language.Parse(l.Key), new Version(n)))).ToArray()
             : GetVersions();
 
-        public Item GetLatestVersion() => _item.Database.GetItem(_item.ID, _item.Language);
-
-        public bool IsLatestVersion() => Count == 0 || _item.Version.Number == Stored.Keys.Max();
-
         public Item AddVersion()
         {
             var number = Count == 0 ? 1 : Stored.Keys.Max() + 1;
@@ -284,11 +260,6 @@ namespace Sitecore.Data.Items
             added.SetValue(FieldIDs.Revision, Guid.NewGuid().ToString("D"));
             added.SetValue(FieldIDs.Lock, string.Empty);
             return added;
-        }
-
-        public void RemoveVersion()
-        {
-            Stored.Remove(_item.Version.Number);
         }
     }
 
@@ -310,12 +281,6 @@ namespace Sitecore.Data.Items
         }
 
         public Item[] GetDescendants() => _item.Children.SelectMany(c => new[] { c }.Concat(c.Axes.GetDescendants())).ToArray();
-
-        public Item GetChild(string name) => _item.Children[name];
-
-        public bool IsAncestorOf(Item item) => item.Paths.IsDescendantOf(_item);
-
-        public bool IsDescendantOf(Item item) => _item.Paths.IsDescendantOf(item);
     }
 
     public class ItemStatistics
@@ -362,8 +327,6 @@ namespace Sitecore.Data.Items
         public bool HasLock() => IsLocked() && GetOwner().Equals(Context.User.Name, StringComparison.OrdinalIgnoreCase);
 
         public bool CanLock() => !IsLocked() && _item.Access.CanWrite();
-
-        public bool CanUnlock() => HasLock() || (IsLocked() && Context.User.IsAdministrator);
 
         public bool Lock()
         {
@@ -412,15 +375,11 @@ namespace Sitecore.Data.Items
             _item = item;
         }
 
-        public bool IsEditing => _item.IsEditing;
-
         public void BeginEdit() => _item.BeginEdit();
 
         public bool EndEdit() => _item.EndEdit(true, false);
 
         public bool EndEdit(bool updateStatistics, bool silent) => _item.EndEdit(updateStatistics, silent);
-
-        public void CancelEdit() => _item.EndEdit(false, true);
     }
 
     /// <summary>The stand-in has no security rules: every signed-in user may do everything.</summary>
@@ -439,7 +398,6 @@ namespace Sitecore.Data.Items
         public bool CanCreate() => Can("item:create");
         public bool CanDelete() => Can("item:delete");
         public bool CanRename() => Can("item:rename");
-        public bool CanAdmin() => Context.User.IsAdministrator;
 
         // The item's own __Security field denies rights to a user ("au|sitecore\editor|pe|-item:delete|");
         // administrators have every right.
@@ -472,7 +430,6 @@ namespace Sitecore.Data.Items
         }
 
         public string Text => _item["__Long description"];
-        public string ToolTip => _item["__Short description"];
     }
 
     public class ItemPublishing

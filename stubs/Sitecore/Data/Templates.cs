@@ -23,10 +23,6 @@ namespace Sitecore.Data.Items
         public string Name => InnerItem.Name;
         public string DisplayName => InnerItem.DisplayName;
         public Database Database => InnerItem.Database;
-        public string this[string fieldName] => InnerItem[fieldName];
-        public string Icon => InnerItem.Appearance.Icon;
-
-        public static implicit operator Item(CustomItem item) => item?.InnerItem;
     }
 
     public class TemplateItem : CustomItem
@@ -36,13 +32,7 @@ namespace Sitecore.Data.Items
         }
 
         public Template Template => TemplateManager.GetTemplate(ID, Database);
-        public string FullName => InnerItem.Paths.FullPath.Replace("/sitecore/templates/", string.Empty);
-        public TemplateItem[] BaseTemplates => Template.BaseIDs.Select(id => Database.GetTemplate(id)).Where(t => t != null).ToArray();
         public TemplateSectionItem[] GetSections() => InnerItem.Children.Where(c => c.TemplateID == TemplateIDs.TemplateSection).Select(c => new TemplateSectionItem(c)).ToArray();
-        public TemplateFieldItem[] OwnFields => GetSections().SelectMany(s => s.GetFields()).ToArray();
-        public TemplateFieldItem[] Fields => Template.GetFields(true).Select(f => new TemplateFieldItem(Database.GetItem(f.ID, InnerItem.Language))).ToArray();
-        public TemplateFieldItem GetField(string name) => Fields.FirstOrDefault(f => f.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
-        public TemplateFieldItem GetField(ID id) => Fields.FirstOrDefault(f => f.ID == id);
         public Item StandardValues => InnerItem.Children["__Standard Values"];
 
         public static implicit operator TemplateItem(Item item) => item == null ? null : new TemplateItem(item);
@@ -55,7 +45,6 @@ namespace Sitecore.Data.Items
         }
 
         public int Sortorder => MainUtil.GetInt(InnerItem[FieldIDs.Sortorder], 0);
-        public TemplateItem Template => new TemplateItem(InnerItem.Parent);
         public TemplateFieldItem[] GetFields() => InnerItem.Children.Where(c => c.TemplateID == TemplateIDs.TemplateField).Select(c => new TemplateFieldItem(c)).ToArray();
     }
 
@@ -71,7 +60,6 @@ namespace Sitecore.Data.Items
         public bool IsShared => InnerItem["Shared"] == "1";
         public bool IsUnversioned => InnerItem["Unversioned"] == "1";
         public int Sortorder => MainUtil.GetInt(InnerItem[FieldIDs.Sortorder], 0);
-        public TemplateSectionItem Section => new TemplateSectionItem(InnerItem.Parent);
     }
 }
 
@@ -88,7 +76,6 @@ namespace Sitecore.Data.Templates
 
         public ID ID => _item.ID;
         public string Name => _item.Name;
-        public string FullName => _item.FullName;
         public Database Database => _item.Database;
 
         public ID[] BaseIDs
@@ -144,9 +131,7 @@ namespace Sitecore.Data.Templates
             Template = template;
         }
 
-        public ID ID => _item.ID;
         public string Name => _item.Name;
-        public string DisplayName => _item.DisplayName;
         public int Sortorder => _item.Sortorder;
         public Template Template { get; }
 
@@ -168,9 +153,7 @@ namespace Sitecore.Data.Templates
         public string DisplayName => _item.DisplayName;
         public string Title => _item.Title;
         public string Type => _item.Type;
-        public string TypeKey => Type.ToLowerInvariant();
         public string Source => _item.Source;
-        public string ToolTip => _item.InnerItem["__Short description"];
         public bool IsShared => _item.IsShared;
         public bool IsUnversioned => _item.IsUnversioned;
         public int Sortorder => _item.Sortorder;

@@ -14,27 +14,20 @@ namespace Sitecore
 {
     public static partial class Context
     {
-        [ThreadStatic]
-        private static User _user;
-
         /// <summary>From the sc_user cookie, else the Avtor.DefaultUser setting, else sitecore\admin.</summary>
         public static User User
         {
             get
             {
                 var name = HttpContext.Current?.Request.Cookies["sc_user"]?.Value;
-                if (string.IsNullOrEmpty(name) && _user != null) return _user;
                 if (string.IsNullOrEmpty(name)) name = System.Configuration.ConfigurationManager.AppSettings["Avtor.DefaultUser"];
                 return User.FromName(string.IsNullOrEmpty(name) ? "sitecore\\admin" : name, true);
             }
-            set => _user = value;
         }
 
         public static bool IsAdministrator => User.IsAdministrator;
 
         public static Database ContentDatabase => Database.GetDatabase("master");
-
-        public static Database Database => Database.GetDatabase("master");
 
         [ThreadStatic]
         internal static Language SwitchedLanguage;
@@ -94,9 +87,6 @@ namespace Sitecore
         }
 
         public static string GetSortKey(string value) => (value ?? string.Empty).ToLowerInvariant();
-
-        public static bool GetBool(string value, bool defaultValue) =>
-            value == "1" || "true".Equals(value, StringComparison.OrdinalIgnoreCase) || (defaultValue && string.IsNullOrEmpty(value));
     }
 
     /// <summary>Dates are kept as ISO strings, yyyyMMddTHHmmss, with a Z when universal.</summary>
@@ -129,8 +119,6 @@ namespace Sitecore
 
         public static string FormatDateTime(DateTime date, string format, CultureInfo culture) => date.ToString(format, culture);
 
-        public static string FormatTime(DateTime time, string format, CultureInfo culture) => time.ToString(format, culture);
-
         public static string FormatTime(TimeSpan time, string format, CultureInfo culture) => DateTime.Today.Add(time).ToString(format, culture);
     }
 
@@ -159,8 +147,6 @@ namespace Sitecore
 
         public static string Mid(string text, int start) => start >= text.Length ? string.Empty : text.Substring(start);
 
-        public static string Mid(string text, int start, int length) => Mid(text, start).Substring(0, Math.Min(length, Mid(text, start).Length));
-
         public static string Clip(string text, int length, bool ellipsis) =>
             text == null || text.Length <= length ? text : text.Substring(0, length) + (ellipsis ? "..." : string.Empty);
     }
@@ -180,17 +166,7 @@ namespace Sitecore.Globalization
 
         public CultureInfo CultureInfo => CreateCultureInfo(Name);
 
-        public static Language Invariant => new Language(string.Empty);
-
-        public static Language Current => Context.Language;
-
         public static Language Parse(string name) => new Language(name ?? string.Empty);
-
-        public static bool TryParse(string name, out Language language)
-        {
-            language = string.IsNullOrEmpty(name) ? null : new Language(name);
-            return language != null;
-        }
 
         public static CultureInfo CreateCultureInfo(string name) => CultureInfo.GetCultureInfo(name);
 
@@ -227,10 +203,6 @@ namespace Sitecore.Globalization
             Context.SwitchedLanguage = language;
         }
 
-        public LanguageSwitcher(string language) : this(Language.Parse(language))
-        {
-        }
-
         public void Dispose() => Context.SwitchedLanguage = _previous;
     }
 
@@ -263,24 +235,12 @@ namespace Sitecore.Diagnostics
             if (string.IsNullOrEmpty(argument)) throw new ArgumentException("Empty strings are not allowed.", name);
         }
 
-        public static void ArgumentNotNullOrEmpty(ID argument, string name)
-        {
-            if (ID.IsNullOrEmpty(argument)) throw new ArgumentException("Null IDs are not allowed.", name);
-        }
-
         public static void IsNotNull(object value, string message)
         {
             if (value == null) throw new InvalidOperationException(message);
         }
 
-        public static void IsNotNull(object value, string format, params object[] args) => IsNotNull(value, string.Format(format, args));
-
         public static void IsNotNull(object value, Type type, string format, params object[] args) => IsNotNull(value, type.Name + ": " + string.Format(format, args));
-
-        public static void IsTrue(bool condition, string message)
-        {
-            if (!condition) throw new InvalidOperationException(message);
-        }
 
         /// <summary>Throws unless the application item exists in core and a user is signed in.</summary>
         public static void CanRunApplication(string application)
@@ -300,10 +260,8 @@ namespace Sitecore.Diagnostics
 
         public static void Info(string message, object owner) => Write("INFO", message);
         public static void Warn(string message, object owner) => Write("WARN", message);
-        public static void Warn(string message, Exception ex, object owner) => Write("WARN", message, ex);
         public static void Error(string message, object owner) => Write("ERROR", message);
         public static void Error(string message, Exception ex, object owner) => Write("ERROR", message, ex);
-        public static void Error(string message, Exception ex, Type owner) => Write("ERROR", message, ex);
         public static void Fatal(string message, Exception ex, object owner) => Write("FATAL", message, ex);
         public static void Audit(object owner, string format, params string[] parameters) => Write("AUDIT", string.Format(format, parameters));
         public static void Audit(Type owner, string format, params string[] parameters) => Write("AUDIT", string.Format(format, parameters));
@@ -320,10 +278,6 @@ namespace Sitecore.Text
     /// <summary>A "|"-separated list.</summary>
     public class ListString : List<string>
     {
-        public ListString() : this(string.Empty)
-        {
-        }
-
         public ListString(string value) : this(value, '|')
         {
         }
@@ -380,8 +334,6 @@ namespace Sitecore.Text
 
         public void Append(string key, string value) => _parameters[key] = value;
 
-        public void Remove(string key) => _parameters.Remove(key);
-
         private void Parse(string query)
         {
             foreach (var pair in query.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
@@ -390,8 +342,6 @@ namespace Sitecore.Text
                 _parameters[HttpUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq))] = eq < 0 ? string.Empty : HttpUtility.UrlDecode(pair.Substring(eq + 1));
             }
         }
-
-        public string GetUrl() => ToString();
 
         public override string ToString()
         {
@@ -406,8 +356,6 @@ namespace Sitecore.StringExtensions
     public static class StringExtensions
     {
         public static string FormatWith(this string format, params object[] args) => string.Format(format, args);
-
-        public static bool IsNullOrEmpty(this string value) => string.IsNullOrEmpty(value);
     }
 }
 
@@ -418,23 +366,9 @@ namespace Sitecore.Collections
         public SafeDictionary() : base(StringComparer.OrdinalIgnoreCase)
         {
         }
-
-        public new TValue this[string key]
-        {
-            get
-            {
-                TValue value;
-                return key != null && TryGetValue(key, out value) ? value : default(TValue);
-            }
-            set => base[key] = value;
-        }
     }
 
     public class StringDictionary : SafeDictionary<string>
-    {
-    }
-
-    public class ItemList : List<Item>
     {
     }
 }

@@ -26,9 +26,7 @@ namespace Sitecore.Security.Accounts
 
         public string Name { get; }
         public string LocalName => Name.Substring(Name.IndexOf('\\') + 1);
-        public string Domain => Name.Contains("\\") ? Name.Substring(0, Name.IndexOf('\\')) : string.Empty;
         public bool IsAdministrator { get; }
-        public bool IsAuthenticated => true;
         public UserProfile Profile { get; }
         public IIdentity Identity { get; }
 
@@ -46,8 +44,6 @@ namespace Sitecore.Security.Accounts
                 return user;
             }
         }
-
-        public static bool Exists(string name) => Registry.ContainsKey(name);
 
         private static Dictionary<string, bool> Registry
         {
@@ -79,7 +75,7 @@ namespace Sitecore.Security.Accounts
     {
         private readonly Dictionary<string, string> _properties = new Dictionary<string, string>();
 
-        public System.Globalization.CultureInfo Culture { get; set; } = System.Globalization.CultureInfo.GetCultureInfo("en-US");
+        public System.Globalization.CultureInfo Culture { get; } = System.Globalization.CultureInfo.GetCultureInfo("en-US");
 
         public string GetCustomProperty(string name)
         {

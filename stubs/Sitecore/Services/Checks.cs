@@ -1,6 +1,6 @@
 // Stand-in for small Sitecore checks: whether an item has presentation
-// (Sitecore.Pipelines.HasPresentation), the item name validator (Sitecore.Data.Validators) and the
-// exception it throws (Sitecore.Exceptions).
+// (Sitecore.Pipelines.HasPresentation), the item name validator (Sitecore.Data.Validators) and
+// Sitecore's exception for a bad name (Sitecore.Exceptions).
 using System.Text.RegularExpressions;
 using Sitecore.Data.Items;
 
@@ -18,6 +18,7 @@ namespace Sitecore.Pipelines.HasPresentation
 
 namespace Sitecore.Exceptions
 {
+    // src only imports this namespace.
     public class InvalidItemNameException : System.Exception
     {
         public InvalidItemNameException(string message) : base(message)
@@ -56,15 +57,6 @@ namespace Sitecore.Data.Validators.ItemValidators
                 message = string.Format("'{0}' is not a valid name.", name);
             }
             return message == null ? ValidatorResult.Valid : ValidatorResult.Error;
-        }
-
-        public static void Assert(string name)
-        {
-            string message;
-            if (Evaluate(name, out message) != ValidatorResult.Valid)
-            {
-                throw new Exceptions.InvalidItemNameException(message);
-            }
         }
     }
 }

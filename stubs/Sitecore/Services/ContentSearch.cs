@@ -101,8 +101,6 @@ namespace Sitecore.ContentSearch
                 Version = version.Version.Number.ToString(),
                 Path = version.Paths.FullPath.ToLowerInvariant(),
                 Paths = version.Axes.GetAncestors().Select(a => a.ID).Concat(new[] { version.ID }).ToList(),
-                Parent = version.ParentID,
-                TemplateId = version.TemplateID,
                 TemplateName = version.TemplateName,
                 DatabaseName = Database.Name,
                 Content = HttpUtility.HtmlDecode(Regex.Replace(content, "<[^>]*>", " ")),
@@ -186,8 +184,6 @@ namespace Sitecore.ContentSearch.SearchTypes
         public string Version { get; set; }
         public string Path { get; set; }
         public List<ID> Paths { get; set; }
-        public ID Parent { get; set; }
-        public ID TemplateId { get; set; }
         public string TemplateName { get; set; }
         public string DatabaseName { get; set; }
         public string Content { get; set; }

@@ -12,13 +12,11 @@ namespace Sitecore.Events
 {
     public class SitecoreEventArgs : EventArgs
     {
-        public SitecoreEventArgs(string eventName, object[] parameters)
+        public SitecoreEventArgs(object[] parameters)
         {
-            EventName = eventName;
             Parameters = parameters ?? new object[0];
         }
 
-        public string EventName { get; }
         public object[] Parameters { get; }
     }
 
@@ -28,7 +26,7 @@ namespace Sitecore.Events
 
         public static void RaiseEvent(string eventName, params object[] parameters)
         {
-            var args = new SitecoreEventArgs(eventName, parameters);
+            var args = new SitecoreEventArgs(parameters);
             var handlers = Configuration.Factory.GetConfigNodes("events/event")
                 .Where(e => string.Equals(e.GetAttribute("name"), eventName, StringComparison.OrdinalIgnoreCase))
                 .SelectMany(e => e.SelectNodes("handler").OfType<XmlElement>());

@@ -42,8 +42,6 @@ namespace Sitecore.Links
 
         public Item GetSourceItem() => Database.GetDatabase(SourceDatabaseName)?.GetItem(SourceItemID, SourceItemLanguage, SourceItemVersion);
 
-        public Item GetTargetItem() => Database.GetDatabase(TargetDatabaseName)?.GetItem(TargetItemID);
-
         internal string Key => string.Join("|", SourceItemID, SourceItemLanguage?.Name, SourceItemVersion?.Number, SourceFieldID, TargetItemID);
     }
 

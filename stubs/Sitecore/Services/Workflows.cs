@@ -37,17 +37,13 @@ namespace Sitecore.Workflows
 
     public class WorkflowState
     {
-        public WorkflowState(string stateID, string displayName, string icon, bool finalState)
+        public WorkflowState(string displayName, bool finalState)
         {
-            StateID = stateID;
             DisplayName = displayName;
-            Icon = icon;
             FinalState = finalState;
         }
 
-        public string StateID { get; }
         public string DisplayName { get; }
-        public string Icon { get; }
         public bool FinalState { get; }
     }
 
@@ -67,16 +63,14 @@ namespace Sitecore.Workflows
 
     public class WorkflowResult
     {
-        public WorkflowResult(bool succeeded, string message, ID nextStateId)
+        public WorkflowResult(bool succeeded, string message)
         {
             Succeeded = succeeded;
             Message = message;
-            NextStateId = nextStateId;
         }
 
         public bool Succeeded { get; }
         public string Message { get; }
-        public ID NextStateId { get; }
     }
 
     public static class WorkflowFilterer
@@ -110,7 +104,7 @@ namespace Sitecore.Workflows
                 Web.UI.Sheer.SheerResponse.Alert(result.Message);
                 return;
             }
-            callback?.Invoke(new Simple.WorkflowPipelineArgs(Database.GetItem(uri), commentFields));
+            callback?.Invoke(new Simple.WorkflowPipelineArgs());
         }
     }
 
@@ -191,7 +185,7 @@ namespace Sitecore.Workflows.Simple
         public WorkflowState GetState(Item item)
         {
             var state = GetStateItem(item);
-            return state == null ? null : new WorkflowState(state.ID.ToString(), state.DisplayName, state.Appearance.Icon, state["Final"] == "1");
+            return state == null ? null : new WorkflowState(state.DisplayName, state["Final"] == "1");
         }
 
         public WorkflowCommand[] GetCommands(Item item)
@@ -201,23 +195,22 @@ namespace Sitecore.Workflows.Simple
                 .Select(c => new WorkflowCommand(c.ID.ToString(), c.DisplayName, c.Appearance.Icon)).ToArray();
         }
 
-        /// <summary>Moves the item version to the command's "Next state"; the command may be given by ID or by name.</summary>
+        /// <summary>Moves the item version to the command's "Next state"; the command is given by its ID.</summary>
         public WorkflowResult Execute(string commandID, Item item, string comments, bool allowUI)
         {
             var state = GetStateItem(item);
-            var command = state?.Children.FirstOrDefault(c => c.TemplateName == "Command"
-                && (c.ID.ToString().Equals(commandID, StringComparison.OrdinalIgnoreCase) || c.Name.Equals(commandID, StringComparison.OrdinalIgnoreCase)));
+            var command = state?.Children.FirstOrDefault(c => c.TemplateName == "Command" && c.ID.ToString().Equals(commandID, StringComparison.OrdinalIgnoreCase));
             if (command == null)
             {
-                return new WorkflowResult(false, "The workflow command is not available in the item's current state.", ID.Null);
+                return new WorkflowResult(false, "The workflow command is not available in the item's current state.");
             }
             var next = command["Next state"];
             if (!ID.IsID(next) || _item.Children[ID.Parse(next)] == null)
             {
-                return new WorkflowResult(false, "The workflow command has no valid next state.", ID.Null);
+                return new WorkflowResult(false, "The workflow command has no valid next state.");
             }
             SetState(item, next);
-            return new WorkflowResult(true, string.Empty, ID.Parse(next));
+            return new WorkflowResult(true, string.Empty);
         }
 
         public void Start(Item item)
@@ -240,13 +233,5 @@ namespace Sitecore.Workflows.Simple
 
     public class WorkflowPipelineArgs : PipelineArgs
     {
-        public WorkflowPipelineArgs(Item dataItem, StringDictionary commentFields)
-        {
-            DataItem = dataItem;
-            CommentFields = commentFields;
-        }
-
-        public Item DataItem { get; }
-        public StringDictionary CommentFields { get; }
     }
 }

@@ -30,12 +30,10 @@ namespace Sitecore.Pipelines
     {
         public Processor(string name, object obj, string methodName)
         {
-            Name = name;
             Object = obj;
             MethodName = methodName;
         }
 
-        public string Name { get; }
         public object Object { get; }
         public string MethodName { get; }
 
