@@ -14,7 +14,7 @@ namespace Sitecore.Data.Items
     public class Item
     {
         internal readonly ItemData Data;
-        private Dictionary<ID, string> _editing;
+        private bool _editing;
 
         internal Item(ItemData data, Database database, Language language, Version version)
         {
@@ -94,22 +94,20 @@ namespace Sitecore.Data.Items
             // An unversioned field keeps one value per language: the language's other versions get it too.
             if (!shared && templateField.IsUnversioned) foreach (var values in Data.GetVersions(Language.Name).Values) values[fieldID] = value;
             (shared ? Data.Shared : VersionValues)[fieldID] = value;
-            if (_editing != null) _editing[fieldID] = value;
         }
 
-        internal void BeginEdit() => _editing = _editing ?? new Dictionary<ID, string>();
+        internal void BeginEdit() => _editing = true;
 
         internal bool EndEdit(bool updateStatistics, bool silent)
         {
-            if (_editing == null) return false;
-            _editing = null;
+            if (!_editing) return false;
+            _editing = false;
             if (updateStatistics && !StatisticDisabler.Active)
             {
                 SetValue(FieldIDs.Updated, DateUtil.IsoNow);
                 SetValue(FieldIDs.UpdatedBy, Context.User.Name);
                 SetValue(FieldIDs.Revision, Guid.NewGuid().ToString("D"));
             }
-            _editing = null;
             if (!silent) Sitecore.Events.Event.RaiseEvent("item:saved", this);
             return true;
         }
