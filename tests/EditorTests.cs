@@ -66,11 +66,40 @@ namespace Avtor.Tests
             Assert.Matches("id=\"" + Id(Home, Tags) + "_selected\"[^<]*<option value=\"\\{A06DF1E2-841B-42B9-A4BA-5558D5FB2FF2\\}\">\\s*New", table);
             Assert.Matches("id=\"" + Id(Home, Related) + "_selected\"[^<]*<option value=\"\\{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA\\}\">\\s*About", table);
             Assert.Matches("id=\"" + Id(About, ParentPage) + "_text\"[^>]*value=\"content/Home\" /><input id=\"" + Id(About, ParentPage) + "\" type=\"hidden\" value=\"\\{5FD90421", table);
+            Assert.Matches("<input readonly=\"readonly\" onclick=\"[^\"]*hhtree:click[^>]*id=\"" + Id(About, ParentPage) + "_text\"", table); // clickable, not disabled
             // Product B's group is stored as the option item's long ID path.
             Assert.Matches("<option selected=\"selected\" value=\"\\{674F5825-AC27-495E-A74F-33DCFAF3942D\\}\">\\s*Pear", Cell(table, ProductB, Group));
             Assert.DoesNotContain("not in the selection list", Cell(table, ProductB, Group));
             Assert.Matches("type=\"password\" value=\"s3cret\"", Cell(table, About, Secret));
             Assert.Matches("<option selected=\"selected\" value=\"Carrot\">", Cell(table, ProductB, Produce));
+        }
+
+        [Fact]
+        public void Refresh_ShowsMarkupInStoredValuesAndDisplayNamesAsText()
+        {
+            var site = SiteFixture.Fresh("markup");
+            site.AgreeEula();
+            var table = Table(site, User, Summary, Category, Group, Tags, Related);
+            Func<string, int, JArray, JObject> change = (item, version, fields) => new JObject
+            {
+                ["ItemID"] = item, ["Version"] = version, ["Fields"] = fields,
+                ["Revision"] = Regex.Match(table, "ItemFields_" + item + "\"[^>]*data-item-revision=\"([^\"]*)\"").Groups[1].Value,
+            };
+            // Home's values match no option; About's display name shows in Home's tree of related
+            // items and, as an item outside the tags' source, in its tags.
+            var values = new JArray(new[] { Summary, Category, Group }.Select(f => new JObject { ["FieldID"] = f, ["Value"] = "A & <b>B</b>" }));
+            values.Add(new JObject { ["FieldID"] = Tags, ["Value"] = "{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}" });
+            var name = new JArray(new JObject { ["FieldID"] = "{E28AC064-5756-4B21-9DF6-74AB23FDF66D}", ["Value"] = "A & <b>B</b>" });
+            site.Post("/sitecore/shell/Applications/Pivot/Execute.aspx?cmd=savechanges&la=en",
+                new Dictionary<string, string> { ["JSON"] = new JArray(change(Home, 2, values), change(About, 1, name)).ToString() }, User);
+
+            table = Table(site, User, Summary, Category, Group, Tags, Related);
+            Assert.Matches(">A &amp; &lt;b&gt;B&lt;/b&gt;</textarea>", Cell(table, Home, Summary));
+            Assert.Matches("<option value=\"A &amp; &lt;b>B&lt;/b>\" selected=\"selected\">\\s*A &amp; &lt;b&gt;B&lt;/b&gt;\\s*</option>", Cell(table, Home, Category));
+            Assert.Matches("<option value=\"A &amp; &lt;b>B&lt;/b>\" selected=\"selected\">\\s*A &amp; &lt;b&gt;B&lt;/b&gt;\\s*</option>", Cell(table, Home, Group));
+            Assert.Matches("id=\"" + Id(Home, Tags) + "_selected\"[^<]*<option value=\"\\{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA\\}\">\\s*A &amp; &lt;b&gt;B&lt;/b&gt; \\[Not in", table);
+            Assert.Matches("scContentTreeNodeTitle[^>]*>A &amp; &lt;b&gt;B&lt;/b&gt;</span>", Cell(table, Home, Related));
+            Assert.DoesNotContain("<b>B</b>", table);
         }
 
         [Fact]
@@ -98,7 +127,8 @@ namespace Avtor.Tests
                 Assert.Contains(c[2], answer);
                 Assert.Contains("hhPivot.clearFieldChange('" + c[1].Split(',')[0] + "')", answer);
             }
-            Assert.Equal("hhPivot.resetCheckList('" + Id(Home, Features) + "', '')", (string)Assert.Single(Event("hhchecklist:undo(id=" + Id(Home, Features) + ")"))["value"]);
+            Assert.Equal(new[] { "hhPivot.resetCheckList('" + Id(Home, Features) + "', '')", "hhPivot.clearFieldChange('" + Id(Home, Features) + "')" },
+                Event("hhchecklist:undo(id=" + Id(Home, Features) + ")").Select(c => (string)c["value"]));
         }
 
         [Fact]
@@ -164,6 +194,15 @@ namespace Avtor.Tests
             Assert.Equal("133000", Attribute(chosen, time));
             Assert.Equal("1:30 PM", Attribute(chosen, time + "_text"));
             Assert.Empty(Event("hhtime:click(id=" + time + "_times,value=093000)", time + "_times")); // a click between entries
+
+            // A server time zone other than the machine's: today is the server's date and hour.
+            var site = SiteFixture.Fresh("servertime");
+            var config = System.IO.Path.Combine(Avtor.Host.Site.BinDir, "avtor-tests-servertime", "App_Config", "Include", "Avtor.config");
+            System.IO.File.WriteAllText(config, System.IO.File.ReadAllText(config).Replace("<settings>", "<settings><setting name=\"ServerTimeZone\" value=\"Pacific/Kiritimati\" />"));
+            today = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "contentdate:today(id=" + start + ")", La, User));
+            var server = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Pacific/Kiritimati"));
+            Assert.Equal(server.ToString("yyyyMMdd") + "T000000", Attribute(today, start + "_date"));
+            Assert.StartsWith(server.ToString("HH"), Attribute(today, start + "_time"));
         }
 
         [Fact]
@@ -187,6 +226,15 @@ namespace Avtor.Tests
             Assert.Equal("content/Home/Products", Attribute(selected, tree + "_text"));
             Assert.Equal("ClosePopups", (string)selected.Last()["command"]);
             Assert.Equal("", Attribute(Event("hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")", tree + "_none_header"), tree));
+
+            // Its source, /sitecore/content, renamed away: the tree neither opens nor toggles.
+            var site = SiteFixture.Fresh("droptree");
+            site.AgreeEula();
+            var asked = SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhpivot:rename(id={0DE95AE4-41AB-4D01-9EB0-67441B7C2450})"));
+            site.Resume(SiteFixture.MainScreen, Pipeline(asked), "site");
+            Assert.Empty(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhtree:click(id=" + tree + ",value=" + SiteFixture.Home + ")", La, User)));
+            Assert.Empty(SiteFixture.Commands(site.PostEvent(SiteFixture.MainScreen, "hhtree:select(id=" + tree + ",value=" + SiteFixture.Home + ")",
+                new Dictionary<string, string>(La) { ["__SOURCE"] = "T" + Home + "_toggle" }, User)));
         }
 
         [Fact]

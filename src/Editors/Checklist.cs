@@ -172,8 +172,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
 		private void UndoChanges()
 		{
-			// Restores the checkboxes to the stored value string.
+			// Restores the checkboxes to the stored value string and clears the client change mark.
 			SheerResponse.Eval("hhPivot.resetCheckList('{0}', '{1}')".FormatWith(ID, HttpUtility.JavaScriptStringEncode(Value ?? "")));
+			ClearClientFieldChange();
 		}
 	}
 }

@@ -54,7 +54,6 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 			if (SelectOnly || ReadOnly)
 			{
 				writer.AddAttribute(HtmlTextWriterAttribute.ReadOnly, "readonly");
-				writer.AddAttribute(HtmlTextWriterAttribute.Disabled, "disabled");
 			}
 
             // In select-only mode, clicking the text box posts a click message with the current

@@ -344,8 +344,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 timePicker.ReadOnly = this.ReadOnly;
                 timePicker.ItemID = this.ItemID;
                 timePicker.FieldID = this.FieldID;
-                // The time is set even when there is no date, from the same converted value.
-                timePicker.Value = DateUtil.ToIsoTime(dtm);
+                // With no date the time is empty too, as the date box is.
+                timePicker.Value = dtm == DateTime.MinValue ? "" : DateUtil.ToIsoTime(dtm);
                 timePicker.RenderControl(writer);
             }
 
@@ -377,9 +377,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             {
 
                 SheerResponse.EnableOutput();
-                // "Today" uses the server's local clock, not the server time conversion used for
-                // display.
-                DateTime now = DateTime.Now;
+                // "Today" is worked out in server time, the same conversion used for display.
+                DateTime now = DateUtil.ToServerTime(DateTime.UtcNow);
                 datePicker.UpdateClientValue(DateUtil.ToIsoDate(now.Date));
                 timePicker.UpdateClientValue(DateUtil.ToIsoTime(now));
                 

@@ -94,45 +94,50 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             // client SetAttribute or modified flag.
             SheerResponse.DisableOutput();
 
-            string id = message.HandlerParameters["id"];
-            // The control ID is expected as "prefix_{itemId}_{fieldId}", split on '_'; fewer than
-            // three parts is rejected.
-            string[] ids = id.Split( new char[]{'_'}, StringSplitOptions.RemoveEmptyEntries);
-            if (ids.Length < 3)
+            try
             {
-                throw new ApplicationException("Invalid field id");
-            }
-            ID = id;
-            ItemID = new ID(ids[1]);
-            // An unknown language name falls back to the context language.
-            ItemLanguage = Sitecore.Data.Managers.LanguageManager.GetLanguage(languageName) ?? Sitecore.Context.Language;
-            FieldID = new ID(ids[2]);
-            Version v;
+                string id = message.HandlerParameters["id"];
+                // The control ID is expected as "prefix_{itemId}_{fieldId}", split on '_'; fewer than
+                // three parts is rejected.
+                string[] ids = id.Split( new char[]{'_'}, StringSplitOptions.RemoveEmptyEntries);
+                if (ids.Length < 3)
+                {
+                    throw new ApplicationException("Invalid field id");
+                }
+                ID = id;
+                ItemID = new ID(ids[1]);
+                // An unknown language name falls back to the context language.
+                ItemLanguage = Sitecore.Data.Managers.LanguageManager.GetLanguage(languageName) ?? Sitecore.Context.Language;
+                FieldID = new ID(ids[2]);
+                Version v;
 
-            var versionStr = message.HandlerParameters["ver"];
-            // A missing or unparsable "ver" parameter loads the latest version.
-            if (!Version.TryParse(versionStr, out v))
+                var versionStr = message.HandlerParameters["ver"];
+                // A missing or unparsable "ver" parameter loads the latest version.
+                if (!Version.TryParse(versionStr, out v))
+                {
+                    v = Version.Latest;
+                }
+
+                var item = Sitecore.Context.ContentDatabase.GetItem(ItemID, ItemLanguage, v);
+
+                if (item != null)
+                {
+                    ItemVersion = item.Version;
+                    Value = item[FieldID];
+                    var field = item.Fields[FieldID];
+                    Source = field.Source;
+                }
+                else
+                {
+                    // When the item is missing, Value and Source stay unset. Callers must cope with a
+                    // null Source.
+                    ItemVersion = Version.Latest;
+                }
+            }
+            finally
             {
-                v = Version.Latest;
+                SheerResponse.EnableOutput();
             }
-
-            var item = Sitecore.Context.ContentDatabase.GetItem(ItemID, ItemLanguage, v);
-
-            if (item != null)
-            {
-                ItemVersion = item.Version;
-                Value = item[FieldID];
-                var field = item.Fields[FieldID];
-                Source = field.Source;
-            }
-            else
-            {
-                // When the item is missing, Value and Source stay unset. Callers must cope with a
-                // null Source.
-                ItemVersion = Version.Latest;
-            }
-
-            SheerResponse.EnableOutput();
         }
         
         protected virtual void AddChangedEvent( HtmlTextWriter writer )

@@ -214,7 +214,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             writer.AddAttribute(HtmlTextWriterAttribute.Tabindex, "0");
             writer.RenderBeginTag(HtmlTextWriterTag.Span);
 
-            writer.Write(currentItem.DisplayName);
+            writer.Write(HttpUtility.HtmlEncode(currentItem.DisplayName));
 
             writer.RenderEndTag();
             writer.RenderEndTag();

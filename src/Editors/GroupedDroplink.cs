@@ -98,7 +98,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
                     writer.AddAttribute(HtmlTextWriterAttribute.Value, optionValue);
                     writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                    writer.Write(optionText);
+                    writer.Write(HttpUtility.HtmlEncode(optionText));
                     writer.RenderEndTag();
                 }
                 writer.RenderEndTag();
@@ -115,7 +115,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 writer.AddAttribute(HtmlTextWriterAttribute.Value, Value);
                 writer.AddAttribute(HtmlTextWriterAttribute.Selected, "selected");
                 writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                writer.Write(Value);
+                writer.Write(HttpUtility.HtmlEncode(Value));
                 writer.RenderEndTag();
                 writer.RenderEndTag();
 

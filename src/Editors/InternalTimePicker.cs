@@ -22,7 +22,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
         public override void ProcessEvent(FrontEndEvent message)
         {
-            bool fromList = BeginEvent(LIST_SUFFIX, DateUtil.ToIsoTime);
+            bool fromList = BeginEvent(LIST_SUFFIX, stored => stored == DateTime.MinValue ? string.Empty : DateUtil.ToIsoTime(stored));
 
             var list = new TimePickerDropdown { ID = ID + LIST_SUFFIX, ParentID = ID, ClientCommandPrefix = ClientCommandPrefix };
             if (message.EventHandler == "hhtime:undo")

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web;
 using System.Web.UI;
 using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
 using Sitecore.Data;
@@ -99,7 +100,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
                 writer.AddAttribute(HtmlTextWriterAttribute.Value, itemValue);
                 writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                writer.Write(itemDisplayName);
+                writer.Write(HttpUtility.HtmlEncode(itemDisplayName));
                 writer.RenderEndTag();
             }
 
@@ -114,7 +115,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 writer.AddAttribute(HtmlTextWriterAttribute.Value, Value);
                 writer.AddAttribute(HtmlTextWriterAttribute.Selected, "selected");
                 writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                writer.Write(Value);
+                writer.Write(HttpUtility.HtmlEncode(Value));
                 writer.RenderEndTag();
                 writer.RenderEndTag();
             }

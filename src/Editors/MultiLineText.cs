@@ -69,7 +69,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
             AddTableEditorEvents(writer);
             writer.RenderBeginTag(HtmlTextWriterTag.Textarea);
-            writer.Write(Value);
+            writer.Write(HttpUtility.HtmlEncode(Value));
             writer.RenderEndTag();
         }
 

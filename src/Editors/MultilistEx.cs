@@ -13,6 +13,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
     using Sitecore.Web.UI.Sheer;
     using System;
     using System.Collections;
+    using System.Web;
     using System.Web.UI;
 
     /// <summary>
@@ -243,7 +244,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 {
                     writer.AddAttribute(HtmlTextWriterAttribute.Value, this.GetItemValue(unselectedItem));
                     writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                    writer.Write(unselectedItem.DisplayName);
+                    writer.Write(HttpUtility.HtmlEncode(unselectedItem.DisplayName));
                     writer.RenderEndTag();
                 }
             }
@@ -262,7 +263,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 {
                     writer.AddAttribute(HtmlTextWriterAttribute.Value, GetItemValue(selectedItem));
                     writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                    writer.Write(selectedItem.DisplayName);
+                    writer.Write(HttpUtility.HtmlEncode(selectedItem.DisplayName));
                     writer.RenderEndTag();
                 }
                 else
@@ -278,7 +279,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                         string text = item != null ? item.DisplayName + " " + Translate.Text("[Not in the selection List]") : selectedItemReference + " " + Translate.Text("[Item not found]");
                         writer.AddAttribute(HtmlTextWriterAttribute.Value, selectedItemReference);
                         writer.RenderBeginTag(HtmlTextWriterTag.Option);
-                        writer.Write(text);
+                        writer.Write(HttpUtility.HtmlEncode(text));
                         writer.RenderEndTag();
                     }
                 }

@@ -123,6 +123,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         private void HandleToggleMessage(FrontEndEvent message)
         {
             Item rootItem = GetDatasourceRoot();
+            if (rootItem == null)
+            {
+                return;
+            }
             Item selectedChildItem = rootItem.Database.GetItem(message.HandlerParameters["value"]);
             var treeDropdown = new TreeDropdown(rootItem.Database, rootItem.ID, ID, selectedChildItem == null ? Sitecore.Data.ID.Null : selectedChildItem.ID, true);
             // Removes the 7-character "_toggle" suffix to get the node ID.
@@ -133,6 +137,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         private void DoOpenDropdown(FrontEndEvent message)
         {
             Item rootItem = GetDatasourceRoot();
+            if (rootItem == null)
+            {
+                return;
+            }
             Item selectedChildItem = rootItem.Database.GetItem(message.HandlerParameters["value"]);
 
             var treeDropdown = new TreeDropdown(rootItem.Database, rootItem.ID, ID, selectedChildItem == null ? Sitecore.Data.ID.Null : selectedChildItem.ID, true);

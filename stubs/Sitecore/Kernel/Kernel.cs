@@ -115,7 +115,7 @@ namespace Sitecore
 
         public static DateTime ToUniversalTime(DateTime date) => date.Kind == DateTimeKind.Utc ? date : date.ToUniversalTime();
 
-        public static DateTime ToServerTime(DateTime date) => date.Kind == DateTimeKind.Utc ? date.ToLocalTime() : date;
+        public static DateTime ToServerTime(DateTime date) => date.Kind == DateTimeKind.Utc ? TimeZoneInfo.ConvertTimeFromUtc(date, Configuration.Settings.ServerTimeZone) : date;
 
         public static string FormatDateTime(DateTime date, string format, CultureInfo culture) => date.ToString(format, culture);
 

@@ -86,6 +86,9 @@ namespace Sitecore.Configuration
 
         public static string DefaultIcon => GetSetting("DefaultIcon", "Applications/16x16/document.png");
 
+        // A time zone id of the host's system; empty means the machine's own zone.
+        public static TimeZoneInfo ServerTimeZone => string.IsNullOrEmpty(GetSetting("ServerTimeZone", "")) ? TimeZoneInfo.Local : TimeZoneInfo.FindSystemTimeZoneById(GetSetting("ServerTimeZone", ""));
+
         public static class ItemCloning
         {
             public static bool Enabled => GetBoolSetting("ItemCloning.Enabled", true);
