@@ -27,8 +27,8 @@ namespace Avtor.Tests
 
         // Beside the build output, so that builds in other folders keep sites of their own.
         static readonly string SiteDir = Path.Combine(Site.BinDir, "avtor-tests");
-        // The add-on calls the bucket search over HTTP at the request's host on port 80, so the tests'
-        // requests name a loopback address of their own and the site also listens there.
+        // The add-on calls the bucket search over HTTP on port 80 at the address the site is served at,
+        // so the tests' site listens on a loopback address of its own, which their requests name.
         public const string HostName = "127.0.0.2";
         static readonly Lazy<AppHost> Shared = new Lazy<AppHost>(() =>
         {

@@ -26,7 +26,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
 
       while (foundIDs.Count < 100)
       {
-        var requestUrl = request.Url.Scheme + "://" + request.Url.DnsSafeHost + BUCKET_SEARCH_URL;
+        // This server, at the address the request came in on, not at the host that the request names.
+        var requestUrl = request.Url.Scheme + "://" + request.ServerVariables["LOCAL_ADDR"] + BUCKET_SEARCH_URL;
 
         requestUrl += WebUtil.AddQueryString(string.Empty,
           "q%5b0%5d%5btype%5d", "text",

@@ -32,6 +32,9 @@ namespace Avtor.Host
 
         public override object InitializeLifetimeService() => null;
 
+        // The address the site is served at, which each request reports as its local address (IIS's LOCAL_ADDR).
+        public string LocalAddress { get; set; } = "127.0.0.1";
+
         public string PhysicalPath => HttpRuntime.AppDomainAppPath;
 
         // Sitecore's own URL mappings, done before ASP.NET sees the request.
@@ -42,7 +45,7 @@ namespace Avtor.Host
             var url = MapUrl(pathAndQuery.StartsWith("/") ? pathAndQuery : "/" + pathAndQuery);
             var request = new WorkerRequest(verb.ToUpperInvariant(), url,
                 headers == null ? new Dictionary<string, string>() : new Dictionary<string, string>(headers, StringComparer.OrdinalIgnoreCase),
-                body ?? new byte[0]);
+                body ?? new byte[0]) { LocalAddress = LocalAddress };
             HttpRuntime.ProcessRequest(request);
             if (!request.Done.WaitOne(TimeSpan.FromMinutes(5)))
             {
@@ -72,6 +75,7 @@ namespace Avtor.Host
         public readonly HostResponse Response = new HostResponse();
         public readonly MemoryStream Output = new MemoryStream();
         public readonly ManualResetEvent Done = new ManualResetEvent(false);
+        public string LocalAddress;
 
         public WorkerRequest(string verb, string url, Dictionary<string, string> headers, byte[] body)
             : base(UrlPath(url).TrimStart('/'), Query(url), TextWriter.Null)
@@ -108,7 +112,7 @@ namespace Avtor.Host
         public override string GetFilePathTranslated() => MapPath(filePath);
         public override string GetServerName() => Host.Split(':')[0];
         public override int GetLocalPort() => Host.Contains(":") ? int.Parse(Host.Split(':')[1]) : 80;
-        public override string GetLocalAddress() => "127.0.0.1";
+        public override string GetLocalAddress() => LocalAddress;
         public override string GetRemoteAddress() => "127.0.0.1";
         public override string GetRemoteName() => "localhost";
 

@@ -43,6 +43,7 @@ namespace Avtor.Host
                 listener.Prefixes.Add("http://" + name + ":" + port + "/");
             }
             listener.Start();
+            host.LocalAddress = hostNames[0];
             new Thread(() =>
             {
                 while (listener.IsListening)
