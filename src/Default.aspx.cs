@@ -177,7 +177,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                     TreePlaceholder.Visible = false;
                     FieldTablePlaceholder.Controls.Add(new LiteralControl("<div class='hhLicenseIssue'>" + ex.Message + "</div>"));
                     // Writes the hidden "la" and "root" inputs even when access is denied, so the
-                    // page still carries its language and root. Throws if CurrentItem is null.
+                    // page still carries its language and root; none when the root was not found.
                     UpdatePivotConfig(); // this is just circuitous but pragmatic.
                     return;
                 }
@@ -263,6 +263,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
         private void UpdatePivotConfig()
         {
+            if (CurrentItem == null) return;
             scPivotConfig.Controls.Add(new LiteralControl("<input type=\"hidden\" id=\"la\" name=\"la\" value=\"" + CurrentItem.Language + "\" />"));
             scPivotConfig.Controls.Add(new LiteralControl("<input type=\"hidden\" id=\"root\" name=\"root\" value=\"" + CurrentItem.ID + "\" />"));
         }
@@ -337,7 +338,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
         internal Language GetSelectedLanguage()
         {
-            return CurrentItem.Language;
+            return CurrentItem?.Language;
         }
 
         #endregion Language Switching
@@ -360,14 +361,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             Language language = LanguageManager.DefaultLanguage;
             if (!String.IsNullOrEmpty(Page.Request.Params["la"]))
             {
-                // An unknown "la" value can set language to null here, and the item lookup then
-                // gets a null language.
-                language = LanguageManager.GetLanguage(Page.Request.Params["la"]);
+                // An unknown "la" value keeps the default language.
+                language = LanguageManager.GetLanguage(Page.Request.Params["la"]) ?? language;
             }
 
             Guid rootGuid;
             // A missing or non-GUID "root" falls back to the database root item; a GUID with no
-            // item leaves CurrentItem null, which GetTreeHtml handles.
+            // item leaves CurrentItem null, which GetTreeHtml, UpdatePivotConfig and GetTableHtml
+            // handle.
             if (Guid.TryParse(Page.Request.Params["root"], out rootGuid))
             {
                 CurrentItem = db.GetItem(new ID(rootGuid), language);
@@ -638,6 +639,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
         private string GetTableHtml()
         {
+            if (CurrentItem == null) return string.Empty;
+
             _fieldTable = new FieldTable();
             _fieldTable.Initialize("Fields_", CurrentFieldSet == null ? new List<PivotFieldSet.PivotField>() : CurrentFieldSet.Fields, CurrentViewState());
 
@@ -698,9 +701,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             String id = message["id"];
             if (!String.IsNullOrEmpty(id))
             {
-                // Loads the message target in the page's current language; messages without an
-                // "id" dispatch with a null item.
-                return Client.ContentDatabase.GetItem(id, CurrentItem.Language);
+                // Loads the message target from the page's database in its current language;
+                // messages without an "id" dispatch with a null item.
+                return CurrentItem.Database.GetItem(id, CurrentItem.Language);
             }
             return null;
         }

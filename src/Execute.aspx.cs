@@ -458,7 +458,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             var json = WebUtil.GetFormValue("JSON");
             var requests = JsonConvert.DeserializeObject<IEnumerable<SoftRefreshRequest>>(json);
             var itemIDs = requests.Select(k => k.ItemID);
-            return RenderItemIDList(itemIDs, Language.Parse(requests.FirstOrDefault().Language), requests);
+            return RenderItemIDList(itemIDs, Language.Parse(requests.FirstOrDefault()?.Language ?? Sitecore.Context.Language.Name), requests);
         }
     }
 }

@@ -177,6 +177,15 @@ namespace Avtor.Tests
         }
 
         [Fact]
+        public void GetRowsByID_LeavesOutAnIDWithNoItem()
+        {
+            var rows = JObject.Parse(Post("getrowsbyid&la=en", "[\"{11111111-2222-3333-4444-555555555555}\",\"" + SiteFixture.Home + "\"]", "lister"));
+
+            Assert.Equal(new[] { Home }, RowIDs((string)rows["FieldColumns"]));
+            Assert.Contains("<span>Home</span>", (string)rows["TreeviewChildren"]);
+        }
+
+        [Fact]
         public void SoftRefresh_AnswersHeaderAndTheRowsOfTheRequestedBranches()
         {
             _site.SaveFieldSet(@"sitecore\refresher", "refresher", TitleField);

@@ -49,6 +49,19 @@ namespace Avtor.Tests
         }
 
         [Fact]
+        public void Screen_WithARootThatHasNoItem_RendersAndRefreshesWithoutIt()
+        {
+            const string screen = "/sitecore/shell/Applications/Pivot/Default.aspx?root={11111111-2222-3333-4444-555555555555}&db=master&la=en";
+            var page = _site.Get(screen, @"sitecore\ms-noroot");
+            Assert.Equal(200, page.Status);
+            Assert.DoesNotContain("id=\"root\"", page.Body);
+
+            var refreshed = SiteFixture.Commands(_site.PostEvent(screen, "hhpivot:refreshscreen", null, @"sitecore\ms-noroot"));
+            Assert.Equal("<div>Tree root not found</div>", Html(refreshed, "ContentTree"));
+            Assert.Equal("", Html(refreshed, "FieldTable"));
+        }
+
+        [Fact]
         public void Ribbon_ShowsEachCommandWithItsState_DisabledUntilTheEulaIsAgreed()
         {
             var fresh = SiteFixture.Fresh("ribbon");

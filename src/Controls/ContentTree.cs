@@ -117,14 +117,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
         }
 
         /// <summary>
-        /// Items are looked up in the given language; an ID that does not resolve gives null, which
-        /// RenderTreeNode does not guard against.
+        /// Items are looked up in the given language; an ID that does not resolve, such as a stale
+        /// search hit, is left out.
         /// </summary>
         internal string RenderItemList(Database db, IEnumerable<ID> itemIDs, Language language)
         {
             return RenderUtils.HtmlTextWriterWrapper(writer =>
                 {
-                    foreach (var item in itemIDs.Select(i => db.GetItem(i, language)))
+                    foreach (var item in itemIDs.Select(i => db.GetItem(i, language)).Where(i => i != null))
                     {
                         RenderTreeNode(item, writer, "");
                     }

@@ -169,8 +169,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 			return RenderUtils.HtmlTextWriterWrapper(writer =>
 			{
 				// Each ID is loaded in the requested language and rendered as a single row in the
-				// order given, without any of its children.
-				foreach (var currentItem in itemIDs.Select(i => db.GetItem(i, language))) {
+				// order given, without any of its children; an ID that does not resolve is left out.
+				foreach (var currentItem in itemIDs.Select(i => db.GetItem(i, language)).Where(i => i != null)) {
 					RenderTableRows(currentItem, writer, 0);
 				}
 			});
@@ -223,7 +223,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 				var request = refreshRequestItems[currentItem.ID];
 
 				// Render all the Bucket rows
-				foreach (var childItem in request.BucketItemIDs.Select(i => currentItem.Database.GetItem(i, currentItem.Language)))
+				foreach (var childItem in request.BucketItemIDs.Select(i => currentItem.Database.GetItem(i, currentItem.Language)).Where(i => i != null))
 				{
 					RenderTableRows(childItem, writer, 0);
 				}
