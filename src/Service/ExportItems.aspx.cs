@@ -135,7 +135,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
           if (options.IncludeLastPublishedVersion)
           {
             var lastPublishedVersion = langItem.Publishing.GetValidVersion(DateTime.Now, true);
-            if (lastPublishedVersion != null && lastPublishedVersion != langItem)
+            if (lastPublishedVersion != null && lastPublishedVersion.Version != langItem.Version)
             {
               itemVersionsToCheck.Add(lastPublishedVersion);
             }
@@ -250,8 +250,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
 
       private PivotFieldSet GetFieldSet()
       {
-          var fieldSetName = Request.Params["fs"].ToLower();
-          return FieldSetManager.LoadFieldSets().Where(pfs => pfs.FieldSetName.ToLower() == fieldSetName).FirstOrDefault();
+          var fieldSetName = (Request.Params["fs"] ?? string.Empty).ToLower();
+          // With no such field set the export holds no field columns, as the grid shows none.
+          return FieldSetManager.LoadFieldSets().Where(pfs => pfs.FieldSetName.ToLower() == fieldSetName).FirstOrDefault() ?? new PivotFieldSet { Fields = new List<PivotFieldSet.PivotField>() };
       }
 
       private bool GetExcludeItemsWithNoFields()

@@ -292,9 +292,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
                         fieldInfo.Value = item.DisplayName;
                         break;
                     case CustomField.IsLastPublishedVersion:
-                        // True only when the item equals the version publishing would pick at this
-                        // moment; the comparison is on the Item references.
-                        fieldInfo.Value = (item == item.Publishing.GetValidVersion(DateTime.Now, true)).ToString();
+                        // True only when the item is the version publishing would pick at this
+                        // moment; that is another Item object, so their version numbers are compared.
+                        fieldInfo.Value = (item.Version == item.Publishing.GetValidVersion(DateTime.Now, true)?.Version).ToString();
                         break;
                     case CustomField.Language:
                         fieldInfo.Value = item.Language.Name;

@@ -156,15 +156,7 @@ namespace Sitecore.Data.Items
         {
         }
 
-        public override bool Equals(object obj) =>
-            obj is Item other && other.ID == ID && other.Database == Database && other.Language == Language && other.Version.Number == Version.Number;
-
-        public override int GetHashCode() => ID.GetHashCode();
-
-        public static bool operator ==(Item a, Item b) => ReferenceEquals(a, b) || (!ReferenceEquals(a, null) && a.Equals(b));
-
-        public static bool operator !=(Item a, Item b) => !(a == b);
-
+        // As in Sitecore, an Item has no equality of its own: two objects of one version are not ==.
         public override string ToString() => Paths.FullPath;
     }
 
