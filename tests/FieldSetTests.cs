@@ -75,6 +75,8 @@ namespace Avtor.Tests
             var gallery = _site.Get(Gallery).Body;
             Assert.Contains("title=\"fs-edited\"", gallery);
             Assert.Contains("class=\"scRibbonToolbarSmallButtonDown\" title=\"fs-edited_copy\"", gallery);
+            Save(SiteFixture.FieldSetDialog + "?name=fs-edited&mode=copy&cid=" + SiteFixture.Home, "fs-other", Date); // a copy under a name of its own
+            Assert.Contains("title=\"fs-edited_copy\"", _site.Get(Gallery).Body);
         }
 
         [Fact]

@@ -72,6 +72,7 @@ namespace Avtor.Tests
         public void Delete_StopsAtEmptyId_UsedTemplate_AndDeclinedLanguage()
         {
             Assert.Contains("could not be found", Value(_site.Event("hhpivot:delete(id=)"), "Alert"));
+            Assert.Contains("could not be found", Value(_site.Event("hhpivot:delete(id={12345678-1234-1234-1234-123456789ABC})"), "Alert")); // a row whose item is gone
 
             var template = Answer(_site.Event("hhpivot:delete(id=" + SampleItem + ")"), "yes");
             Assert.Equal("The \"Sample Item\" template is used by at least one item.\n\nDelete all the items that are based on this template first.", Value(template, "Alert"));

@@ -138,8 +138,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
         {
             string dictionaryKey;
             // When editing, the key is the old lower-cased name, so a renamed set replaces its own
-            // entry. A new set uses its own lower-cased name.
-            if (_editingFieldSet == null)
+            // entry. A new set or a copy uses its own lower-cased name.
+            if (_editingFieldSet == null || Page.Request.Params["mode"] == "copy")
                 dictionaryKey = editedFieldSet.FieldSetName.ToLower();
             else
                 dictionaryKey = _editingFieldSet.FieldSetName.ToLower();

@@ -25,9 +25,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
             Item item = GetCurrentItemFromContext(context);
 
 
-            // Needs both create access and write access in the item's language, and then the base
-            // checks.
-            if (item.Access.CanCreate() && item.Access.CanWriteLanguage())
+            // Needs the item, create access and write access in the item's language, and then the
+            // base checks.
+            if (item != null && item.Access.CanCreate() && item.Access.CanWriteLanguage())
             {
                 return base.QueryState(context);
             }

@@ -16,17 +16,15 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
     {
         public override void Execute(CommandContext context)
         {
-            // An empty "id" parameter means the grid row no longer maps to an item, so the user is
-            // told and no pipeline starts.
-            if (string.IsNullOrEmpty(context.Parameters["id"]))
+            // An empty "id" parameter, or one whose item is gone, means the grid row no longer maps
+            // to an item, so the user is told and no pipeline starts.
+            if (string.IsNullOrEmpty(context.Parameters["id"]) || GetCurrentItemFromContext(context) == null)
             {   
                 // Show the detached notification dialog            
                 SheerResponse.Alert("The selected item could not be found.\n\nIt may have been deleted by another user.\n\nSelect another item.");
                 return;
             }
             var item = GetCurrentItemFromContext(context);
-            // The item is handed over without a null check; the delete pipeline receives whatever
-            // the context resolves to.
             StartPipeline("hhPivot.uiDeleteItems", item);            
         }
     }

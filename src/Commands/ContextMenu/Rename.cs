@@ -25,8 +25,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
 				return CommandState.Disabled;
 			}
 			var item = ContextMenuCommandBase.GetCurrentItemFromContext(context);
-            // No null check here; the single context item is assumed to resolve.
-            if (item.Appearance.ReadOnly)
+            // An item that no longer resolves cannot be renamed.
+            if (item == null || item.Appearance.ReadOnly)
             {
                 return CommandState.Disabled;
             }
