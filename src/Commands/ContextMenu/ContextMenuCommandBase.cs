@@ -26,6 +26,12 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
 
         protected static void StartPipeline(string pipelineName, Item item)
         {
+            // A grid row whose item was deleted by another user starts no pipeline.
+            if (item == null)
+            {
+                SheerResponse.Alert("The selected item could not be found.\n\nIt may have been deleted by another user.\n\nSelect another item.");
+                return;
+            }
             var parameters = new NameValueCollection();
             // Sends database, ID, parent ID, language and version as strings, so the pipeline can
             // fetch the exact item version and its parent.

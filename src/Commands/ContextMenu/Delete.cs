@@ -16,9 +16,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
     {
         public override void Execute(CommandContext context)
         {
-            // An empty "id" parameter, or one whose item is gone, means the grid row no longer maps
-            // to an item, so the user is told and no pipeline starts.
-            if (string.IsNullOrEmpty(context.Parameters["id"]) || GetCurrentItemFromContext(context) == null)
+            // An empty "id" parameter means the grid row no longer maps to an item, so the user is
+            // told and no pipeline starts.
+            if (string.IsNullOrEmpty(context.Parameters["id"]))
             {   
                 // Show the detached notification dialog            
                 SheerResponse.Alert("The selected item could not be found.\n\nIt may have been deleted by another user.\n\nSelect another item.");
