@@ -25,8 +25,6 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
                 return;
             }
             var item = GetCurrentItemFromContext(context);
-            // The item is handed over without a null check; the delete pipeline receives whatever
-            // the context resolves to.
             StartPipeline("hhPivot.uiDeleteItems", item);            
         }
     }
