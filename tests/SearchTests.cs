@@ -132,14 +132,10 @@ namespace Avtor.Tests
 
             Assert.Equal(new[] { "Article 2", "Article 3" }, Regex.Matches((string)found["TreeviewChildren"], "<span>([^<]*)</span>").Cast<Match>().Select(m => m.Groups[1].Value));
             Assert.Equal(new[] { Article2, Article3 }, Regex.Matches((string)found["FieldColumns"], "<tr id=\"ItemFields_(\\w+)\"").Cast<Match>().Select(m => m.Groups[1].Value));
-        }
 
-        [Fact]
-        public void QueryBucket_AsksThisSite_NotTheHostThatTheRequestNames()
-        {
-            var found = _site.Host.Get(Execute + "querybucket&bucketID={" + Guid(News) + "}&q=new&la=en", new Dictionary<string, string> { ["Host"] = "127.0.0.3" });
-
-            Assert.Contains("<span>Article 2</span>", (string)JObject.Parse(found.Body)["TreeviewChildren"]);
+            // The search asks this site, not the host that the request names.
+            found = JObject.Parse(_site.Host.Get(Execute + "querybucket&bucketID={" + Guid(News) + "}&q=new&la=en", new Dictionary<string, string> { ["Host"] = "127.0.0.3" }).Body);
+            Assert.Contains("<span>Article 2</span>", (string)found["TreeviewChildren"]);
         }
     }
 }
