@@ -168,21 +168,12 @@ namespace Avtor.Tests
         }
 
         [Fact]
-        public void GetRowsByID_AnswersNodesAndRowsOfTheListedItemsInTheLanguage()
+        public void GetRowsByID_AnswersNodesAndRowsOfTheListedItemsInTheLanguage_LeavingOutAnIDWithNoItem()
         {
-            var rows = JObject.Parse(Post("getrowsbyid&la=de", "[\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\",\"" + SiteFixture.Home + "\"]", "lister"));
+            var rows = JObject.Parse(Post("getrowsbyid&la=de", "[\"{93036E8E-6E30-4CD3-90AF-8EFEF75ECCDA}\",\"{11111111-2222-3333-4444-555555555555}\",\"" + SiteFixture.Home + "\"]", "lister"));
 
             Assert.Equal(new[] { About, Home }, RowIDs((string)rows["FieldColumns"]));
             Assert.Contains("<span>Startseite</span>", (string)rows["TreeviewChildren"]);
-        }
-
-        [Fact]
-        public void GetRowsByID_LeavesOutAnIDWithNoItem()
-        {
-            var rows = JObject.Parse(Post("getrowsbyid&la=en", "[\"{11111111-2222-3333-4444-555555555555}\",\"" + SiteFixture.Home + "\"]", "lister"));
-
-            Assert.Equal(new[] { Home }, RowIDs((string)rows["FieldColumns"]));
-            Assert.Contains("<span>Home</span>", (string)rows["TreeviewChildren"]);
         }
 
         [Fact]
