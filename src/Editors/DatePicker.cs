@@ -56,38 +56,38 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             writer.AddAttribute(HtmlTextWriterAttribute.Onclick, Context.ClientPage.GetClientEvent(ClientCommandPrefix + ":click(id=" + this.ID + ",value=' + $sc('#" + this.ParentID + "').val() +')"));
             writer.RenderBeginTag(HtmlTextWriterTag.Table);
 
-            DateTimeFormatInfo instance = DateTimeFormatInfo.GetInstance(Context.User.Profile.Culture);
+            DateTimeFormatInfo formatInfo = DateTimeFormatInfo.GetInstance(Context.User.Profile.Culture);
 
             if (this.ShowYear)
             {
-                string str2 = instance.MonthNames[this.Current.Month - 1] + " " + this.Current.Year;
+                string monthAndYear = formatInfo.MonthNames[this.Current.Month - 1] + " " + this.Current.Year;
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "YearRow");
                 writer.RenderBeginTag(HtmlTextWriterTag.Tr);
                 writer.AddAttribute(HtmlTextWriterAttribute.Id, this.ID + "_PrevMonth");
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "YearLeftCell");
                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                writer.Write(Sitecore.Resources.Images.GetImage("Office/16x16/navigate_left.png", 0x10, 0x10, "absmiddle"));
+                writer.Write(Sitecore.Resources.Images.GetImage("Office/16x16/navigate_left.png", 16, 16, "absmiddle"));
                 writer.RenderEndTag();
                 writer.AddAttribute(HtmlTextWriterAttribute.Colspan, "5");
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "YearMiddleCell");
                 writer.AddAttribute(HtmlTextWriterAttribute.Align, "center");
                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                writer.Write(str2);
+                writer.Write(monthAndYear);
                 writer.RenderEndTag();
                 writer.AddAttribute(HtmlTextWriterAttribute.Id, this.ID + "_NextMonth");
                 writer.AddAttribute(HtmlTextWriterAttribute.Align, "right");
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "YearRightCell");
                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                writer.Write(Sitecore.Resources.Images.GetImage("Office/16x16/navigate_right.png", 0x10, 0x10, "absmiddle"));
+                writer.Write(Sitecore.Resources.Images.GetImage("Office/16x16/navigate_right.png", 16, 16, "absmiddle"));
                 writer.RenderEndTag();
                 writer.RenderEndTag();
             }
             // DayOfWeek numbers Sunday as 0, so the header starts at the culture's first day and
             // wraps round. For a Monday-first culture (1) it writes Mon..Sat and then Sun.
-            int firstDayOfWeek = (int)instance.FirstDayOfWeek;
+            int firstDayOfWeek = (int)formatInfo.FirstDayOfWeek;
             if (this.ShowDays)
             {
-                string[] abbreviatedDayNames = instance.AbbreviatedDayNames;
+                string[] abbreviatedDayNames = formatInfo.AbbreviatedDayNames;
                 writer.RenderBeginTag(HtmlTextWriterTag.Tr);
                 for (int i = firstDayOfWeek; i < abbreviatedDayNames.Length; i++)
                 {
@@ -110,40 +110,39 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             DateTime current = this.Current;
             int month = current.Month;
             current = GetStartDate(current);
-            DateTime utcNow = DateTime.UtcNow;
             // Today is worked out in server time, so the highlight and the "Today is" row follow
             // the server clock rather than the browser's.
-            DateTime time2 = DateUtil.ToServerTime(utcNow);
+            DateTime now = DateUtil.ToServerTime(DateTime.UtcNow);
             writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "Row");
             writer.RenderBeginTag(HtmlTextWriterTag.Tr);
             // 42 cells give six full weeks, so any month fits whatever weekday it starts on. A row
             // is closed after every seventh cell.
-            for (int k = 0; k < 0x2a; k++)
+            for (int k = 0; k < 42; k++)
             {
-                string str3 = this.Class + "Cell";
-                bool flag = true;
+                string cellClass = this.Class + "Cell";
+                bool inShownMonth = true;
                 // Days from the previous or next month get no cell id, so clicks on them are not
                 // parsed as a day of the shown month.
                 if (current.Month != month)
                 {
-                    str3 = string.Empty + this.Class + "CellOtherMonth";
-                    flag = false;
+                    cellClass = this.Class + "CellOtherMonth";
+                    inShownMonth = false;
                 }
                 else if (current.Date == this.DateTime.Date)
                 {
-                    str3 = string.Empty + this.Class + "Selected";
+                    cellClass = this.Class + "Selected";
                 }
-                else if (current.Date == time2.Date)
+                else if (current.Date == now.Date)
                 {
-                    str3 = string.Empty + this.Class + "Today";
+                    cellClass = this.Class + "Today";
                 }
-                if (flag)
+                if (inShownMonth)
                 {
                     // The "#" format drops leading zeros, so the id suffix is the plain day number
                     // (for example "_Cell7") that ProcessEvent parses back.
                     writer.AddAttribute(HtmlTextWriterAttribute.Id, this.ID + "_Cell" + current.Day.ToString("#"));
                 }
-                writer.AddAttribute(HtmlTextWriterAttribute.Class, str3);
+                writer.AddAttribute(HtmlTextWriterAttribute.Class, cellClass);
                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
                 writer.Write(current.Day.ToString("#"));
                 writer.RenderEndTag();
@@ -158,14 +157,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             writer.RenderEndTag();
             if (this.ShowToday)
             {
-                string str4 = DateUtil.FormatDateTime(time2, "D", Context.User.Profile.Culture);
+                string today = DateUtil.FormatDateTime(now, "D", Context.User.Profile.Culture);
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "TodayRow");
                 writer.RenderBeginTag(HtmlTextWriterTag.Tr);
                 writer.AddAttribute(HtmlTextWriterAttribute.Id, this.ID + "_Today");
                 writer.AddAttribute(HtmlTextWriterAttribute.Class, this.Class + "TodayCell");
                 writer.AddAttribute(HtmlTextWriterAttribute.Colspan, "7");
                 writer.RenderBeginTag(HtmlTextWriterTag.Td);
-                writer.Write(Translate.Text("Today is") + " " + str4);
+                writer.Write(Translate.Text("Today is") + " " + today);
                 writer.RenderEndTag();
                 writer.RenderEndTag();
             }
@@ -179,25 +178,25 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         /// </summary>
         private static DateTime GetStartDate(DateTime date)
         {
-            DateTimeFormatInfo instance = DateTimeFormatInfo.GetInstance(Context.User.Profile.Culture);
+            DateTimeFormatInfo formatInfo = DateTimeFormatInfo.GetInstance(Context.User.Profile.Culture);
             // With no culture format the date is used as it is, so the grid starts on that day
             // itself.
-            if (instance == null)
+            if (formatInfo == null)
             {
                 return date;
             }
-            int firstDayOfWeek = (int)instance.FirstDayOfWeek;
-            date = date.AddDays((double)(1 - date.Day));
+            int firstDayOfWeek = (int)formatInfo.FirstDayOfWeek;
+            date = date.AddDays(1 - date.Day);
             int dayOfWeek = (int)date.DayOfWeek;
             // A weekday number below the first-day number means the week began in the previous
             // calendar week, so the code steps back a further 7 days. Sunday (0) with a Monday
             // start moves back 6 days.
             if (dayOfWeek < firstDayOfWeek)
             {
-                date = date.AddDays((double)(-7 + (firstDayOfWeek - dayOfWeek)));
+                date = date.AddDays(-7 + (firstDayOfWeek - dayOfWeek));
                 return date;
             }
-            date = date.AddDays((double)(firstDayOfWeek - dayOfWeek));
+            date = date.AddDays(firstDayOfWeek - dayOfWeek);
             return date;
         }
 
@@ -225,13 +224,13 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 }
                 else
                 {
-                int sel;
-                if (message.Source.Contains("_Cell") && int.TryParse(message.Source.Substring(message.Source.IndexOf("_Cell") + 5), out sel))
+                int day;
+                if (message.Source.Contains("_Cell") && int.TryParse(message.Source.Substring(message.Source.IndexOf("_Cell") + 5), out day))
                 {
                     // The day is combined with the month on display, which the cells only allow
                     // for days that exist in that month.
-                    DateTime selDay = new DateTime(this.Current.Year, this.Current.Month, sel);
-                    parentControl.UpdateClientValue(DateUtil.ToIsoDate(selDay.Date));
+                    DateTime selectedDay = new DateTime(this.Current.Year, this.Current.Month, day);
+                    parentControl.UpdateClientValue(DateUtil.ToIsoDate(selectedDay.Date));
                     SheerResponse.ClosePopups(true);
                 }
                 
