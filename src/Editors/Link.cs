@@ -130,11 +130,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         {
             // Empty means "no resolved path"; the URL attribute is used instead at the end.
             string path = string.Empty;
-            string text = this._xmlValue.GetAttribute("linktype");
-            if (!string.IsNullOrEmpty(text))
+            string linkType = this._xmlValue.GetAttribute("linktype");
+            if (!string.IsNullOrEmpty(linkType))
             {
                 string id = string.Empty;
-                switch (text)
+                switch (linkType)
                 {
                     case "internal":
                         id = this._xmlValue.GetAttribute("id");
@@ -149,20 +149,20 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                             }
                             else
                             {
-                                string path2 = item.Paths.Path;
+                                string itemPath = item.Paths.Path;
                                 // Example: "/sitecore/content/Home/About" shows as "/Home/About",
                                 // plus ".aspx" when LinkManager adds that extension.
-                                if (path2.StartsWith("/sitecore/content", StringComparison.InvariantCulture))
+                                if (itemPath.StartsWith("/sitecore/content", StringComparison.InvariantCulture))
                                 {
-                                    path2 = path2.Substring("/sitecore/content".Length);
+                                    itemPath = itemPath.Substring("/sitecore/content".Length);
                                 }
 
                                 if (Sitecore.Links.LinkManager.AddAspxExtension)
                                 {
-                                    path2 += ".aspx";
+                                    itemPath += ".aspx";
                                 }
 
-                                path = path2;
+                                path = itemPath;
                             }
                         }
 
@@ -173,20 +173,20 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                         id = this._xmlValue.GetAttribute("id");
                         if (!string.IsNullOrEmpty(id) && Sitecore.Data.ID.IsID(id))
                         {
-                            Item item2 = Sitecore.Client.ContentDatabase.GetItem(new ID(id));
-                            if (item2 == null)
+                            Item mediaItem = Sitecore.Client.ContentDatabase.GetItem(new ID(id));
+                            if (mediaItem == null)
                             {
                                 path = id;
                             }
                             else
                             {
-                                string path3 = item2.Paths.Path;
-                                if (path3.StartsWith("/sitecore/media library", StringComparison.InvariantCulture))
+                                string mediaPath = mediaItem.Paths.Path;
+                                if (mediaPath.StartsWith("/sitecore/media library", StringComparison.InvariantCulture))
                                 {
-                                    path3 = path3.Substring("/sitecore/media library".Length);
+                                    mediaPath = mediaPath.Substring("/sitecore/media library".Length);
                                 }
 
-                                path = path3;
+                                path = mediaPath;
                             }
                         }
                         break;
@@ -405,11 +405,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             // Source starting with "~" sets only the folder, so the dialog opens there without
             // being limited to that root.
             root = folder = string.Empty;
-            bool flag = false;
+            bool folderOnly = false;
             if (source.StartsWith("~", StringComparison.InvariantCulture))
             {
                 source = StringUtil.Mid(source, 1);
-                flag = true;
+                folderOnly = true;
             }
 
             // When the source does not resolve to an item, root and folder both stay empty.
@@ -417,7 +417,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             if (item != null)
             {
                 folder = item.ID.ToString();
-                if (!flag)
+                if (!folderOnly)
                 {
                     root = folder;
                 }
@@ -429,34 +429,34 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         /// </summary>
         private void Follow()
         {
-            string text = this._xmlValue.GetAttribute("linktype");
-            switch (text)
+            string linkType = this._xmlValue.GetAttribute("linktype");
+            switch (linkType)
             {
                 case "internal":
                 case "media":
                     {
-                        string attribute = this._xmlValue.GetAttribute("id");
-                        if (string.IsNullOrEmpty(attribute))
+                        string id = this._xmlValue.GetAttribute("id");
+                        if (string.IsNullOrEmpty(id))
                         {
                             return;
                         }
 
-                        Sitecore.Shell.Framework.Windows.RunApplication("Content editor", "fo=" + attribute);
+                        Sitecore.Shell.Framework.Windows.RunApplication("Content editor", "fo=" + id);
                         return;
                     }
 
                 case "external":
                 case "mailto":
                     {
-                        string attribute2 = this._xmlValue.GetAttribute("url");
-                        if (string.IsNullOrEmpty(attribute2))
+                        string url = this._xmlValue.GetAttribute("url");
+                        if (string.IsNullOrEmpty(url))
                         {
                             return;
                         }
 
                         // Backslashes and single quotes are escaped because the URL is placed
                         // inside a single-quoted script string.
-                        string escapedUrl = attribute2.Replace("\\", "\\\\").Replace("'", "\\'");
+                        string escapedUrl = url.Replace("\\", "\\\\").Replace("'", "\\'");
                         SheerResponse.Eval("window.open('" + escapedUrl + "', '_blank')");
                         return;
                     }
