@@ -105,10 +105,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         {
             // Takes the text between the first character and the first "_" and keeps it only when
             // it parses as a GUID, stored in braces ("B").
-            var index = message.Source.Substring(1, message.Source.IndexOf("_", System.StringComparison.Ordinal) - 1);
+            var guidText = message.Source.Substring(1, message.Source.IndexOf("_", System.StringComparison.Ordinal) - 1);
 
             System.Guid guid;
-            if (System.Guid.TryParse(index, out guid))
+            if (System.Guid.TryParse(guidText, out guid))
             {
                 UpdateClientValue(guid.ToString("B"));
                 SheerResponse.ClosePopups(true);

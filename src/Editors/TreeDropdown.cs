@@ -118,9 +118,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             if (!treeItem.Expanded)
                 return;
 
-            foreach (Item i in currentItem.Children)
+            foreach (Item child in currentItem.Children)
             {
-                RenderItemAndChildren(viewState, writer, i, depth + 1, maxDepth, ancestorIDs);
+                RenderItemAndChildren(viewState, writer, child, depth + 1, maxDepth, ancestorIDs);
             }
         }
 
@@ -179,7 +179,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         {
             // With no icon set, expandable items show a folder and leaf items show the configured
             // default icon.
-            string str = (string.IsNullOrEmpty(treeItem.Icon) ? 
+            string iconSrc = (string.IsNullOrEmpty(treeItem.Icon) ? 
                                     (treeItem.Expandable ? "Applications/16x16/folder.png" : Settings.DefaultIcon) :
                                     treeItem.Icon);
 
@@ -189,7 +189,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 Class = "icon",
                 Height = 16,
                 ID = treeItem.ID + "_icon",
-                Src = str,
+                Src = iconSrc,
                 Width = 16
             };
 
@@ -198,9 +198,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
         private void RenderGlyph(HtmlTextWriter writer, TreeItem treeItem)
         {
-            string str = treeItem.Expandable ? (treeItem.Expanded ? "images/treemenu_expanded.png" : "images/treemenu_collapsed.png") : "images/noexpand9x9.gif";
+            string glyphSrc = treeItem.Expandable ? (treeItem.Expanded ? "images/treemenu_expanded.png" : "images/treemenu_collapsed.png") : "images/noexpand9x9.gif";
 
-            ImageBuilder imageBuilder = new ImageBuilder { Class = "glyph", ID = treeItem.ID + "_toggle", Src = str };
+            ImageBuilder imageBuilder = new ImageBuilder { Class = "glyph", ID = treeItem.ID + "_toggle", Src = glyphSrc };
 
             writer.Write(imageBuilder.ToString());
         }
@@ -251,8 +251,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
             if (currentItem.HasChildren)
             {
-                string str = Images.GetThemedImageSource("images/treemenu_expanded.png");
-                SheerResponse.SetAttribute(glyphImageID, "src", str);
+                string glyphSrc = Images.GetThemedImageSource("images/treemenu_expanded.png");
+                SheerResponse.SetAttribute(glyphImageID, "src", glyphSrc);
             }
 
 
@@ -300,8 +300,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             string toggleImageID = string.Format("T{0}_toggle", currentItem.ID.ToShortID());
             if (currentItem.HasChildren)
             {
-                string str = Images.GetThemedImageSource("images/treemenu_collapsed.png");
-                SheerResponse.SetAttribute(toggleImageID, "src", str);
+                string glyphSrc = Images.GetThemedImageSource("images/treemenu_collapsed.png");
+                SheerResponse.SetAttribute(toggleImageID, "src", glyphSrc);
             }
 
             List<string> itemsToRemove = new List<string>();

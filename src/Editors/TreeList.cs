@@ -272,8 +272,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                     _contentTree.IncludeItemsForDisplay = StringUtil.ExtractParameter("IncludeItemsForDisplay", Source).Trim();
                     // Only "yes", in any case, enables multiple selection; any other value, or no
                     // value, disables it.
-                    string text = StringUtil.ExtractParameter("AllowMultipleSelection", Source).Trim().ToLowerInvariant();
-                    _contentTree.AllowMultipleSelection = string.Compare(text, "yes", StringComparison.InvariantCultureIgnoreCase) == 0;
+                    string allowMultipleSelection = StringUtil.ExtractParameter("AllowMultipleSelection", Source).Trim().ToLowerInvariant();
+                    _contentTree.AllowMultipleSelection = string.Compare(allowMultipleSelection, "yes", StringComparison.InvariantCultureIgnoreCase) == 0;
                     _contentTree.DataSource = StringUtil.ExtractParameter("DataSource", Source).Trim().ToLowerInvariant();
                     _contentTree.DatabaseName = StringUtil.ExtractParameter("databasename", Source).Trim().ToLowerInvariant();
                 }
