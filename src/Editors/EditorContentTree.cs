@@ -232,16 +232,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         private Item getItemFromDatasource()
         {
 
-            Database item;
-            Item rootItem;
+            Database database;
             Item dataSourceItem;
-            item = string.IsNullOrEmpty(DatabaseName) ? Context.ContentDatabase : Database.GetDatabase(DatabaseName);
+            database = string.IsNullOrEmpty(DatabaseName) ? Context.ContentDatabase : Database.GetDatabase(DatabaseName);
             // An item that cannot be found falls back to the database root.
-            dataSourceItem = item.GetItem(DataSource);
+            dataSourceItem = database.GetItem(DataSource);
             if (dataSourceItem == null)
             {
-                rootItem = item.GetRootItem();
-                return rootItem;
+                return database.GetRootItem();
             }
             else
             {
