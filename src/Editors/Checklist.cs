@@ -54,13 +54,13 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 			writer.AddStyleAttribute(HtmlTextWriterStyle.Overflow, "auto");
 			writer.RenderBeginTag(HtmlTextWriterTag.Div);
 
-			Item logingItem = Sitecore.Context.ContentDatabase.GetItem(ItemID);
+			Item editedItem = Sitecore.Context.ContentDatabase.GetItem(ItemID);
 			Item[] items;
 			// Source items are resolved in the edited item's language, so their display names
 			// match that language.
 			using (new LanguageSwitcher(ItemLanguage))
 			{
-				items = LookupSources.GetItems(logingItem, Source);
+				items = LookupSources.GetItems(editedItem, Source);
 			}
 
 			// Starts with every stored ID; each one matched to a source item is removed, leaving

@@ -88,9 +88,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                     optionValue = GetItemValue(groupItem);
 
                     // An option is also selected when the value equals the option item's long path.
-                    bool selectedItem = (optionValue == this.Value) || (groupItem.Paths.LongID == Value);
+                    bool isSelected = (optionValue == this.Value) || (groupItem.Paths.LongID == Value);
 
-                    if (selectedItem)
+                    if (isSelected)
                     {
                         selectionWasFound = true;
                         writer.AddAttribute(HtmlTextWriterAttribute.Selected, "selected");

@@ -90,9 +90,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 string itemValue = GetItemValue(dataSourceItem);
 
                 // A stored value matches either the option value or the item's long ID path.
-                var really = itemValue == Value || dataSourceItem.Paths.LongID == Value;
+                var isSelected = itemValue == Value || dataSourceItem.Paths.LongID == Value;
 
-                if (really)
+                if (isSelected)
                 {
                     itemIsInLookupEx = true;
                     writer.AddAttribute(HtmlTextWriterAttribute.Selected, "selected");

@@ -311,9 +311,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
 
         #region EditorBase overrides
 
-        protected virtual string GetItemValue(Item unselectedItem)
+        protected virtual string GetItemValue(Item item)
         {
-            return unselectedItem.ID.ToString();
+            return item.ID.ToString();
         }
 
         /// <summary>
