@@ -109,16 +109,16 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 // An unknown language name falls back to the context language.
                 ItemLanguage = Sitecore.Data.Managers.LanguageManager.GetLanguage(languageName) ?? Sitecore.Context.Language;
                 FieldID = new ID(ids[2]);
-                Version v;
+                Version version;
 
                 var versionStr = message.HandlerParameters["ver"];
                 // A missing or unparsable "ver" parameter loads the latest version.
-                if (!Version.TryParse(versionStr, out v))
+                if (!Version.TryParse(versionStr, out version))
                 {
-                    v = Version.Latest;
+                    version = Version.Latest;
                 }
 
-                var item = Sitecore.Context.ContentDatabase.GetItem(ItemID, ItemLanguage, v);
+                var item = Sitecore.Context.ContentDatabase.GetItem(ItemID, ItemLanguage, version);
 
                 if (item != null)
                 {

@@ -106,12 +106,12 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
         private void SpellCheck()
         {
             string dictionaryFile = this.ItemLanguage.GetDictionary(Sitecore.Context.ContentDatabase);
-            string text = "/sitecore/shell/controls/rich text editor/Dictionaries/";
-            text = Sitecore.IO.FileUtil.MapPath(System.IO.Path.Combine(HttpContext.Current.Request.ApplicationPath, text));
-            text = Sitecore.IO.FileUtil.MakePath(text, dictionaryFile);
+            string dictionaryPath = "/sitecore/shell/controls/rich text editor/Dictionaries/";
+            dictionaryPath = Sitecore.IO.FileUtil.MapPath(System.IO.Path.Combine(HttpContext.Current.Request.ApplicationPath, dictionaryPath));
+            dictionaryPath = Sitecore.IO.FileUtil.MakePath(dictionaryPath, dictionaryFile);
             // An empty dictionary name or a missing dictionary file ends with an alert before any
             // client script runs.
-            if (dictionaryFile.Length == 0 || !Sitecore.IO.FileUtil.Exists(text))
+            if (dictionaryFile.Length == 0 || !Sitecore.IO.FileUtil.Exists(dictionaryPath))
             {
                 Sitecore.Context.ClientPage.ClientResponse.Alert("There is no spell checker dictionary for this language.");
                 return;

@@ -166,7 +166,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             }
             else
             {
-                var str = new UrlString("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.FixHtml.aspx");
+                var url = new UrlString("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.FixHtml.aspx");
                 var handle = new UrlHandle();
                 var value = Value;
                 // This marker stands for a field with no value. It is turned into an empty string
@@ -179,9 +179,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 }
 
                 handle["html"] = value;
-                handle.Add(str);
+                handle.Add(url);
 
-                SheerResponse.ShowModalDialog(str.ToString(), "800px", "500px", string.Empty, true);
+                SheerResponse.ShowModalDialog(url.ToString(), "800px", "500px", string.Empty, true);
                 args.WaitForPostBack();
             }
         }
@@ -269,7 +269,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
             }
             else
             {
-                var str = new UrlString("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.EditHtml.aspx");
+                var url = new UrlString("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.ContentEditor.Dialogs.EditHtml.aspx");
                 var handle = new UrlHandle();
                 var value = Value;
                 if (value == "__#!$No value$!#__")
@@ -280,9 +280,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Editors
                 }
 
                 handle["html"] = value;
-                handle.Add(str);
+                handle.Add(url);
 
-                var options = new ModalDialogOptions(str.ToString())
+                var options = new ModalDialogOptions(url.ToString())
                 {
                     Width = "1000",
                     Height = "500",
