@@ -131,8 +131,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
         CommandContext IHasCommandContext.GetCommandContext()
         {
             CommandContext context = new CommandContext();
-            Item contextItem = Client.GetItemNotNull("/sitecore/content/Applications/Avtor-Pivot/Ribbons/Ribbon", Client.CoreDatabase);
-            context.RibbonSourceUri = contextItem.Uri;
+            Item ribbonItem = Client.GetItemNotNull("/sitecore/content/Applications/Avtor-Pivot/Ribbons/Ribbon", Client.CoreDatabase);
+            context.RibbonSourceUri = ribbonItem.Uri;
 
             return context;
         }
@@ -526,14 +526,14 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
                     int firstParen = click.IndexOf("(");
                     if (firstParen != -1)
                     {
-                        var subStr = click.Substring(0, firstParen);
-                        if (_knownContextMenuCommands.Contains(subStr))
+                        var command = click.Substring(0, firstParen);
+                        if (_knownContextMenuCommands.Contains(command))
                         {
                             // rewrite the idea to be handled by the Pivot app or common message handler in the same namespace as the shell app.
                             //
                             // item:new -> hhpivot:new
                             // item:cuttoclipboard -> hhpivot:cuttoclipboard
-                            mi.Click = "hhpivot:" + subStr.Substring("item:".Length) +
+                            mi.Click = "hhpivot:" + command.Substring("item:".Length) +
                                        click.Substring(firstParen);
                         }
                         else
@@ -573,10 +573,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             Assert.ArgumentNotNull(id, "id");
             // Keeps only the text after the last "_", then expands a ShortID into full ID form; an
             // id with neither passes through unchanged.
-            int num = id.LastIndexOf("_", StringComparison.InvariantCulture);
-            if (num >= 0)
+            int separatorIndex = id.LastIndexOf("_", StringComparison.InvariantCulture);
+            if (separatorIndex >= 0)
             {
-                id = StringUtil.Mid(id, num + 1);
+                id = StringUtil.Mid(id, separatorIndex + 1);
             }
             if (ShortID.IsShortID(id))
             {
@@ -783,12 +783,12 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
             {
                 args.Parameters["__checkmodified"] = "1";
                 args.IsPostBack = false;
-                bool flag = args.Result == "cancel";
-                if (flag)
+                bool cancelled = args.Result == "cancel";
+                if (cancelled)
                 {
                     args.AbortPipeline();
                 }
-                return !flag;
+                return !cancelled;
             }
             if (Sitecore.Context.ClientPage.Modified)
             {
