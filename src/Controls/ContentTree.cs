@@ -294,9 +294,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
                         ? SecurityCheck.Disable
                         : SecurityCheck.Enable;
 
-                bool flag = Sitecore.Data.Managers.ItemManager.HasChildren(item, securityCheck);
+                bool hasChildren = Sitecore.Data.Managers.ItemManager.HasChildren(item, securityCheck);
 
-                image.Src = flag ? "images/treemenu_collapsed.png" : "images/noexpand15x15.gif";
+                image.Src = hasChildren ? "images/treemenu_collapsed.png" : "images/noexpand15x15.gif";
             }
 
             image.Class = "scContentTreeNodeGlyph" + (inner.Length > 0 ? " hhTreeNodeExpanded" : "");
@@ -333,25 +333,25 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
                 return string.Empty;
             }
 
-            string text = item.Appearance.Style;
+            string style = item.Appearance.Style;
 
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(style))
             {
                 // Default grey is used only when the item has no style of its own and is hidden,
                 // virtual or a clone.
                 if (item.Appearance.Hidden || item.RuntimeSettings.IsVirtual || item.IsItemClone)
                 {
-                    text = "color:#666666";
+                    style = "color:#666666";
                 }
             }
 
-            if (!string.IsNullOrEmpty(text))
+            if (!string.IsNullOrEmpty(style))
             {
                 // The returned value starts with a space so it can go straight after "<span".
-                text = " style=\"" + HttpUtility.HtmlAttributeEncode(text) + "\"";
+                style = " style=\"" + HttpUtility.HtmlAttributeEncode(style) + "\"";
             }
 
-            return text;
+            return style;
         }
     }
 }
