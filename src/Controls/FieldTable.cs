@@ -870,7 +870,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 		private void RenderRawValuesControl(HtmlTextWriter writer, Item currentItem, Field currentItemField, Item fieldTypeItem, string controlId, bool readOnly)
 		{
 			// Raw-values mode always uses the plain text editor, whatever the field type.
-			EditorBase editorControl = new Text(_viewState) as EditorBase;
+			EditorBase editorControl = new Text(_viewState);
 			if (editorControl != null)
 			{
 				editorControl.ReadOnly = readOnly;
