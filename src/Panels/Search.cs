@@ -179,17 +179,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Panels
 
       writer.RenderBeginTag(System.Web.UI.HtmlTextWriterTag.Td);
 
-      ImageBuilder b = new ImageBuilder();
+      ImageBuilder image = new ImageBuilder();
 
-      b.Src = "Images/ribbondropdown.gif";
-      b.Class = "scComboboxDropDown";
-      b.Align = "absmiddle";
-      b.RollOver = true;
+      image.Src = "Images/ribbondropdown.gif";
+      image.Class = "scComboboxDropDown";
+      image.Align = "absmiddle";
+      image.RollOver = true;
 
       // The client concatenates the current hidden value into the event string, so DoShowPopup
       // sees the date already chosen.
-      b.OnClick = Context.ClientPage.GetClientEvent("hhpivotsearch:click(id=" + id + ",value=' + $sc('#" + id + "').val() +')");
-      writer.Write(b.ToString());
+      image.OnClick = Context.ClientPage.GetClientEvent("hhpivotsearch:click(id=" + id + ",value=' + $sc('#" + id + "').val() +')");
+      writer.Write(image.ToString());
       writer.RenderEndTag();
 
       writer.RenderEndTag();
