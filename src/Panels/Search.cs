@@ -210,9 +210,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Panels
 
         if (id.EndsWith(CALENDAR_SUFFIX))
         {
-          // 9 is the length of "_calendar", so "hhSearchEditedAfter_calendar" turns back into
+          // Cutting the suffix turns "hhSearchEditedAfter_calendar" back into
           // "hhSearchEditedAfter".
-          id = id.Substring(0, id.Length - 9);
+          id = id.Substring(0, id.Length - CALENDAR_SUFFIX.Length);
         }
 
         // Falls back to now when the session has expired or holds no date.
