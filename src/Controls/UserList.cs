@@ -100,11 +100,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Controls
 
             UserManager.RemoveUser(userID);
 
-            var fs = this.FindDialogControl();
+            var dialog = this.FindDialogControl();
 
-            if (fs != null)
+            if (dialog != null)
             {
-                fs.Refresh();
+                dialog.Refresh();
             }
         }
 
