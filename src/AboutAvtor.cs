@@ -18,7 +18,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
         protected override void OnLoad(EventArgs e)
         {
-            Assert.ArgumentNotNull((object) e, "e");
+            Assert.ArgumentNotNull(e, "e");
             base.OnLoad(e);
             this.OK.OnClick += new EventHandler(this.OnOK);
             if (!Sitecore.Context.ClientPage.IsEvent)
@@ -33,8 +33,8 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot
 
         private void OnOK(object sender, EventArgs e)
         {
-            Assert.ArgumentNotNull((object) sender, "sender");
-            Assert.ArgumentNotNull((object) e, "e");
+            Assert.ArgumentNotNull(sender, "sender");
+            Assert.ArgumentNotNull(e, "e");
             Sitecore.Shell.Framework.Windows.Close();
         }
     }
