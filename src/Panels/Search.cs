@@ -179,17 +179,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Panels
 
       writer.RenderBeginTag(System.Web.UI.HtmlTextWriterTag.Td);
 
-      ImageBuilder b = new ImageBuilder();
+      ImageBuilder image = new ImageBuilder();
 
-      b.Src = "Images/ribbondropdown.gif";
-      b.Class = "scComboboxDropDown";
-      b.Align = "absmiddle";
-      b.RollOver = true;
+      image.Src = "Images/ribbondropdown.gif";
+      image.Class = "scComboboxDropDown";
+      image.Align = "absmiddle";
+      image.RollOver = true;
 
       // The client concatenates the current hidden value into the event string, so DoShowPopup
       // sees the date already chosen.
-      b.OnClick = Context.ClientPage.GetClientEvent("hhpivotsearch:click(id=" + id + ",value=' + $sc('#" + id + "').val() +')");
-      writer.Write(b.ToString());
+      image.OnClick = Context.ClientPage.GetClientEvent("hhpivotsearch:click(id=" + id + ",value=' + $sc('#" + id + "').val() +')");
+      writer.Write(image.ToString());
       writer.RenderEndTag();
 
       writer.RenderEndTag();
@@ -210,9 +210,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Panels
 
         if (id.EndsWith(CALENDAR_SUFFIX))
         {
-          // 9 is the length of "_calendar", so "hhSearchEditedAfter_calendar" turns back into
+          // Cutting the suffix turns "hhSearchEditedAfter_calendar" back into
           // "hhSearchEditedAfter".
-          id = id.Substring(0, id.Length - 9);
+          id = id.Substring(0, id.Length - CALENDAR_SUFFIX.Length);
         }
 
         // Falls back to now when the session has expired or holds no date.
