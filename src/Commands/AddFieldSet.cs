@@ -32,7 +32,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
 
         protected void RunCheckForModification(ClientPipelineArgs args)
         {
-            Assert.ArgumentNotNull((object)args, "args");
+            Assert.ArgumentNotNull(args, "args");
             if (Default.CheckModified())
             {
                 var clientPipeline = Sitecore.Context.ClientPage.Start(this, "RunOpenDialog", args.Parameters);
@@ -42,7 +42,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
 
         protected void RunOpenDialog(ClientPipelineArgs args)
         {
-            Assert.ArgumentNotNull((object)args, "args");
+            Assert.ArgumentNotNull(args, "args");
             if (args.IsPostBack)
             {
                 var page = Sitecore.Context.Page.Page as Default;

@@ -49,7 +49,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
 
         protected void RunCheckForModification(ClientPipelineArgs args)
         {
-            Assert.ArgumentNotNull((object)args, "args");
+            Assert.ArgumentNotNull(args, "args");
             if (Default.CheckModified())
             {
                 var clientPipeline = Sitecore.Context.ClientPage.Start(this, "RunOpenDialog", args.Parameters);
@@ -59,7 +59,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
 
         protected static void RunOpenDialog(ClientPipelineArgs args)
         {
-            Assert.ArgumentNotNull((object)args, "args");
+            Assert.ArgumentNotNull(args, "args");
             if (args.IsPostBack
                 )
             {
