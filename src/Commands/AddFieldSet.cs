@@ -11,21 +11,21 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
     {
         public override void Execute(CommandContext context)
         {
-            var nameValueCollection = new NameValueCollection();
+            var parameters = new NameValueCollection();
 
             if (string.IsNullOrEmpty(context.Parameters["id"]))
             {
-                nameValueCollection.Add("_currentItemID", System.Web.HttpContext.Current.Request.Form["_currentItemID"]);
+                parameters.Add("_currentItemID", System.Web.HttpContext.Current.Request.Form["_currentItemID"]);
             }
             else
             {
-                nameValueCollection.Add("_currentItemID", context.Parameters["id"]);
+                parameters.Add("_currentItemID", context.Parameters["id"]);
             }
 
             var clientPipeline = Sitecore.Context.ClientPage.Start(
                 this,
                 "RunCheckForModification",
-                nameValueCollection);
+                parameters);
 
             SheerResponse.SetPipeline(clientPipeline.ID);
         }
@@ -63,9 +63,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
                 }
                 else
                 {
-                    var iD = ID.Parse(itemID);
+                    var id = ID.Parse(itemID);
                     UrlString urlString = new UrlString("/sitecore/shell/~/xaml/Sitecore.Shell.Applications.Pivot.ManageFieldSet.aspx");
-                    urlString.Parameters.Add("cid", iD.ToString());
+                    urlString.Parameters.Add("cid", id.ToString());
                     var modalDialogOptions = new ModalDialogOptions(urlString.ToString());
                     modalDialogOptions.Width = "950";
                     modalDialogOptions.Height = "470";

@@ -16,20 +16,20 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands
     {
         public override void Execute(CommandContext context)
         {
-            var nameValueCollection = new NameValueCollection();
+            var parameters = new NameValueCollection();
             if (string.IsNullOrEmpty(context.Parameters["id"]))
             {
-                nameValueCollection.Add("_currentItemID", System.Web.HttpContext.Current.Request.Form["_currentItemID"]);
+                parameters.Add("_currentItemID", System.Web.HttpContext.Current.Request.Form["_currentItemID"]);
             }
             else
             {
-                nameValueCollection.Add("_currentItemID", context.Parameters["id"]);
+                parameters.Add("_currentItemID", context.Parameters["id"]);
             }
 
             var clientPipeline = Sitecore.Context.ClientPage.Start(
                 this,
                 "RunCheckForModification",
-                nameValueCollection);
+                parameters);
 
             SheerResponse.SetPipeline(clientPipeline.ID);
         }
