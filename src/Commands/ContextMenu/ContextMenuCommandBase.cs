@@ -20,8 +20,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Commands.ContextMen
             var p = Sitecore.Context.Page.Page as Default;
             string contextItemId = context.Parameters["id"];
             ID id = new ID(contextItemId);
-            Item item = p.CurrentItem.Database.GetItem(id);
-            return item;
+            return p.CurrentItem.Database.GetItem(id);
         }
 
         protected static void StartPipeline(string pipelineName, Item item)
