@@ -20,19 +20,19 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
 
                 SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + rootID + "', true)");
 
-                UrlString str = new UrlString(UIUtil.GetUri("control:AddFromTemplate"));
-                string hlp = global::Sitecore.Shell.Framework.History.Template;
+                UrlString url = new UrlString(UIUtil.GetUri("control:AddFromTemplate"));
+                string lastTemplate = global::Sitecore.Shell.Framework.History.Template;
 
-                if (hlp != null)
+                if (lastTemplate != null)
                 {
                     // The last used template is passed on only when it is non-empty.
-                    if (hlp.Length > 0)
+                    if (lastTemplate.Length > 0)
                     {
-                        str.Append("fo", hlp);
+                        url.Append("fo", lastTemplate);
                     }
                 }
 
-                SheerResponse.ShowModalDialog(str.ToString(), "1200px", "700px", "", true);
+                SheerResponse.ShowModalDialog(url.ToString(), "1200px", "700px", "", true);
                 // Pauses the pipeline until the dialog returns a result.
                 args.WaitForPostBack(false);
             }

@@ -20,17 +20,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
             if (Default.CheckModified())
             {
                 Database db = GetDatabase(args);
-                UrlString str = new UrlString("/sitecore/shell/Applications/Dialogs/Copy to.aspx");
+                UrlString url = new UrlString("/sitecore/shell/Applications/Dialogs/Copy to.aspx");
                 Item item = GetItem(args);
 
                 if (item != null)
                 {
-                    str.Append("fo", item.ID.ToString());
-                    str.Append("sc_content", item.Database.Name);
-                    str.Append("la", args.Parameters["language"]);
+                    url.Append("fo", item.ID.ToString());
+                    url.Append("sc_content", item.Database.Name);
+                    url.Append("la", args.Parameters["language"]);
                 }
 
-                SheerResponse.ShowModalDialog(str.ToString(), "1200px", "700px", string.Empty, true);
+                SheerResponse.ShowModalDialog(url.ToString(), "1200px", "700px", string.Empty, true);
                 args.WaitForPostBack(false);
             }
         }
