@@ -150,19 +150,19 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
     public void RefreshTree(ClientPipelineArgs args)
     {
       Database database = GetDatabase(args);
-      // The name says renamed, but this is the move destination stored under "target".
-      var renamedItem = database.GetItem(args.Parameters["target"]);
+      // The move destination, stored under "target".
+      var targetItem = database.GetItem(args.Parameters["target"]);
 
       //If we moved the top level item down, we have to collapse the folder that we moved from (will always be formerparent).
       //If we moved the top level item into the first sub item, we need to only collapse the new parent and the moved parent. The newly moved item's children are already collapsed.
 
       if (bool.Parse(args.Parameters["destinationHasChildren"]))
       {
-        SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + renamedItem.ID.ToShortID() + "', true)");
+        SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + targetItem.ID.ToShortID() + "', true)");
       }
       else
       {
-        SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + renamedItem.Parent.ID.ToShortID() + "', true)");
+        SheerResponse.Eval("hhPivot.collapseTreeNode('Tree_Glyph_" + targetItem.Parent.ID.ToShortID() + "', true)");
       }
 
       // The former parent, which the command passes as "parentId".
@@ -223,9 +223,9 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
     /// </summary>
     private void Move(Item item, Item targetItem)
     {
-      string targetName = targetItem.Uri.ToString();
+      string targetUri = targetItem.Uri.ToString();
 
-      Log.Audit(typeof(MoveItems), "Move item: {0} to {1}", new[] { AuditFormatter.FormatItem(item), targetName });
+      Log.Audit(typeof(MoveItems), "Move item: {0} to {1}", new[] { AuditFormatter.FormatItem(item), targetUri });
 
       item.MoveTo(targetItem);
     }
