@@ -169,10 +169,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
         }
 
         // A non-empty return is an error message, and it aborts the pipeline.
-        string text = Rename(item, newName);
-        if (!string.IsNullOrEmpty(text))
+        string errorMessage = Rename(item, newName);
+        if (!string.IsNullOrEmpty(errorMessage))
         {
-          SheerResponse.Alert(text, new string[0]);
+          SheerResponse.Alert(errorMessage, new string[0]);
           args.AbortPipeline();
         }
       }
