@@ -278,7 +278,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
         /// <returns>The <see cref="bool"/>.</returns>
         public static bool HasLinks(Item item)
         {
-            LinkDatabase links = Globals.LinkDatabase;
+            LinkDatabase linkDatabase = Globals.LinkDatabase;
             // Templates and branch templates are never reported here. Their use is checked by
             // CheckTemplateLinks instead.
             if (item != null && item.TemplateID != TemplateIDs.Template
@@ -286,7 +286,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
             {
                 // Referrers are looked up on the real item behind a proxy.
                 Item targetItem = ProxyManager.GetRealItem(item, false);
-                if (HasLink(links, targetItem))
+                if (HasLink(linkDatabase, targetItem))
                 {
                     return true;
                 }
@@ -429,7 +429,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
         private string GetConfirmDeleteItemsMessage(Item item)
         {
             var shadow = string.Empty;
-            var items = string.Empty;
+            var subItems = string.Empty;
             if (this.HasShadows(item))
             {
                 shadow = "\n\nThis item also occurs in other locations. If you delete it,\nit will also be deleted in the other locations.";
@@ -437,13 +437,13 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Pipelines
 
             if (item.HasChildren)
             {
-                items = "\n\nThis item has sub-items which will also be deleted if you delete this item.";
+                subItems = "\n\nThis item has sub-items which will also be deleted if you delete this item.";
             }
 
             // The placeholders are {0} name, {2} sub-items note and {1} shadow note. An item named
             // "Home" that has both gets the question, then the sub-items note, then the shadow
             // note.
-            return Translate.Text("Are you sure you want to delete \"{0}\"?{2}{1}", item.DisplayName, Translate.Text(shadow), Translate.Text(items));
+            return Translate.Text("Are you sure you want to delete \"{0}\"?{2}{1}", item.DisplayName, Translate.Text(shadow), Translate.Text(subItems));
         }
 
         /// <summary>
