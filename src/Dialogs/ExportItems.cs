@@ -58,18 +58,18 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
             // "ExportLanguage_" prefix, which OK_Click later strips.
             foreach (Language contentLanguage in LanguageManager.GetLanguages(_rootItem.Database))
             {
-                Checkbox useSetting = new Checkbox();
-                useSetting.ID = "ExportLanguage_" + contentLanguage.CultureInfo.Name;
-                useSetting.Header = contentLanguage.CultureInfo.DisplayName;
+                Checkbox languageCheckbox = new Checkbox();
+                languageCheckbox.ID = "ExportLanguage_" + contentLanguage.CultureInfo.Name;
+                languageCheckbox.Header = contentLanguage.CultureInfo.DisplayName;
                 // Pre-ticks the language passed in the "la" parameter, matched by exact culture
                 // name.
                 if (Context.Request.Params["la"] == contentLanguage.CultureInfo.Name)
-                    useSetting.Checked = true;
+                    languageCheckbox.Checked = true;
 
-                Panel typePanel = new Panel();
-                typePanel.Controls.Add(useSetting);
+                Panel languagePanel = new Panel();
+                languagePanel.Controls.Add(languageCheckbox);
 
-                ExportLanguageList.Controls.Add(typePanel);
+                ExportLanguageList.Controls.Add(languagePanel);
             }
         }
 
