@@ -152,17 +152,13 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Dialogs
 
         private PivotFieldSet CreateFieldSetFromRequest()
         {
-            var selectedIndex = Page.Request.Params["hhSelectedFields"];
-
-            var result = new PivotFieldSet
+            return new PivotFieldSet
             {
                 FieldSetName = FieldSetName.Text,
                 Fields = SelectedFields.Value.Select(id =>
                                                          new PivotFieldSet.PivotField { FieldID = id, ColumnWidth = 400 })
                                                   .ToList(),
             };
-
-            return result;
         }
     }
 }
