@@ -76,11 +76,11 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
           var complete = false;
           ThreadWrapper.WrapOperation(() =>
           {
-            var severBucketServiceResponse = client.GetAsync(requestUrl).Result;
+            var serverResponse = client.GetAsync(requestUrl).Result;
 
-            if (severBucketServiceResponse.IsSuccessStatusCode)
+            if (serverResponse.IsSuccessStatusCode)
             {
-              var resultContent = severBucketServiceResponse.Content.ReadAsStringAsync().Result;
+              var resultContent = serverResponse.Content.ReadAsStringAsync().Result;
               var searchResults = JsonConvert.DeserializeObject<BucketSearchResults>(resultContent.Substring(1, resultContent.Length - 2));
 
               var idIndex = new HashSet<ID>(foundIDs);
@@ -93,7 +93,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
             }
             else
             {
-              throw new Exception(string.Format("Bucket search API responded with {0}", severBucketServiceResponse.StatusCode));
+              throw new Exception(string.Format("Bucket search API responded with {0}", serverResponse.StatusCode));
             }
           });
 
