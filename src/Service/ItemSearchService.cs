@@ -81,10 +81,10 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
                         // Path comparison is case-insensitive; a hit is the root or below it.
                         string rootPath = rootItem.Paths.FullPath.ToLower();
 
-                        var testQueryable = items.Where(r => r.Path != null && (r.Path.ToLower() + "/").StartsWith(rootPath + "/"));
+                        var hitsInBranch = items.Where(r => r.Path != null && (r.Path.ToLower() + "/").StartsWith(rootPath + "/"));
 
                         outcome.AddRange(
-                            FilterLatestVersion(testQueryable, db, language).Select(r => {
+                            FilterLatestVersion(hitsInBranch, db, language).Select(r => {
                                 FoundItemResult itemResult = new FoundItemResult();
                                 itemResult.FoundID = r.ItemId.ToShortID().ToString();
                                 // When the index holds no ancestor list, ancestors are read from
