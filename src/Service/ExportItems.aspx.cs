@@ -217,29 +217,29 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
 
       private IList<Language> GetLanguages()
       {
-        var langauges = new List<Language>();
+        var languages = new List<Language>();
         var languageParam = Request.Params["la"];
         if (string.IsNullOrEmpty(languageParam))
         {
-          langauges.Add(Sitecore.Context.Language);
+          languages.Add(Sitecore.Context.Language);
         }
         else
         {
-          var languages = languageParam.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-          foreach (var language in languages)
+          var languageNames = languageParam.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+          foreach (var languageName in languageNames)
           {
             try
             {
-              langauges.Add(LanguageManager.GetLanguage(language));
+              languages.Add(LanguageManager.GetLanguage(languageName));
             }
             catch(Exception ex)
             {
-              Log.Error("Export items couldnt load language " + language, ex, this);
+              Log.Error("Export items couldnt load language " + languageName, ex, this);
             }
           }
         }
 
-        return langauges;
+        return languages;
       }
 
       private Item GetRootItem()
