@@ -633,9 +633,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Service
         private void WriteLog(StreamWriter logSw, string logMessage)
         {
             // Only the time of day is logged; the log's entries carry no date.
-            string entry = DateTime.Now.ToLongTimeString() + ": " + logMessage;
-
-            logSw.WriteLine(entry);
+            logSw.WriteLine(DateTime.Now.ToLongTimeString() + ": " + logMessage);
         }
 
         private enum ImportState
