@@ -54,8 +54,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility
                     return true;
                 }
 
-                bool result = Registry.GetBool("/Current_User/UserOptions.View.ShowBucketItems", false);
-                return result;
+                return Registry.GetBool("/Current_User/UserOptions.View.ShowBucketItems", false);
             }
             set { Registry.SetBool("/Current_User/UserOptions.View.ShowBucketItems", value); }
         }
