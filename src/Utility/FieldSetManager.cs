@@ -1,5 +1,6 @@
 namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility
 {
+    using System.Collections.Generic;
     using System.Linq;
     using Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Models;
     using Newtonsoft.Json;
@@ -11,17 +12,17 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility
         public const string FIELD_SET_USER_PROPERTY_NAME = "PivotFieldSets";
         public const string SELECTED_FIELDSET_PROPERTY_NAME = "PivotSelectedFieldSet";
 
-        public static System.Collections.Generic.List<PivotFieldSet> LoadFieldSets()
+        public static List<PivotFieldSet> LoadFieldSets()
         {
-            System.Collections.Generic.List<PivotFieldSet> returnValue;
+            List<PivotFieldSet> returnValue;
             var savedFieldSets = Context.User.Profile.GetCustomProperty(FIELD_SET_USER_PROPERTY_NAME);
             if (!string.IsNullOrEmpty(savedFieldSets))
             {
-                returnValue = JsonConvert.DeserializeObject<System.Collections.Generic.List<PivotFieldSet>>(savedFieldSets);
+                returnValue = JsonConvert.DeserializeObject<List<PivotFieldSet>>(savedFieldSets);
             }
             else
             {
-                returnValue = new System.Collections.Generic.List<PivotFieldSet>();
+                returnValue = new List<PivotFieldSet>();
             }
             return returnValue;
         }
@@ -30,7 +31,7 @@ namespace Cyrebex.Avtor.UI.sitecore.shell.Applications.Pivot.Utility
         /// Saves all fieldsets for the user as a single json blob
         /// </summary>
         /// <param name="fieldSets"></param>
-        public static void SaveFieldSets(System.Collections.Generic.List<PivotFieldSet> fieldSets)
+        public static void SaveFieldSets(List<PivotFieldSet> fieldSets)
         {
             Context.User.Profile.SetCustomProperty(FIELD_SET_USER_PROPERTY_NAME, JsonConvert.SerializeObject(fieldSets));
             if (!fieldSets.Any())
